@@ -105,14 +105,14 @@ namespace Unity.FPS.Party
         {
             { SettingId.AntiAliasing, GraphicsOption.AntiAliasing },
             { SettingId.RenderScale, GraphicsOption.RenderScale },
-            { SettingId.Upscaler, GraphicsOption.Upscaler },
+            { SettingId.Upscaler, GraphicsOption.UpscalingFilter },
             { SettingId.Shadows, GraphicsOption.Shadows },
             { SettingId.AmbientOcclusion, GraphicsOption.AmbientOcclusion },
             { SettingId.Bloom, GraphicsOption.Bloom },
             { SettingId.MotionBlur, GraphicsOption.MotionBlur },
             { SettingId.FilmGrain, GraphicsOption.FilmGrain },
             { SettingId.Vignette, GraphicsOption.Vignette },
-            { SettingId.Textures, GraphicsOption.Textures },
+            { SettingId.Textures, GraphicsOption.TextureQuality },
             { SettingId.Anisotropic, GraphicsOption.Anisotropic },
         };
 

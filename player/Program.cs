@@ -1,0 +1,160 @@
+// The start: does Unity's part for PitchFire on plain .NET. It passes the command line on, runs the
+// RuntimeInitializeOnLoadMethod methods, loads "MainMenu" and runs frames in real time until the game quits.
+// Between frames it reads Unity's input in text form from standard input (see README.md).
+using System;
+using System.Collections.Concurrent;
+using System.Collections.Generic;
+using System.Diagnostics;
+using System.Globalization;
+using System.Linq;
+using System.Reflection;
+using System.Text;
+using System.Threading;
+using TMPro;
+using UnityEngine;
+using UnityEngine.InputSystem;
+using UnityEngine.UI;
+using Debug = UnityEngine.Debug;
+using Object = UnityEngine.Object;
+
+static class Program
+{
+    static readonly BlockingCollection<string> Lines = new BlockingCollection<string>();
+
+    static int Main(string[] args)
+    {
+        Engine.Reset();
+        Engine.GameAssembly = Assembly.Load("PitchFire");
+        var reader = new Thread(() =>
+        {
+            string line;
+            while ((line = Console.In.ReadLine()) != null) Lines.Add(line);
+        }) { IsBackground = true };
+        reader.Start();
+
+        Engine.Boot(args, "MainMenu");
+        var clock = Stopwatch.StartNew();
+        double last = 0, waitUntil = 0;
+        while (!Engine.QuitRequested)
+        {
+            double now = clock.Elapsed.TotalSeconds;
+            Engine.Tick((float)Math.Max(now - last, 0.001));
+            last = now;
+            while (now >= waitUntil && !Engine.QuitRequested && Lines.TryTake(out string line))
+                waitUntil = now + Run(line.Trim());
+            Thread.Sleep(15);
+        }
+        Engine.Shutdown();
+        return 0;
+    }
+
+    // Runs one input line; returns how many seconds to wait before the next one.
+    static double Run(string line)
+    {
+        if (line.Length == 0 || line.StartsWith("#")) return 0;
+        string[] words = line.Split(' ', 2);
+        string rest = words.Length > 1 ? words[1].Trim() : "";
+        try
+        {
+            switch (words[0])
+            {
+                case "press":
+                    Button button = FindActive(rest)?.GetComponent<Button>();
+                    if (button == null) Console.WriteLine($"[Player] no active button '{rest}'");
+                    else if (!button.interactable) Console.WriteLine($"[Player] button '{rest}' is not interactable");
+                    else button.onClick.Invoke();
+                    return 0;
+                case "call": Call(rest); return 0;
+                case "type":
+                    string[] pathAndText = rest.Split(' ', 2);
+                    TMP_InputField field = FindActive(pathAndText[0])?.GetComponent<TMP_InputField>();
+                    if (field == null) Console.WriteLine($"[Player] no active input field '{pathAndText[0]}'");
+                    else field.text = pathAndText.Length > 1 ? pathAndText[1] : "";
+                    return 0;
+                case "key":
+                    Key key = (Key)Enum.Parse(typeof(Key), rest, true);
+                    Keyboard.current.Press(key);
+                    Engine.Post(() => Keyboard.current.Release(key));
+                    return 0;
+                case "wait": return double.Parse(rest, CultureInfo.InvariantCulture);
+                case "show": Show(); return 0;
+                case "quit": Application.Quit(); return 0;
+                default: Console.WriteLine($"[Player] unknown command '{words[0]}'"); return 0;
+            }
+        }
+        catch (Exception e)
+        {
+            Console.WriteLine($"[Player] {line}: {e.GetBaseException().Message}");
+            return 0;
+        }
+    }
+
+    static IEnumerable<Transform> ActiveRoots() =>
+        Object.FindObjectsByType<Transform>(FindObjectsSortMode.None).Where(t => t.parent == null);
+
+    static string PathOf(Transform t) => t.parent == null ? t.name : PathOf(t.parent) + "/" + t.name;
+
+    // An active GameObject by path from its root ("Canvas/Panel/Button") or, failing that, by name anywhere.
+    static GameObject FindActive(string path)
+    {
+        foreach (Transform root in ActiveRoots())
+        {
+            if (path == root.name) return root.gameObject;
+            if (path.StartsWith(root.name + "/"))
+            {
+                Transform found = root.Find(path.Substring(root.name.Length + 1));
+                if (found != null && found.gameObject.activeInHierarchy) return found.gameObject;
+            }
+        }
+        return Object.FindObjectsByType<Transform>(FindObjectsSortMode.None)
+            .Where(t => t.name == path || PathOf(t).EndsWith("/" + path))
+            .Select(t => t.gameObject).FirstOrDefault();
+    }
+
+    // What a scene button's persistent listener does: a public method on the first live component of TYPE.
+    static void Call(string rest)
+    {
+        string[] parts = rest.Split(' ', StringSplitOptions.RemoveEmptyEntries);
+        int dot = parts[0].LastIndexOf('.');
+        string typeName = parts[0].Substring(0, dot), methodName = parts[0].Substring(dot + 1);
+        Type type = AppDomain.CurrentDomain.GetAssemblies().SelectMany(a => a.GetTypes())
+            .FirstOrDefault(t => typeof(Component).IsAssignableFrom(t) && (t.FullName == typeName || t.Name == typeName));
+        if (type == null) { Console.WriteLine($"[Player] no type '{typeName}'"); return; }
+        MethodInfo find = typeof(Object).GetMethods(BindingFlags.Public | BindingFlags.Static)
+            .First(m => m.Name == "FindObjectsByType" && m.IsGenericMethod && m.GetParameters().Length == 2)
+            .MakeGenericMethod(type);
+        var all = (Object[])find.Invoke(null, new object[] { FindObjectsInactive.Include, FindObjectsSortMode.None });
+        Component target = all.Cast<Component>().OrderByDescending(c => c.gameObject.activeInHierarchy).FirstOrDefault();
+        if (target == null) { Console.WriteLine($"[Player] no live {typeName}"); return; }
+        string[] args = parts.Skip(1).ToArray();
+        MethodInfo method = type.GetMethods(BindingFlags.Public | BindingFlags.Instance)
+            .FirstOrDefault(m => m.Name == methodName && m.GetParameters().Length == args.Length);
+        if (method == null) { Console.WriteLine($"[Player] no public {typeName}.{methodName} taking {args.Length} arguments"); return; }
+        object[] values = method.GetParameters().Select((p, i) => p.ParameterType.IsEnum
+            ? Enum.Parse(p.ParameterType, args[i], true)
+            : Convert.ChangeType(args[i], p.ParameterType, CultureInfo.InvariantCulture)).ToArray();
+        method.Invoke(target, values);
+    }
+
+    // What the screen shows: the active objects that carry text or a control, by path, with their text.
+    static void Show()
+    {
+        var output = new StringBuilder("[Screen] scene " + UnityEngine.SceneManagement.SceneManager.GetActiveScene().name + "\n");
+        foreach (Transform root in ActiveRoots()) Show(root, output);
+        Console.Write(output.ToString());
+    }
+
+    static void Show(Transform t, StringBuilder output)
+    {
+        if (!t.gameObject.activeInHierarchy) return;
+        var text = t.GetComponent<TMP_Text>();
+        string line = null;
+        if (t.GetComponent<Button>() != null) line = t.GetComponent<Button>().interactable ? "[button]" : "[button, off]";
+        if (t.GetComponent<Slider>() != null) line = "[slider " + t.GetComponent<Slider>().value.ToString("0.##", CultureInfo.InvariantCulture) + "]";
+        if (t.GetComponent<Toggle>() != null) line = "[toggle " + (t.GetComponent<Toggle>().isOn ? "on" : "off") + "]";
+        if (t.GetComponent<TMP_InputField>() != null) line = "[input] " + t.GetComponent<TMP_InputField>().text;
+        if (text != null && text.enabled && !string.IsNullOrEmpty(text.text)) line = (line == null ? "" : line + " ") + text.text.Replace("\n", " | ");
+        if (line != null) output.Append("  ").Append(PathOf(t)).Append(": ").Append(line).Append('\n');
+        foreach (Transform child in t) Show(child, output);
+    }
+}

@@ -1,0 +1,38 @@
+// Stand-in for FishNet (the network library): the RPC attributes. In this one-process stand-in a method
+// marked [ServerRpc], [ObserversRpc] or [TargetRpc] runs as a plain call; the attributes only carry options.
+using System;
+using FishNet.Transporting;
+
+namespace FishNet.Object
+{
+    [AttributeUsage(AttributeTargets.Method, Inherited = true, AllowMultiple = false)]
+    public sealed class ServerRpcAttribute : Attribute
+    {
+        /// <summary>Only the owner may call it (FishNet's default).</summary>
+        public bool RequireOwnership = true;
+        public bool RunLocally;
+        public int DataLength = -1;
+        public Channel Channel = Channel.Reliable;
+    }
+
+    [AttributeUsage(AttributeTargets.Method, Inherited = true, AllowMultiple = false)]
+    public sealed class ObserversRpcAttribute : Attribute
+    {
+        public bool BufferLast;
+        public bool ExcludeOwner;
+        public bool ExcludeServer;
+        public bool RunLocally;
+        public int DataLength = -1;
+        public Channel Channel = Channel.Reliable;
+    }
+
+    [AttributeUsage(AttributeTargets.Method, Inherited = true, AllowMultiple = false)]
+    public sealed class TargetRpcAttribute : Attribute
+    {
+        public bool ExcludeServer;
+        public bool RunLocally;
+        public bool ValidateTarget = true;
+        public int DataLength = -1;
+        public Channel Channel = Channel.Reliable;
+    }
+}

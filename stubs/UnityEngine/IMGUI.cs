@@ -1,0 +1,188 @@
+// Stand-in for Unity's immediate-mode GUI (GUI, GUILayout, GUIStyle, GUIContent, GUISkin, GUIUtility): nothing is drawn
+// and nothing is clicked; buttons return false, toggles/fields/grids return the value they were given, layout windows
+// call their window function once per OnGUI as Unity's layout pass does.
+namespace UnityEngine
+{
+    public class GUIStyleState
+    {
+        public Color textColor { get; set; } = Color.black;
+    }
+
+    public class GUIStyle
+    {
+        GUIStyleState m_Normal = new GUIStyleState();
+
+        public GUIStyle()
+        {
+        }
+
+        public GUIStyle(GUIStyle other)
+        {
+            if (other == null) return;
+            font = other.font;
+            fontSize = other.fontSize;
+            fontStyle = other.fontStyle;
+            wordWrap = other.wordWrap;
+            richText = other.richText;
+            m_Normal = new GUIStyleState { textColor = other.normal.textColor };
+        }
+
+        public Font font { get; set; }
+
+        public int fontSize { get; set; }
+
+        public FontStyle fontStyle { get; set; }
+
+        public bool wordWrap { get; set; }
+
+        public bool richText { get; set; } = true;
+
+        public GUIStyleState normal
+        {
+            get => m_Normal;
+            set => m_Normal = value ?? new GUIStyleState();
+        }
+
+        // A plain estimate: lines of text (wrapped at the given width when wordWrap) times a line height.
+        public float CalcHeight(GUIContent content, float width)
+        {
+            string text = content?.text ?? "";
+            float size = fontSize > 0 ? fontSize : 13f;
+            float lineHeight = Mathf.Ceil(size * 1.25f);
+            float charWidth = size * 0.55f;
+            int lines = 0;
+            foreach (string line in text.Split('\n'))
+            {
+                int wrapped = 1;
+                if (wordWrap && width > charWidth) wrapped = Mathf.Max(1, Mathf.CeilToInt(line.Length * charWidth / width));
+                lines += wrapped;
+            }
+            return lines * lineHeight;
+        }
+    }
+
+    public class GUIContent
+    {
+        public GUIContent()
+        {
+        }
+
+        public GUIContent(string text)
+        {
+            this.text = text;
+        }
+
+        public string text { get; set; }
+    }
+
+    public sealed class GUISkin : ScriptableObject
+    {
+        public GUIStyle label { get; set; } = new GUIStyle { wordWrap = false };
+
+        public GUIStyle box { get; set; } = new GUIStyle();
+    }
+
+    public sealed class GUILayoutOption
+    {
+        internal GUILayoutOption()
+        {
+        }
+    }
+
+    public static class GUIUtility
+    {
+        public static string systemCopyBuffer { get; set; } = "";
+    }
+
+    public static class GUI
+    {
+        public delegate void WindowFunction(int id);
+
+        static GUISkin s_Skin;
+
+        public static GUISkin skin
+        {
+            get
+            {
+                if (s_Skin == null) s_Skin = ScriptableObject.CreateInstance<GUISkin>();
+                return s_Skin;
+            }
+            set => s_Skin = value;
+        }
+
+        public static bool enabled { get; set; } = true;
+
+        public static void Box(Rect position, string text)
+        {
+        }
+
+        public static void Label(Rect position, string text, GUIStyle style)
+        {
+        }
+
+        public static Vector2 BeginScrollView(Rect position, Vector2 scrollPosition, Rect viewRect) => scrollPosition;
+
+        public static void EndScrollView()
+        {
+        }
+
+        public static void DragWindow(Rect position)
+        {
+        }
+    }
+
+    public static class GUILayout
+    {
+        public static Rect Window(int id, Rect screenRect, GUI.WindowFunction func, string text)
+        {
+            func?.Invoke(id);
+            return screenRect;
+        }
+
+        public static void BeginArea(Rect screenRect, GUIStyle style)
+        {
+        }
+
+        public static void EndArea()
+        {
+        }
+
+        public static void BeginHorizontal(params GUILayoutOption[] options)
+        {
+        }
+
+        public static void EndHorizontal()
+        {
+        }
+
+        public static Vector2 BeginScrollView(Vector2 scrollPosition, params GUILayoutOption[] options) => scrollPosition;
+
+        public static void EndScrollView()
+        {
+        }
+
+        public static void Space(float pixels)
+        {
+        }
+
+        public static void Label(string text, params GUILayoutOption[] options)
+        {
+        }
+
+        public static void Label(string text, GUIStyle style, params GUILayoutOption[] options)
+        {
+        }
+
+        public static bool Button(string text, params GUILayoutOption[] options) => false;
+
+        public static bool Toggle(bool value, string text, params GUILayoutOption[] options) => value;
+
+        public static string TextField(string text, params GUILayoutOption[] options) => text;
+
+        public static int SelectionGrid(int selected, string[] texts, int xCount, params GUILayoutOption[] options) => selected;
+
+        public static GUILayoutOption Width(float width) => new GUILayoutOption();
+
+        public static GUILayoutOption Height(float height) => new GUILayoutOption();
+    }
+}
