@@ -14,7 +14,6 @@ using Steamworks;
 using Unity.FPS.Gameplay;
 using Unity.FPS.Party;
 using Unity.FPS.Party.Backend;
-using Unity.FPS.AI;
 
 namespace Unity.FPS.Party
 {
@@ -855,10 +854,10 @@ namespace Unity.FPS.Party
                     try { acceptance = await MatchAcceptancePrompt.Run(provider.Match.MatchId, m_Acceptance.Token); }
                     finally { m_Acceptance?.Dispose(); m_Acceptance = null; }
                     if (generation != m_PlayFabGeneration) return;
-                    if (acceptance != MatchAcceptanceResult.Accepted)
+                    if (acceptance != MatchAcceptanceResult.Connect)
                     {
                         StopSearch();
-                        if (acceptance == MatchAcceptanceResult.Requeue && joinTicket == null) StartPlayFabSearch(teamSize);
+                        if (acceptance == MatchAcceptanceResult.Requeued && joinTicket == null) StartPlayFabSearch(teamSize);
                         return;
                     }
                     m_PlayFabBusy = false;

@@ -1,0 +1,249 @@
+using System;
+using System.Collections.Generic;
+using FishNet.Connection;
+using FishNet.Object;
+using Unity.FPS.Party;
+using UnityEngine;
+
+namespace Unity.FPS.Gameplay
+{
+    /// <summary>
+    /// Networked player pawn (human or bot) in the party lobby and the arena: Steam identity, team and
+    /// spawn slot, match-party id, character setup and weapon skins, plus the static player registry.
+    /// </summary>
+    public class NetworkPlayer : NetworkBehaviour
+    {
+        private static readonly List<NetworkPlayer> s_ActivePlayers = new List<NetworkPlayer>();
+        private static bool s_NextSpawnIsPartyLobby;
+
+        public static IReadOnlyList<NetworkPlayer> ActivePlayers => s_ActivePlayers;
+        public static NetworkPlayer LocalPartyPlayer { get; private set; }
+        /// <summary>Server: the next spawned player starts in party lobby mode.</summary>
+        public static bool NextSpawnIsPartyLobby { set => s_NextSpawnIsPartyLobby = value; }
+
+        public static event Action<NetworkPlayer> OnNetworkPlayerStarted;
+        public static event Action<NetworkPlayer> OnNetworkPlayerStopped;
+        public static event Action<NetworkPlayer> OnLocalPartyClientChanged;
+        public static event Action<NetworkPlayer> OnPartyIdentityChanged;
+        public static event Action<NetworkPlayer> OnWeaponSkinsChanged;
+        public static event Action<NetworkPlayer, string> OnCharacterSetupChanged;
+
+        [SerializeField]
+        private bool _isBot;
+
+        private bool m_PartyLobbyMode;
+        private bool m_PartyProfileReady;
+        private bool m_MatchFrozen;
+        private bool m_ReplayPresentation;
+        private bool m_HasLobbyPose;
+        private Vector3 m_LobbyPosition;
+        private Quaternion m_LobbyRotation = Quaternion.identity;
+        private int m_WeaponIndex;
+
+        public ulong SteamIdValue { get; private set; }
+        public string DisplayName { get; private set; } = string.Empty;
+        public bool IsBot => _isBot;
+        public bool IsReady { get; private set; }
+        public bool IsPartyLobbyMode => m_PartyLobbyMode;
+        public bool HasAssignedTeam { get; private set; }
+        public ArenaTeam Team { get; private set; }
+        public int SpawnSlot { get; private set; }
+        public ulong MatchPartyId { get; private set; }
+        public string CharacterSetupJson { get; private set; } = string.Empty;
+        public string WeaponSkinLoadout { get; private set; } = string.Empty;
+        public bool PartyProfileReady { set => m_PartyProfileReady = value; }
+
+        public static NetworkPlayer FindLocalHumanPlayer()
+        {
+            for (int i = 0; i < s_ActivePlayers.Count; i++)
+            {
+                NetworkPlayer player = s_ActivePlayers[i];
+                if (player != null && player.IsOwner && !player.IsBot)
+                    return player;
+            }
+
+            return null;
+        }
+
+        /// <summary>Server: gives every arena player without a team the smaller team, then numbers the slots per team.</summary>
+        public static void ServerBalanceAllTeams()
+        {
+            int red = 0;
+            int blue = 0;
+            List<NetworkPlayer> arena = new List<NetworkPlayer>();
+            for (int i = 0; i < s_ActivePlayers.Count; i++)
+            {
+                NetworkPlayer player = s_ActivePlayers[i];
+                if (player == null || !player.IsSpawned || player.IsPartyLobbyMode)
+                    continue;
+                arena.Add(player);
+                if (player.HasAssignedTeam && player.Team == ArenaTeam.Red)
+                    red++;
+                else if (player.HasAssignedTeam)
+                    blue++;
+            }
+
+            arena.Sort((a, b) => a.ObjectId.CompareTo(b.ObjectId));
+            for (int i = 0; i < arena.Count; i++)
+            {
+                if (arena[i].HasAssignedTeam)
+                    continue;
+                arena[i].Team = red <= blue ? ArenaTeam.Red : ArenaTeam.Blue;
+                arena[i].HasAssignedTeam = true;
+                if (arena[i].Team == ArenaTeam.Red)
+                    red++;
+                else
+                    blue++;
+            }
+
+            int redSlot = 0;
+            int blueSlot = 0;
+            for (int i = 0; i < arena.Count; i++)
+                arena[i].SpawnSlot = arena[i].Team == ArenaTeam.Red ? redSlot++ : blueSlot++;
+        }
+
+        /// <summary>Team spawn point from the scene's SpawnCache (first half red, second half blue); else leaves pos/rot.</summary>
+        public static void GetTeamSpawnPoint(ArenaTeam team, int index, ref Vector3 pos, ref Quaternion rot)
+        {
+            if (SpawnCache.Instance == null || SpawnCache.Instance.SpawnPoints == null || SpawnCache.Instance.SpawnPoints.Length == 0)
+                return;
+
+            GameObject[] points = SpawnCache.Instance.SpawnPoints;
+            int half = Mathf.Max(1, points.Length / 2);
+            int start = team == ArenaTeam.Red ? 0 : Mathf.Min(half, points.Length - 1);
+            int count = team == ArenaTeam.Red ? half : points.Length - start;
+            GameObject point = points[start + Mathf.Abs(index) % Mathf.Max(1, count)];
+            if (point == null)
+                return;
+            pos = point.transform.position;
+            rot = point.transform.rotation;
+        }
+
+        public override void OnStartNetwork()
+        {
+            if (IsServerStarted)
+                m_PartyLobbyMode = s_NextSpawnIsPartyLobby;
+            if (!s_ActivePlayers.Contains(this))
+                s_ActivePlayers.Add(this);
+        }
+
+        public override void OnStartClient()
+        {
+            OnNetworkPlayerStarted?.Invoke(this);
+            UpdateLocalPartyPlayer();
+        }
+
+        public override void OnStopClient()
+        {
+            OnNetworkPlayerStopped?.Invoke(this);
+        }
+
+        public override void OnStopNetwork()
+        {
+            s_ActivePlayers.Remove(this);
+            if (LocalPartyPlayer == this)
+            {
+                LocalPartyPlayer = null;
+                OnLocalPartyClientChanged?.Invoke(null);
+            }
+        }
+
+        private void UpdateLocalPartyPlayer()
+        {
+            if (!IsOwner || IsBot || !m_PartyLobbyMode || LocalPartyPlayer == this)
+                return;
+            LocalPartyPlayer = this;
+            Debug.Log("[Party] Local party player ready.");
+            OnLocalPartyClientChanged?.Invoke(this);
+        }
+
+        public void EnterPartyLobbyMode()
+        {
+            m_PartyLobbyMode = true;
+            HasAssignedTeam = false;
+            m_MatchFrozen = false;
+            UpdateLocalPartyPlayer();
+            RefreshBodyVisibility();
+        }
+
+        /// <summary>Lobby body hidden until its party profile (character) is ready; arena bodies always shown.</summary>
+        public void RefreshBodyVisibility()
+        {
+            bool visible = !m_PartyLobbyMode || m_PartyProfileReady || IsBot;
+            foreach (Renderer body in GetComponentsInChildren<Renderer>(true))
+                body.enabled = visible;
+        }
+
+        public void PublishLobbyPose(Vector3 position, Quaternion rotation)
+        {
+            m_HasLobbyPose = true;
+            m_LobbyPosition = position;
+            m_LobbyRotation = rotation;
+            transform.position = position;
+            transform.rotation = rotation;
+        }
+
+        [TargetRpc]
+        public void TargetSyncLobbyTo(NetworkConnection conn)
+        {
+            if (m_HasLobbyPose && conn != null && conn.IsLocalClient)
+            {
+                transform.position = m_LobbyPosition;
+                transform.rotation = m_LobbyRotation;
+            }
+        }
+
+        public void SetMatchFrozen(bool frozen) => m_MatchFrozen = frozen;
+
+        public void SetReplayPresentation(bool active) => m_ReplayPresentation = active;
+
+        /// <summary>Arena body spawned from the party: leave lobby presentation for the match one.</summary>
+        public void ForceMatchPresentationFromParty()
+        {
+            m_PartyLobbyMode = false;
+            RefreshBodyVisibility();
+        }
+
+        public void NotifyWeaponIndex(int index) => m_WeaponIndex = index;
+
+        [ServerRpc]
+        public void Cmd_SetSteamIdentity(string name, ulong steamId) => ServerRestoreIdentity(name, steamId);
+
+        [ServerRpc]
+        public void Cmd_ClaimMatchPartyId(ulong matchPartyId) => ServerSetMatchPartyId(matchPartyId);
+
+        [ServerRpc]
+        public void Cmd_SetCharacterSetup(string json) => ServerSetCharacterSetup(json);
+
+        [ServerRpc]
+        public void Cmd_SetWeaponSkins(string loadout)
+        {
+            WeaponSkinLoadout = loadout ?? string.Empty;
+            OnWeaponSkinsChanged?.Invoke(this);
+        }
+
+        public void ServerRestoreIdentity(string name, ulong steamId)
+        {
+            DisplayName = name ?? string.Empty;
+            SteamIdValue = steamId;
+            OnPartyIdentityChanged?.Invoke(this);
+        }
+
+        public void ServerSetMatchPartyId(ulong matchPartyId) => MatchPartyId = matchPartyId;
+
+        public void ServerSetCharacterSetup(string json)
+        {
+            CharacterSetupJson = json ?? string.Empty;
+            OnCharacterSetupChanged?.Invoke(this, CharacterSetupJson);
+        }
+
+        /// <summary>Server → owner: join the given Steam lobby (matchmaking queue or the home party).</summary>
+        [TargetRpc]
+        public void ServerSendJoinMatchmakingLobby(ulong lobbyId, ulong matchPartyId)
+        {
+            if (!Owner.IsLocalClient || lobbyId == 0UL)
+                return;
+            PartySession.IncomingMatchPartyId = matchPartyId;
+        }
+    }
+}
