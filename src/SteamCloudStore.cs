@@ -15,7 +15,7 @@ namespace Unity.FPS.Party
             get
             {
                 string[] args = Environment.GetCommandLineArgs();
-                return Array.IndexOf(args, "-zaldavo-playfab-dev") >= 0;
+                return Array.IndexOf(args, "-pitchfire-playfab-dev") >= 0;
             }
         }
 

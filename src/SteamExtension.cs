@@ -8,7 +8,7 @@ namespace Unity.FPS.Party
 {
     public static class SteamExtension
     {
-        public static Texture2D GetTextureFromImage(Image image)
+        public static Texture2D GetTextureFromImage(this Image image)
         {
             var texture = new Texture2D((int)image.Width, (int)image.Height);
 

@@ -17,7 +17,9 @@ namespace Steamworks
             uint handle;
             lock (SteamSession.Gate)
                 handle = ++nextHandle;
-            return Task.FromResult(new AuthTicket(RandomNumberGenerator.GetBytes(TicketLength), handle));
+            byte[] data = RandomNumberGenerator.GetBytes(TicketLength);
+            PlayFab.PlayFabStandInBackend.RegisterSteamTicket(data, SteamSession.UserId);
+            return Task.FromResult(new AuthTicket(data, handle));
         }
     }
 }

@@ -247,7 +247,7 @@ namespace Unity.FPS.Party
             Debug.Log("[Party] SearchForGame");
 
             if (PartyCharacterEditor.Instance != null && PartyCharacterEditor.Instance.IsOpen)
-                PartyCharacterEditor.Instance.Close(preserveAppearance: true);
+                PartyCharacterEditor.Instance.Close(save: true);
 
             if (PartyMatchmaking.IsSearching)
                 return;
@@ -262,7 +262,7 @@ namespace Unity.FPS.Party
                 PopupManager.Popup_Show(new PopupContent(
                     "PLAYLIST PICKER MISSING",
                     "Run Window → ZaldaVo → Game Tools → Playlist Picker (MainMenu).",
-                    showConfirmButton: true));
+                    dismissPopupButtonEnabled: true));
                 return;
             }
 
@@ -291,7 +291,7 @@ namespace Unity.FPS.Party
             Debug.Log("[Party] CreateCustomMatch");
 
             if (PartyCharacterEditor.Instance != null && PartyCharacterEditor.Instance.IsOpen)
-                PartyCharacterEditor.Instance.Close(preserveAppearance: true);
+                PartyCharacterEditor.Instance.Close(save: true);
 
             if (PartyMatchmaking.IsSearching)
                 PartyMatchmaking.Instance?.StopSearch();
@@ -301,7 +301,7 @@ namespace Unity.FPS.Party
                 PopupManager.Popup_Show(new PopupContent(
                     "NOT READY",
                     "Wait for your party lobby to finish connecting.",
-                    showConfirmButton: true));
+                    dismissPopupButtonEnabled: true));
                 return;
             }
 
@@ -323,7 +323,7 @@ namespace Unity.FPS.Party
             PopupManager.Popup_Show(new PopupContent(
                 "CUSTOM MATCH",
                 "Custom match panel is missing. Run ZaldaVo → Build Custom Match Options Panel.",
-                showConfirmButton: true));
+                dismissPopupButtonEnabled: true));
         }
 
         public void EditCharacter()
@@ -361,7 +361,7 @@ namespace Unity.FPS.Party
             PopupManager.Popup_Show(new PopupContent(
                 "SETTINGS",
                 "Settings panel is missing from MainMenu scene.",
-                showConfirmButton: true));
+                dismissPopupButtonEnabled: true));
         }
 
         public void OpenProfile()
@@ -369,7 +369,7 @@ namespace Unity.FPS.Party
             Debug.Log("[Party] OpenProfile");
 
             if (PartyCharacterEditor.Instance != null && PartyCharacterEditor.Instance.IsOpen)
-                PartyCharacterEditor.Instance.Close(preserveAppearance: true);
+                PartyCharacterEditor.Instance.Close(save: true);
             if (PartySettingsMenu.Instance != null)
                 PartySettingsMenu.Instance.Close();
 
@@ -383,7 +383,7 @@ namespace Unity.FPS.Party
             PopupManager.Popup_Show(new PopupContent(
                 "PROFILE",
                 "Stats panel is missing. Run ZaldaVo → Build Player Stats Panel.",
-                showConfirmButton: true));
+                dismissPopupButtonEnabled: true));
         }
 
         PartyPlayerStatsMenu ResolveStatsMenu()
@@ -397,7 +397,7 @@ namespace Unity.FPS.Party
         public bool OpenFriendProfile(ulong steamId, string displayName)
         {
             if (PartyCharacterEditor.Instance != null && PartyCharacterEditor.Instance.IsOpen)
-                PartyCharacterEditor.Instance.Close(preserveAppearance: true);
+                PartyCharacterEditor.Instance.Close(save: true);
             if (PartySettingsMenu.Instance != null)
                 PartySettingsMenu.Instance.Close();
 

@@ -379,7 +379,7 @@ namespace Unity.FPS.Party
                 child.gameObject.SetActive(false);
 
             // Limit to 5 most recent matches
-            var matches = career.RecentMatches ?? Array.Empty<PlayerCareerStatsStore.MatchRecord>();
+            var matches = career.RecentMatches ?? new System.Collections.Generic.List<PlayerCareerStatsStore.MatchRecord>();
             int count = Mathf.Min(5, matches.Count);
 
             if (count == 0)

@@ -2,7 +2,6 @@ using FishNet.Connection;
 using FishNet.Object;
 using FishNet.Transporting;
 using PlayFab;
-using PlayFab.MatchmakingModels;
 using System;
 using System.Collections.Generic;
 using System.Linq;

@@ -117,7 +117,7 @@ namespace Unity.FPS.Party
             });
         }
 
-        public void Slider(Transform page, string label, float min, float max, System.Func<float> get, UnityAction<float> set, bool percent)
+        public void Slider(Transform page, string label, float min, float max, System.Func<float> get, UnityAction<float> set, bool percent = true)
         {
             var row = page.Find(label);
             var slider = row.Find("Slider").GetComponent<Slider>();

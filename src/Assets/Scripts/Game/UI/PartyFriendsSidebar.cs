@@ -5,6 +5,7 @@ using Unity.FPS.Gameplay;
 using UnityEngine;
 using UnityEngine.Events;
 using UnityEngine.UI;
+using Image = UnityEngine.UI.Image;
 
 namespace Unity.FPS.Party
 {

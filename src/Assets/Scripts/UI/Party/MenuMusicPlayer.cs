@@ -389,7 +389,7 @@ namespace Unity.FPS.Party
                 return;
 
             bool shown = PartyCharacterEditor.Instance == null || !PartyCharacterEditor.Instance.IsOpen;
-            if (Presentation && Presentation.Style == MenuDesignStyle.NativeShift)
+            if (Presentation && Presentation.Style == PitchFireMenuPresentation.MenuStyle.Shift)
             {
                 var native = Presentation.NativeShiftCanvas.GetComponent<NativeShiftMenu>();
                 shown &= Presentation.NativeVisibility && Presentation.NativeVisibility.alpha > 0.99f &&

@@ -97,15 +97,15 @@ namespace Unity.FPS.Party
         {
             (GraphicsOption.AntiAliasing, "Anti-aliasing"),
             (GraphicsOption.RenderScale, "Render scale"),
-            (GraphicsOption.Upscaling, "Upscaling"),
-            (GraphicsOption.ShadowQuality, "Shadow quality"),
+            (GraphicsOption.UpscalingFilter, "Upscaling"),
+            (GraphicsOption.Shadows, "Shadow quality"),
             (GraphicsOption.AmbientOcclusion, "Ambient occlusion"),
             (GraphicsOption.Bloom, "Bloom"),
             (GraphicsOption.MotionBlur, "Motion blur"),
             (GraphicsOption.FilmGrain, "Film grain"),
             (GraphicsOption.Vignette, "Vignette"),
             (GraphicsOption.TextureQuality, "Texture quality"),
-            (GraphicsOption.AnisotropicFiltering, "Anisotropic filtering"),
+            (GraphicsOption.Anisotropic, "Anisotropic filtering"),
         };
 
         public static bool IsSwitchOption(GraphicsOption option)

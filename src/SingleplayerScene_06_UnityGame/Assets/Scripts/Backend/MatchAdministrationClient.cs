@@ -35,7 +35,7 @@ namespace Unity.FPS.Party.Backend
         private string lastReportState = "";
         private float codeExpiry;
         private const string DefaultAdministrationOrigin = "https://match-admin.example/";
-        private string Origin => ZaldaVoBackendService.Instance?.Configuration?.AdministrationOrigin;
+        private string Origin => PitchFireBackendService.Instance?.Configuration?.AdministrationOrigin;
 
         private void OnEnable() { MatchReplayRecorder.ChunkReady += QueueReplay; }
         private void OnDisable() { MatchReplayRecorder.ChunkReady -= QueueReplay; }
@@ -81,7 +81,7 @@ namespace Unity.FPS.Party.Backend
             request.downloadHandler = new DownloadHandlerBuffer();
             request.timeout = 20;
             request.SetRequestHeader("Content-Type", "application/json");
-            string sessionTicket = ZaldaVoBackendService.Instance?.AdministrationSessionTicket;
+            string sessionTicket = PitchFireBackendService.Instance?.AdministrationSessionTicket;
             if (string.IsNullOrEmpty(sessionTicket)) { request.Dispose(); return null; }
             request.SetRequestHeader("Authorization", "Bearer " + sessionTicket);
             return request;
@@ -124,7 +124,7 @@ namespace Unity.FPS.Party.Backend
                 request.uploadHandler = new UploadHandlerRaw(Encoding.UTF8.GetBytes(body));
                 request.downloadHandler = new DownloadHandlerBuffer(); request.timeout = 10;
                 request.SetRequestHeader("Content-Type", "application/json");
-                string sessionTicket = ZaldaVoBackendService.Instance?.AdministrationSessionTicket;
+                string sessionTicket = PitchFireBackendService.Instance?.AdministrationSessionTicket;
                 if (string.IsNullOrEmpty(sessionTicket)) { status = "Sign in to PlayFab first."; busy = false; yield break; }
                 request.SetRequestHeader("Authorization", "Bearer " + sessionTicket);
                 yield return request.SendWebRequest();

@@ -8,7 +8,6 @@ using System.Threading;
 using System.Threading.Tasks;
 using PlayFab;
 using PlayFab.MultiplayerModels;
-using Unity.FPS.Party.Protocol;
 using UnityEngine;
 using Debug = UnityEngine.Debug;
 

@@ -7,9 +7,6 @@ using FishNet.Managing;
 using FishNet.Transporting;
 using PlayFab;
 using PlayFab.MultiplayerModels;
-using PitchFire.Matchmaking;
-using PitchFire.Party;
-using PitchFire.Server.DedicatedServer;
 using UnityEngine;
 
 namespace Unity.FPS.Party.Backend

@@ -1,6 +1,5 @@
 using System;
 using System.Collections;
-using PitchFire.Party;
 using UnityEngine;
 using UnityEngine.Networking;
 using Steamworks;

@@ -86,9 +86,9 @@ namespace Unity.FPS.Party.Backend
         }
 
         public static bool CanWatch(Steamworks.Friend friend) =>
-            friend.IsOnline && friend.IsPlayingThisGame && friend.GetRichPresence("zaldavo_game") == "1" &&
-            !string.IsNullOrEmpty(friend.GetRichPresence("zaldavo_watch_session")) &&
-            ulong.TryParse(friend.GetRichPresence("zaldavo_watch_host"), out var host) && host != 0;
+            friend.IsOnline && friend.IsPlayingThisGame && friend.GetRichPresence("pitchfire_game") == "1" &&
+            !string.IsNullOrEmpty(friend.GetRichPresence("pitchfire_watch_session")) &&
+            ulong.TryParse(friend.GetRichPresence("pitchfire_watch_host"), out var host) && host != 0;
 
         public static void Watch(Steamworks.Friend friend)
         {
@@ -99,8 +99,8 @@ namespace Unity.FPS.Party.Backend
         {
             if (PartySession.MatchStarted || !SteamClient.IsValid) yield break;
             requesting = true;
-            var session = friend.GetRichPresence("zaldavo_watch_session");
-            var host = friend.GetRichPresence("zaldavo_watch_host");
+            var session = friend.GetRichPresence("pitchfire_watch_session");
+            var host = friend.GetRichPresence("pitchfire_watch_host");
             string result = null;
             yield return Post("observer-reserve", new Request
             {
@@ -182,7 +182,7 @@ namespace Unity.FPS.Party.Backend
         static System.Collections.IEnumerator Post(string action, Request body, System.Action<string> complete)
         {
             serviceFailure = "The spectator service could not be reached. Please retry.";
-            var service = ZaldaVoBackendService.Instance;
+            var service = PitchFireBackendService.Instance;
             if (service == null || string.IsNullOrEmpty(service.AdministrationSessionTicket) || !System.Uri.TryCreate(service.Configuration.AdministrationOrigin, System.UriKind.Absolute, out var origin) || origin.Scheme != "https")
             {
                 serviceFailure = "Sign in to PlayFab before spectating. Check the connection status in F10.";
