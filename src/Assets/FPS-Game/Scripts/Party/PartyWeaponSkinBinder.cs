@@ -124,7 +124,7 @@ namespace Unity.FPS.Party
                 if (weaponIndex < 0)
                     continue;
 
-                WeaponSkinOption skin = catalog.Find(loadout[weaponIndex]);
+                WeaponSkinCatalog.Skin skin = catalog.Find(loadout[weaponIndex]);
                 target.Apply(skin?.Material);
             }
         }

@@ -6,6 +6,7 @@ using UnityEngine;
 using UnityEngine.Events;
 using UnityEngine.UI;
 using Image = UnityEngine.UI.Image;
+using Color = UnityEngine.Color;
 
 namespace Unity.FPS.Party
 {

@@ -246,7 +246,7 @@ namespace Unity.FPS.Party
             }
             if (GUILayout.Button("Copy everything"))
             {
-                GUIUtility.systemCopyBuffer = string.Join("\n\n", Enumerable.Range(0, Tabs.Length - 1).Select(Snapshot));
+                GUIUtility.systemCopyBuffer = string.Join("\n\n", Enumerable.Range(0, Tabs.Length).Select(Snapshot));
             }
             if (GUILayout.Button("Close", GUILayout.Width(80f)))
             {
@@ -505,7 +505,7 @@ namespace Unity.FPS.Party
             {
                 using (System.Threading.CancellationTokenSource cancel = new System.Threading.CancellationTokenSource(TimeSpan.FromSeconds(20)))
                 {
-                    Dictionary<string, int> results = await PlayFabLatency.MeasureAsync(backend.MultiplayerApi, ProbeRegions, cancel.Token);
+                    Dictionary<string, int> results = await PlayFabLatency.MeasureAsync(backend.MultiplayerApi, ProbeRegions.Take(4).ToArray(), cancel.Token);
                     m_LatencyResult = string.Join("\n", ProbeRegions.Select(r =>
                     {
                         int ms;

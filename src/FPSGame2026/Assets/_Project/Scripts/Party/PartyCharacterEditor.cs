@@ -22,7 +22,6 @@ using FishNet;
 using FishNet.Connection;
 using Unity.FPS.Game;
 using AdvancedPeopleSystem;
-using FPSAnimationFramework.Runtime;
 
 namespace Unity.FPS.Party
 {
