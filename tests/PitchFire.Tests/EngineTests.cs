@@ -112,6 +112,7 @@ namespace PitchFire.Tests
             Directory.CreateDirectory(scenes);
             File.WriteAllText(Path.Combine(scenes, "Next.json"),
                 "{\"objects\":[{\"name\":\"Root\",\"children\":[{\"name\":\"Child\",\"active\":false}]}]}");
+            string shipped = Engine.ScenesFolder;
             Engine.ScenesFolder = scenes;
             SceneManager.LoadScene("Next");
             var kept = new GameObject("kept");
@@ -130,6 +131,7 @@ namespace PitchFire.Tests
             Assert.Single(Object.FindObjectsByType<Transform>(FindObjectsSortMode.None), t => t.name == "Root");
             Assert.NotNull(GameObject.Find("Root").transform.Find("Child"));
             Assert.Null(GameObject.Find("Child"));
+            Engine.ScenesFolder = shipped;
         }
     }
 }

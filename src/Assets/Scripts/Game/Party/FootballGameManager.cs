@@ -20,7 +20,7 @@ namespace Unity.FPS.Party
     public class FootballGameManager : NetworkBehaviour
     {
         public enum MatchPhase { Waiting, Kickoff, Playing, Replay, Ended }
-        struct ReplaySkipVote : IBroadcast { }
+        internal struct ReplaySkipVote : IBroadcast { }
 
         public static FootballGameManager Instance { get; private set; }
         static int[] s_Snapshot;

@@ -54,7 +54,7 @@ namespace Unity.FPS.Party
     /// <summary>Per-match social hub: replicated match-flow state, text/quick chat, mutes, rematch vote, leave request.</summary>
     public class MatchSocialSession : NetworkBehaviour
     {
-        struct MatchRequest : IBroadcast { public bool Leave; }
+        internal struct MatchRequest : IBroadcast { public bool Leave; }
 
         public static MatchSocialSession Instance { get; private set; }
         public static event Action<MatchFlowBroadcast> StateUpdated;

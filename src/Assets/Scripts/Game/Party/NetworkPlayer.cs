@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using FishNet.Connection;
 using FishNet.Object;
+using Unity.FPS.Game;
 using Unity.FPS.Party;
 using UnityEngine;
 
@@ -235,6 +236,22 @@ namespace Unity.FPS.Gameplay
         {
             CharacterSetupJson = json ?? string.Empty;
             OnCharacterSetupChanged?.Invoke(this, CharacterSetupJson);
+        }
+
+        /// <summary>Server: a health pickup heals this player by amount, up to full health.</summary>
+        public void ServerHealPickup(float amount)
+        {
+            Health health = GetComponent<Health>();
+            if (health != null)
+                health.CurrentHealth = Mathf.Min(health.MaxHealth, health.CurrentHealth + amount);
+        }
+
+        /// <summary>Server: a jetpack pickup unlocks this player's jetpack, full, for the given seconds.</summary>
+        public void ServerGrantJetpackPickup(float amount)
+        {
+            Jetpack jetpack = GetComponent<Jetpack>();
+            if (jetpack != null)
+                jetpack.Grant(amount);
         }
 
         /// <summary>Server → owner: join the given Steam lobby (matchmaking queue or the home party).</summary>
