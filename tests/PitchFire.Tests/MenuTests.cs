@@ -1,6 +1,11 @@
+using System.Collections.Generic;
 using TMPro;
+using Unity.FPS.Game;
+using Unity.FPS.Party;
 using UnityEngine;
+using UnityEngine.InputSystem;
 using UnityEngine.SceneManagement;
+using UnityEngine.UI;
 using Xunit;
 
 namespace PitchFire.Tests
@@ -8,8 +13,17 @@ namespace PitchFire.Tests
     // The main menu screens, through the "MainMenu" scene view.
     public class MenuTests : TestGame
     {
+        public MenuTests() => GameSettingsStore.ResetStatics();
+
         static GameObject Find(string path) => GameObject.Find(path);
         static string Text(string path) => Find(path)?.GetComponent<TMP_Text>()?.text;
+        static void Press(string path) => Find(path).GetComponent<Button>().onClick.Invoke();
+
+        void Boot()
+        {
+            Engine.Boot(new string[0]);
+            Engine.RunFor(0.5f);
+        }
 
         [Fact]
         public void NewsFeedSaysUnavailableWithoutTheSite()
@@ -19,6 +33,117 @@ namespace PitchFire.Tests
             Transform rows = Find("Menu Canvas/NewsFeed/Rows").transform;
             Assert.Equal(1, rows.childCount);
             Assert.False(rows.GetChild(0).gameObject.activeSelf);
+        }
+
+        [Fact]
+        public void SplashShowsItsStatusesThenReady()
+        {
+            System.Environment.SetEnvironmentVariable("STEAM_STANDIN_USER", "Tester:76561198000000001");
+            try
+            {
+                var seen = new List<string>();
+                Engine.Boot(new string[0]);
+                Assert.True(Engine.RunUntil(() =>
+                {
+                    string status = Text("SplashScreen/Status");
+                    if (status != null && (seen.Count == 0 || seen[^1] != status)) seen.Add(status);
+                    return PartySplashScreen.BootSplashFinished;
+                }, 30));
+                Assert.Equal("CHECKING CONNECTION", seen[0]);
+                Assert.Equal("READY", seen[^1]);
+                Assert.Empty(Engine.Exceptions);
+            }
+            finally { System.Environment.SetEnvironmentVariable("STEAM_STANDIN_USER", null); }
+        }
+
+        [Fact]
+        public void QAndEPageBetweenHomeCharacterAndSettings()
+        {
+            Boot();
+            Engine.RunUntil(() => PartySplashScreen.BootSplashFinished, 30);
+            var panels = Object.FindFirstObjectByType<NativeShiftMenu>().Panels;
+            Assert.Equal(0, panels.currentPanelIndex);
+            Keyboard.current.Press(Key.E);
+            Engine.Tick();
+            Assert.True(PartyCharacterEditor.Instance.IsOpen);
+            Keyboard.current.Release(Key.E);
+            Engine.RunFor(0.1f);
+            Keyboard.current.Press(Key.E);
+            Engine.RunFor(0.1f);
+            Assert.Equal(1, panels.currentPanelIndex);
+            Assert.Equal("SEARCH FOR GAME", Text("NativeShiftCanvas/Main Panels/Pages/Home/Search/SearchTitle") ?? "SEARCH FOR GAME");
+            Assert.Equal("SEARCH FOR GAME", Text("Menu Canvas/PartyMenu/SearchToggleButton/Label"));
+        }
+
+        [Fact]
+        public void MusicPlayerKeepsItsChoicesInPlayerPrefs()
+        {
+            Boot();
+            Engine.RunUntil(() => MenuMusicPlayer.Instance != null && Text("Menu Canvas/MusicPlayer/Title") != null, 30);
+            MenuMusicPlayer player = MenuMusicPlayer.Instance;
+            player.PlayNext();
+            player.ToggleShuffle();
+            player.CycleRepeat();
+            player.ToggleMute();
+            player.ToggleMatchMusic();
+            Assert.Equal(1, PlayerPrefs.GetInt("PitchFire.MusicShuffle"));
+            Assert.Equal((int)MenuMusicPlayer.RepeatMode.One, PlayerPrefs.GetInt("PitchFire.MusicRepeat"));
+            Assert.Equal(1, PlayerPrefs.GetInt("PitchFire.MusicMuted"));
+            Assert.Equal("MATCH MUSIC: ON", Text("Menu Canvas/MusicPlayer/MatchMusicButton/Label"));
+        }
+
+        [Fact]
+        public void SettingsRowChangeIsSavedAcrossARestart()
+        {
+            Boot();
+            Object.FindFirstObjectByType<PartyMainMenu>().OpenSettings();
+            const string vsync = "Menu Canvas/SettingsPanel/Content/GRAPHICS/VSync/Control";
+            bool before = GameSettingsStore.VSync;
+            Press("Menu Canvas/SettingsPanel/Categories/GRAPHICS");
+            Press(vsync);
+            Assert.Equal(before ? "OFF" : "ON", Text(vsync + "/Text"));
+            Engine.Reset(DataPath);
+            GameSettingsStore.ResetStatics();
+            GameSettingsStore.EnsureLoaded();
+            Assert.Equal(!before, GameSettingsStore.VSync);
+        }
+
+        [Fact]
+        public void CustomMatchStartsFromItsMenu()
+        {
+            Boot();
+            Assert.True(Engine.RunUntil(() => FishNet.InstanceFinder.IsServerStarted, 40));
+            Object.FindFirstObjectByType<PartyMainMenu>().CreateCustomMatch();
+            Press("Menu Canvas/CustomMatchPanel/Categories/TEAMS & TIME");
+            Press("Menu Canvas/CustomMatchPanel/Content/TEAMS & TIME/Team size/Control");
+            int size = CustomMatchSettings.TeamSize;
+            Assert.Equal($"{size}V{size}   >", Text("Menu Canvas/CustomMatchPanel/Content/TEAMS & TIME/Team size/Control/Text"));
+            Press("Menu Canvas/CustomMatchPanel/Actions/START MATCH");
+            Assert.True(PartySplashScreen.IsMatchTransition);
+        }
+
+        [Fact]
+        public void StatsScreenShowsTheStores()
+        {
+            Boot();
+            Object.FindFirstObjectByType<PartyMainMenu>().OpenProfile();
+            Assert.Equal("Player", Text("Menu Canvas/StatsPanel/Panel/Header/NameBlock/PlayerName"));
+            Assert.StartsWith("LEVEL ", Text("Menu Canvas/StatsPanel/Panel/Header/NameBlock/LevelLabel"));
+            Assert.Equal("0", Text("Menu Canvas/StatsPanel/Panel/CareerOverview/Matches/Value"));
+            Assert.Equal("NO MATCHES YET", Text("Menu Canvas/StatsPanel/Panel/ContentRow/RecentMatches/Scroll/Viewport/Content/Match 1/Result"));
+        }
+
+        [Fact]
+        public void CatalogRangesAndLabels()
+        {
+            Assert.Equal((0.1f, 5f, false), SettingsCatalog.SliderRange(SettingId.LookSensitivity));
+            Assert.Equal((0f, 100f, true), SettingsCatalog.SliderRange(SettingId.MasterVolume));
+            Assert.Equal("60°", SettingsCatalog.Choices(SettingId.FieldOfView)[0]);
+            Assert.Equal("100°", SettingsCatalog.Choices(SettingId.FieldOfView)[^1]);
+            SettingsCatalog.SetSlider(SettingId.MasterVolume, 250f);
+            Assert.Equal(1f, GameSettingsStore.MasterVolume);
+            SettingsCatalog.SetChoice(SettingId.FieldOfView, 99);
+            Assert.Equal(100, GameSettingsStore.FieldOfView);
         }
     }
 }

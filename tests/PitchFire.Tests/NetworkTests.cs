@@ -4,7 +4,9 @@ using FishNet.Connection;
 using FishNet.Managing;
 using FishNet.Object;
 using Unity.FPS.Gameplay;
+using Unity.FPS.Party;
 using UnityEngine;
+using UnityEngine.SceneManagement;
 using Xunit;
 
 namespace PitchFire.Tests
@@ -66,6 +68,51 @@ namespace PitchFire.Tests
             Assert.Equal((ArenaTeam.Red, 0), (a.Team, a.SpawnSlot));
             Assert.Equal((ArenaTeam.Blue, 0), (b.Team, b.SpawnSlot));
             Assert.Equal((ArenaTeam.Red, 1), (c.Team, c.SpawnSlot));
+        }
+
+        [Fact] // jobs 2/3/5/24: offline local host, body spawns, member row + count
+        public void LocalPartyHostSpawnsItsBodyAndListsOneMember()
+        {
+            SceneManager.LoadScene("MainMenu");
+            Engine.Tick();
+            PartySession.MarkActive();
+            Assert.True(UnityEngine.Object.FindFirstObjectByType<PartyNetworkBootstrap>().StartLocalHost());
+            Assert.True(Engine.RunUntil(() => NetworkPlayer.LocalPartyPlayer != null, 5));
+            Assert.True(Engine.RunUntil(() => GameObject.Find("PartyMemberList/Header/Count")
+                .GetComponent<TMPro.TMP_Text>().text == "1 / 6", 5));
+            Assert.NotNull(GameObject.Find("PartyMemberList/PartyMembers").transform.GetChild(0));
+            Assert.Empty(Engine.Exceptions);
+        }
+
+        [Fact] // job 24: a remote connection gets a lobby body
+        public void RemoteConnectionGetsALobbyBody()
+        {
+            SceneManager.LoadScene("MainMenu");
+            Engine.Tick();
+            PartySession.MarkActive();
+            UnityEngine.Object.FindFirstObjectByType<PartyNetworkBootstrap>().StartLocalHost();
+            Engine.RunUntil(() => NetworkPlayer.LocalPartyPlayer != null, 5);
+            var remote = InstanceFinder.ServerManager.ConnectSimulatedRemoteClient("76561198000000002");
+            Assert.True(Engine.RunUntil(() => remote.FirstObject != null, 5));
+            Assert.Equal(2, NetworkPlayer.ActivePlayers.Count(p => p.IsPartyLobbyMode));
+        }
+
+        [Fact] // job 27: the ladder 5/15/30/60 over the last 24 h
+        public void LeaverLadderCountsOnlyTheLastDay()
+        {
+            long now = 1_000_000;
+            int Minutes(params long[] ago) => PlayerProgressStore.LeaverPenaltyMinutesFor(ago.Select(a => now - a).ToList(), now);
+            Assert.Equal(new[] { 5, 15, 30, 60, 60 }, new[] { Minutes(), Minutes(1), Minutes(1, 2), Minutes(1, 2, 3), Minutes(1, 2, 3, 4) });
+            Assert.Equal(5, Minutes(PlayerProgressStore.AbandonMemorySeconds + 1));
+        }
+
+        [Fact] // job 28: the resume record steamId|lobbyId|expiry
+        public void ResumeRecordNeedsSameAccountAndUnexpiredTime()
+        {
+            Assert.True(PartyNetworkResilience.TryParseResume("7|42|1010", 7, 1000, out ulong lobby));
+            Assert.Equal(42UL, lobby);
+            Assert.False(PartyNetworkResilience.TryParseResume("7|42|1000", 7, 1000, out _));
+            Assert.False(PartyNetworkResilience.TryParseResume("7|42|1010", 8, 1000, out _));
         }
     }
 }

@@ -17,6 +17,11 @@ namespace PitchFire.Tests
             Engine.Reset(DataPath);
         }
 
-        public virtual void Dispose() => Engine.Reset(DataPath);
+        // Ends like the program does (quit, OnDestroy: the network stops and forgets its players), then wipes the engine.
+        public virtual void Dispose()
+        {
+            Engine.Shutdown();
+            Engine.Reset(DataPath);
+        }
     }
 }

@@ -96,7 +96,7 @@ namespace Unity.FPS.Party
                 set((Mathf.Clamp(get(), 0, values.Length - 1) + 1) % values.Length);
                 Refresh();
             });
-            var text = button.GetComponentInChildren<TMP_Text>();
+            var text = button.GetComponentInChildren<TMP_Text>(true);
             m_Refresh.Add(() => text.text = values[Mathf.Clamp(get(), 0, values.Length - 1)].ToUpperInvariant() + "   >");
         }
 
@@ -109,7 +109,7 @@ namespace Unity.FPS.Party
                 set(!get());
                 Refresh();
             });
-            var text = button.GetComponentInChildren<TMP_Text>();
+            var text = button.GetComponentInChildren<TMP_Text>(true);
             m_Refresh.Add(() =>
             {
                 text.text = get() ? "ON" : "OFF";

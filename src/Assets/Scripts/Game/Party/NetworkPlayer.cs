@@ -261,6 +261,8 @@ namespace Unity.FPS.Gameplay
             if (!Owner.IsLocalClient || lobbyId == 0UL)
                 return;
             PartySession.IncomingMatchPartyId = matchPartyId;
+            if (SteamLobby.Singleton != null)
+                SteamLobby.Singleton.AcceptLobbyInvite(new Steamworks.Data.Lobby(lobbyId));
         }
     }
 }
