@@ -20,6 +20,7 @@ using Object = UnityEngine.Object;
 static class Program
 {
     static readonly BlockingCollection<string> Lines = new BlockingCollection<string>();
+    static readonly List<Key> Held = new List<Key>();
 
     static int Main(string[] args)
     {
@@ -40,6 +41,8 @@ static class Program
             double now = clock.Elapsed.TotalSeconds;
             Engine.Tick((float)Math.Max(now - last, 0.001));
             last = now;
+            foreach (Key key in Held) Keyboard.current.Release(key);
+            Held.Clear();
             while (now >= waitUntil && !Engine.QuitRequested && Lines.TryTake(out string line))
                 waitUntil = now + Run(line.Trim());
             Thread.Sleep(15);
@@ -74,8 +77,8 @@ static class Program
                 case "key":
                     Key key = (Key)Enum.Parse(typeof(Key), rest, true);
                     Keyboard.current.Press(key);
-                    Engine.Post(() => Keyboard.current.Release(key));
-                    return 0;
+                    Held.Add(key);
+                    return 0.001;
                 case "wait": return double.Parse(rest, CultureInfo.InvariantCulture);
                 case "show": Show(); return 0;
                 case "quit": Application.Quit(); return 0;
@@ -141,6 +144,7 @@ static class Program
     {
         var output = new StringBuilder("[Screen] scene " + UnityEngine.SceneManagement.SceneManager.GetActiveScene().name + "\n");
         foreach (Transform root in ActiveRoots()) Show(root, output);
+        foreach (string text in GUI.DrawnText) output.Append("  [OnGUI] ").Append(text.Replace("\n", " | ")).Append('\n');
         Console.Write(output.ToString());
     }
 

@@ -112,13 +112,21 @@ namespace UnityEngine
 
         public static bool enabled { get; set; } = true;
 
-        public static void Box(Rect position, string text)
+        static readonly System.Collections.Generic.List<string> s_Drawn = new System.Collections.Generic.List<string>();
+
+        static GUI() => Engine.FrameStarted += () => s_Drawn.Clear();
+
+        // What the last frame's OnGUI drew, in order (the screen's immediate-mode part; the start's `show` prints it).
+        public static System.Collections.Generic.IReadOnlyList<string> DrawnText => s_Drawn;
+
+        internal static void Draw(string text)
         {
+            if (!string.IsNullOrEmpty(text)) s_Drawn.Add(text);
         }
 
-        public static void Label(Rect position, string text, GUIStyle style)
-        {
-        }
+        public static void Box(Rect position, string text) => Draw(text);
+
+        public static void Label(Rect position, string text, GUIStyle style) => Draw(text);
 
         public static Vector2 BeginScrollView(Rect position, Vector2 scrollPosition, Rect viewRect) => scrollPosition;
 
@@ -135,6 +143,7 @@ namespace UnityEngine
     {
         public static Rect Window(int id, Rect screenRect, GUI.WindowFunction func, string text)
         {
+            GUI.Draw(text);
             func?.Invoke(id);
             return screenRect;
         }
@@ -165,17 +174,21 @@ namespace UnityEngine
         {
         }
 
-        public static void Label(string text, params GUILayoutOption[] options)
+        public static void Label(string text, params GUILayoutOption[] options) => GUI.Draw(text);
+
+        public static void Label(string text, GUIStyle style, params GUILayoutOption[] options) => GUI.Draw(text);
+
+        public static bool Button(string text, params GUILayoutOption[] options)
         {
+            GUI.Draw("[button] " + text);
+            return false;
         }
 
-        public static void Label(string text, GUIStyle style, params GUILayoutOption[] options)
+        public static bool Toggle(bool value, string text, params GUILayoutOption[] options)
         {
+            GUI.Draw("[toggle " + (value ? "on" : "off") + "] " + text);
+            return value;
         }
-
-        public static bool Button(string text, params GUILayoutOption[] options) => false;
-
-        public static bool Toggle(bool value, string text, params GUILayoutOption[] options) => value;
 
         public static string TextField(string text, params GUILayoutOption[] options) => text;
 
