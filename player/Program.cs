@@ -12,6 +12,7 @@ using System.Text;
 using System.Threading;
 using TMPro;
 using UnityEngine;
+using UnityEngine.Events;
 using UnityEngine.InputSystem;
 using UnityEngine.UI;
 using Debug = UnityEngine.Debug;
@@ -62,10 +63,12 @@ static class Program
             switch (words[0])
             {
                 case "press":
-                    Button button = FindActive(rest)?.GetComponent<Button>();
-                    if (button == null) Console.WriteLine($"[Player] no active button '{rest}'");
-                    else if (!button.interactable) Console.WriteLine($"[Player] button '{rest}' is not interactable");
-                    else button.onClick.Invoke();
+                    GameObject pressed = FindActive(rest);
+                    Button button = pressed?.GetComponent<Button>();
+                    UnityEvent onClick = button != null ? button.onClick : ClickEventOf(pressed);
+                    if (onClick == null) Console.WriteLine($"[Player] no active button '{rest}'");
+                    else if (button != null && !button.interactable) Console.WriteLine($"[Player] button '{rest}' is not interactable");
+                    else onClick.Invoke();
                     return 0;
                 case "call": Call(rest); return 0;
                 case "type":
@@ -91,6 +94,11 @@ static class Program
             return 0;
         }
     }
+
+    // A UI kit's button (Heat's PanelButton, ...): its public onClick event.
+    static UnityEvent ClickEventOf(GameObject target) => target == null ? null : target.GetComponents<MonoBehaviour>()
+        .Select(c => c.GetType().GetField("onClick")?.GetValue(c) ?? c.GetType().GetProperty("onClick")?.GetValue(c))
+        .OfType<UnityEvent>().FirstOrDefault();
 
     static IEnumerable<Transform> ActiveRoots() =>
         Object.FindObjectsByType<Transform>(FindObjectsSortMode.None).Where(t => t.parent == null);
@@ -154,6 +162,7 @@ static class Program
         var text = t.GetComponent<TMP_Text>();
         string line = null;
         if (t.GetComponent<Button>() != null) line = t.GetComponent<Button>().interactable ? "[button]" : "[button, off]";
+        else if (ClickEventOf(t.gameObject) != null) line = "[button]";
         if (t.GetComponent<Slider>() != null) line = "[slider " + t.GetComponent<Slider>().value.ToString("0.##", CultureInfo.InvariantCulture) + "]";
         if (t.GetComponent<Toggle>() != null) line = "[toggle " + (t.GetComponent<Toggle>().isOn ? "on" : "off") + "]";
         if (t.GetComponent<TMP_InputField>() != null) line = "[input] " + t.GetComponent<TMP_InputField>().text;
