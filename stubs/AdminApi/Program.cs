@@ -77,7 +77,7 @@ namespace PitchFire.AdminApi
         public readonly Dictionary<string, (string Host, DateTime Seen, bool Ended)> Matches = new Dictionary<string, (string, DateTime, bool)>();
         public readonly List<string> PairCodes = new List<string>();
         internal readonly List<(string Id, string To, string From, string Text, long At)> Messages = new List<(string, string, string, string, long)>();
-        internal readonly HashSet<string> Acknowledged = new HashSet<string>(StringComparer.Ordinal);
+        public readonly HashSet<string> Acknowledged = new HashSet<string>(StringComparer.Ordinal);
         internal readonly HashSet<(string Session, string SteamId)> Reservations = new HashSet<(string, string)>();
         internal readonly Dictionary<string, (string Session, string SteamId, DateTime Expires)> Grants = new Dictionary<string, (string, string, DateTime)>();
         internal readonly Dictionary<string, List<DateTime>> Sent = new Dictionary<string, List<DateTime>>();
@@ -96,7 +96,7 @@ namespace PitchFire.AdminApi
         internal int NextId() => ++m_Next;
     }
 
-    public sealed class AdminApiServer : IAsyncDisposable
+    public sealed class AdminApiServer : IDisposable
     {
         readonly WebApplication m_App;
         readonly AdminApiSettings m_Settings;
@@ -139,11 +139,11 @@ namespace PitchFire.AdminApi
 
         public Task WaitForShutdownAsync() => m_App.WaitForShutdownAsync();
 
-        public async ValueTask DisposeAsync()
+        public void Dispose() => Task.Run(async () =>
         {
             await m_App.StopAsync();
             await m_App.DisposeAsync();
-        }
+        }).GetAwaiter().GetResult();
 
         static X509Certificate2 CreateCertificate()
         {

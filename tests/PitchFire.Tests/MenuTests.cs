@@ -1,4 +1,5 @@
 using System.Collections.Generic;
+using System.Linq;
 using TMPro;
 using Unity.FPS.Game;
 using Unity.FPS.Party;
@@ -131,6 +132,59 @@ namespace PitchFire.Tests
             Assert.StartsWith("LEVEL ", Text("Menu Canvas/StatsPanel/Panel/Header/NameBlock/LevelLabel"));
             Assert.Equal("0", Text("Menu Canvas/StatsPanel/Panel/CareerOverview/Matches/Value"));
             Assert.Equal("NO MATCHES YET", Text("Menu Canvas/StatsPanel/Panel/ContentRow/RecentMatches/Scroll/Viewport/Content/Match 1/Result"));
+        }
+
+        [Fact]
+        public void BindersShowStoreChangesWithoutWritingBack()
+        {
+            SceneManager.LoadScene("MainMenu");
+            SceneManager.LoadScene("MainScene", LoadSceneMode.Additive);
+            Engine.Tick();
+            var shift = Object.FindFirstObjectByType<ShiftSettingsBinder>(FindObjectsInactive.Include);
+            var heat = Object.FindFirstObjectByType<HeatSettingsBinder>(FindObjectsInactive.Include);
+            TMP_Text fov = System.Array.Find(shift.Rows, r => r.Setting == SettingId.FieldOfView).Choice.transform.Find("Text").GetComponent<TMP_Text>();
+            Slider music = System.Array.Find(heat.Rows, r => r.Setting == SettingId.MusicVolume).Slider.mainSlider;
+            int changes = 0;
+            GameSettingsStore.SettingsChanged += () => changes++;
+            SettingsCatalog.SetSlider(SettingId.MusicVolume, 30f);
+            SettingsCatalog.SetChoice(SettingId.FieldOfView, 2);
+            Assert.Equal(2, changes);
+            Assert.Equal(30f, music.value);
+            Assert.Equal(SettingsCatalog.Choices(SettingId.FieldOfView)[2], fov.text);
+            music.value = 70f;
+            Assert.Equal(0.7f, GameSettingsStore.MusicVolume, 3);
+        }
+
+        [Fact]
+        public void MusicShuffleAndRepeatDecideTheNextTrack()
+        {
+            Boot();
+            Assert.True(Engine.RunUntil(() => Text("Menu Canvas/MusicPlayer/Time")?.EndsWith("2:34") == true, 30));
+            MenuMusicPlayer player = MenuMusicPlayer.Instance;
+            string Title() => Text("Menu Canvas/MusicPlayer/Title");
+            player.ToggleShuffle();
+            var shuffled = new List<string> { Title() };
+            player.PlayNext();
+            shuffled.Add(Title());
+            player.PlayNext();
+            shuffled.Add(Title());
+            Assert.Equal(new[] { "Extra Time", "Golden Goal", "Kick-Off" }, shuffled.OrderBy(t => t));
+            Assert.Equal("Kick-Off", shuffled[0]);
+            player.ToggleShuffle();
+            player.CycleRepeat(); // One: the track starts again
+            Engine.Tick(200f);
+            Assert.Equal(shuffled[2], Title());
+            Assert.False(player.IsPaused);
+            player.CycleRepeat(); // Off: the last track ends the list
+            while (Title() != "Golden Goal") player.PlayNext();
+            Engine.Tick(200f);
+            Assert.Equal("Golden Goal", Title());
+            Assert.True(player.IsPaused);
+            player.CycleRepeat(); // All: wraps to the first
+            player.TogglePlay();
+            Engine.Tick(200f);
+            Assert.Equal("Kick-Off", Title());
+            Assert.Empty(Engine.Exceptions);
         }
 
         [Fact]

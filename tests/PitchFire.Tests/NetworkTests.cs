@@ -70,6 +70,15 @@ namespace PitchFire.Tests
             Assert.Equal((ArenaTeam.Red, 1), (c.Team, c.SpawnSlot));
         }
 
+        static void StartLocalParty()
+        {
+            SceneManager.LoadScene("MainMenu");
+            Engine.Tick();
+            PartySession.MarkActive();
+            Assert.True(UnityEngine.Object.FindFirstObjectByType<PartyNetworkBootstrap>().StartLocalHost());
+            Assert.True(Engine.RunUntil(() => NetworkPlayer.LocalPartyPlayer != null, 5));
+        }
+
         [Fact] // jobs 2/3/5/24: offline local host, body spawns, member row + count
         public void LocalPartyHostSpawnsItsBodyAndListsOneMember()
         {
@@ -113,6 +122,42 @@ namespace PitchFire.Tests
             Assert.Equal(42UL, lobby);
             Assert.False(PartyNetworkResilience.TryParseResume("7|42|1000", 7, 1000, out _));
             Assert.False(PartyNetworkResilience.TryParseResume("7|42|1010", 8, 1000, out _));
+        }
+
+        [Fact] // job 23: the host's start gate takes the party into MainScene; ReturnToMenu brings it back to the lobby
+        public void StartGateLoadsTheArenaAndReturnToMenuRebuildsTheLobby()
+        {
+            StartLocalParty();
+            PartyGameManager.StartCustomGame();
+            Assert.True(PartySplashScreen.IsMatchTransition);
+            Assert.True(Engine.RunUntil(() => SceneManager.GetActiveScene().name == "MainScene", 10));
+            Assert.True(Engine.RunUntil(() => NetworkPlayer.ActivePlayers.Any(p => p.IsOwner && !p.IsPartyLobbyMode), 5));
+            Assert.True(PartySession.MatchStarted);
+
+            PartyGameManager.ReturnToMenu();
+            Assert.True(Engine.RunUntil(() => SceneManager.GetActiveScene().name == "MainMenu" && NetworkPlayer.LocalPartyPlayer != null, 10));
+            Assert.False(PartySession.MatchStarted);
+            Assert.Empty(Engine.Exceptions);
+        }
+
+        [Fact] // jobs 5/24/34: the host kicks a member; a banned Steam id is removed and turned away when it returns
+        public void KickedMemberLeavesAndABannedIdIsTurnedAway()
+        {
+            StartLocalParty();
+            NetworkConnection bob = InstanceFinder.ServerManager.ConnectSimulatedRemoteClient("76561198000000002");
+            Assert.True(Engine.RunUntil(() => bob.FirstObject != null, 5));
+            PartyPartyActions.KickMember(bob.FirstObject.GetComponent<NetworkPlayer>());
+            Assert.False(bob.IsActive);
+
+            NetworkConnection carol = InstanceFinder.ServerManager.ConnectSimulatedRemoteClient("76561198000000003");
+            Assert.True(Engine.RunUntil(() => carol.FirstObject != null, 5));
+            Unity.FPS.Party.Backend.MatchBanEnforcement.Apply(new[] { "76561198000000003" });
+            Assert.False(carol.IsActive);
+            NetworkConnection again = InstanceFinder.ServerManager.ConnectSimulatedRemoteClient("76561198000000003");
+            Engine.RunFor(0.5f);
+            Assert.False(again.IsActive);
+            Assert.Single(NetworkPlayer.ActivePlayers);
+            Assert.Empty(Engine.Exceptions);
         }
     }
 }

@@ -21,6 +21,8 @@ namespace PitchFire.Tests
         {
             SetSteamUser(null);
             Engine.ScenesFolder = Path.Combine(AppContext.BaseDirectory, "Assets", "Scenes"); // EngineTests leaves its own folder set
+            typeof(SteamProfilePersistence).GetField("s_HydratedAfterSteam", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Static)
+                .SetValue(null, false); // hydration runs once per program run; each test is a fresh run
         }
 
         public override void Dispose()

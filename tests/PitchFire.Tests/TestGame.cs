@@ -1,5 +1,7 @@
 using System;
 using System.IO;
+using System.Linq;
+using System.Reflection;
 using UnityEngine;
 
 [assembly: Xunit.CollectionBehavior(DisableTestParallelization = true)]
@@ -15,6 +17,11 @@ namespace PitchFire.Tests
         {
             Directory.CreateDirectory(DataPath);
             Engine.Reset(DataPath);
+            // A fresh run: the game resets its statics at SubsystemRegistration, as in Unity.
+            foreach (MethodInfo reset in Engine.GameAssembly.GetTypes().SelectMany(t => t.GetMethods(BindingFlags.Static | BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.DeclaredOnly)))
+                if (reset.GetCustomAttribute<RuntimeInitializeOnLoadMethodAttribute>()?.loadType == RuntimeInitializeLoadType.SubsystemRegistration)
+                    reset.Invoke(null, null);
+            Unity.FPS.Party.PartyArenaTransition.Clear(); // no reset hook; a test may end before the arena consumed it
         }
 
         // Ends like the program does (quit, OnDestroy: the network stops and forgets its players), then wipes the engine.

@@ -54,6 +54,14 @@ namespace Unity.FPS.Gameplay
         public string WeaponSkinLoadout { get; private set; } = string.Empty;
         public bool PartyProfileReady { set => m_PartyProfileReady = value; }
 
+        [RuntimeInitializeOnLoadMethod(RuntimeInitializeLoadType.SubsystemRegistration)]
+        static void ResetStatics()
+        {
+            s_ActivePlayers.Clear();
+            s_NextSpawnIsPartyLobby = false;
+            LocalPartyPlayer = null;
+        }
+
         public static NetworkPlayer FindLocalHumanPlayer()
         {
             for (int i = 0; i < s_ActivePlayers.Count; i++)

@@ -30,6 +30,16 @@ namespace Unity.FPS.Gameplay
         /// <summary>True when the queued party holds someone besides the host.</summary>
         public static bool HasQueuedPartyFriends => s_QueuedClientIds.Count > 1 || s_QueuedSteamIds.Count > 1;
 
+        [RuntimeInitializeOnLoadMethod(RuntimeInitializeLoadType.SubsystemRegistration)]
+        static void ResetStatics()
+        {
+            MatchStarted = IsActive = ReturningToMenu = SuppressLobbyAutoRebuild = StartedFromMatchmaking = MatchmakingSearchActive = false;
+            MatchmakingTeamSize = 1;
+            IncomingMatchPartyId = 0UL;
+            ClearQueuedParty();
+            s_DisplayNames.Clear();
+        }
+
         public static void MarkActive() => IsActive = true;
 
         public static void MarkMatchStarted() => MatchStarted = true;

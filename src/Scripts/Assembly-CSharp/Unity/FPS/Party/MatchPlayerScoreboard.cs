@@ -106,7 +106,7 @@ namespace Unity.FPS.Party
                 row.Status.text = (player.Connected ? (player.Bot ? "BOT" : (player.PingMilliseconds < 0 ? "— ms" : $"{player.PingMilliseconds} ms") + (results && player.Ready ? "  READY" : "")) : "DISCONNECTED") + (isMvp ? "  MVP" : "");
                 bool self = SteamClient.IsValid && player.SteamId != 0 && player.SteamId == SteamClient.SteamId.Value;
                 row.Mute.gameObject.SetActive(!player.Bot && !self); row.Mute.interactable = !player.Bot;
-                row.Mute.GetComponentInChildren<TMP_Text>().text = session.IsMuted(player.SteamId, player.ObjectId) ? "UNMUTE" : "MUTE";
+                row.Mute.GetComponentInChildren<TMP_Text>(true).text = session.IsMuted(player.SteamId, player.ObjectId) ? "UNMUTE" : "MUTE";
                 if (row.Report != null)
                 {
                     bool selfReport = SteamClient.IsValid && player.SteamId == SteamClient.SteamId.Value;

@@ -1,0 +1,287 @@
+using System.IO;
+using System.Linq;
+using System.Reflection;
+using Michsky.UI.Heat;
+using Unity.FPS.Game;
+using Unity.FPS.Party.Backend;
+using UnityEngine.UI;
+using FishNet.Connection;
+using FishNet.Managing;
+using FishNet.Object;
+using TMPro;
+using Unity.FPS.Gameplay;
+using Unity.FPS.Party;
+using UnityEngine;
+using UnityEngine.InputSystem;
+using UnityEngine.SceneManagement;
+using Xunit;
+
+namespace PitchFire.Tests
+{
+    public class MatchTests : TestGame
+    {
+        NetworkManager m_Manager;
+
+        // Host mode in "MainScene": the host "Sam" (red) and a remote "Alex" (blue), kick-off done.
+        (NetworkPlayer host, NetworkPlayer remote, NetworkConnection remoteConnection) StartMatch(int durationSeconds = 180, bool ranked = false)
+        {
+            CustomMatchSettings.SetMatchDurationSeconds(durationSeconds);
+            PartySession.StartedFromMatchmaking = ranked;
+            PartySession.MatchmakingTeamSize = 1;
+            PartySession.MarkMatchStarted();
+            PlayerProgressStore.ReloadLocal();
+            PlayerCareerStatsStore.ReloadFromCloudPreferringCloud();
+            Boot(typeof(SteamProfilePersistence));
+            m_Manager = new GameObject("NetworkManager").AddComponent<NetworkManager>();
+            Object.DontDestroyOnLoad(m_Manager.gameObject);
+            Assert.True(m_Manager.ServerManager.StartConnection());
+            Assert.True(m_Manager.ClientManager.StartConnection());
+            SceneManager.LoadScene("MainScene");
+            NetworkConnection remoteConnection = m_Manager.ServerManager.ConnectSimulatedRemoteClient("76561198000000002");
+            Engine.RunFor(1f);
+            NetworkPlayer host = Named(m_Manager.ClientManager.Connection, "Sam", 76561198000000001);
+            NetworkPlayer remote = Named(remoteConnection, "Alex", 76561198000000002);
+            NetworkPlayer.ServerBalanceAllTeams();
+            FootballGameManager.Instance.ServerBeginOpeningKickoff();
+            Engine.RunFor(3.2f);
+            Assert.Equal(FootballGameManager.MatchPhase.Playing, FootballGameManager.Instance.Phase);
+            return (host, remote, remoteConnection);
+        }
+
+        // The arena body of this connection (PlayerSpawnManager's, else one spawned as it does), with its Steam identity.
+        NetworkPlayer Named(NetworkConnection owner, string name, ulong steamId)
+        {
+            NetworkPlayer player = NetworkPlayer.ActivePlayers.FirstOrDefault(p => p.Owner == owner && !p.IsPartyLobbyMode);
+            if (player == null)
+            {
+                NetworkPlayer.NextSpawnIsPartyLobby = false;
+                NetworkObject nob = m_Manager.GetPooledInstantiated(Resources.Load<GameObject>("Player"), Vector3.zero, Quaternion.identity, true);
+                m_Manager.ServerManager.Spawn(nob, owner);
+                player = nob.GetComponent<NetworkPlayer>();
+            }
+            player.ServerRestoreIdentity(name, steamId);
+            return player;
+        }
+
+        // The game's [RuntimeInitializeOnLoadMethod] bootstrap, as the player runs it.
+        static void Boot(System.Type type) => type.GetMethod("Boot", BindingFlags.Static | BindingFlags.NonPublic).Invoke(null, null);
+
+        public override void Dispose()
+        {
+            PartySession.EndMatch();
+            PartySession.StartedFromMatchmaking = PartySession.ReturningToMenu = false;
+            MatchRosterState.Forget(76561198000000001);
+            MatchRosterState.Forget(76561198000000002);
+            CustomMatchSettings.ResetStatics();
+            MatchUiState.PauseMenuOpen = MatchUiState.ChatOpen = MatchUiState.QuickChatOpen = MatchUiState.ResultsOpen = MatchUiState.ScoreboardOpen = false;
+            base.Dispose();
+        }
+
+        // A key held for one frame, as the player's "key" command does.
+        static void Tap(Key key)
+        {
+            Keyboard.current.Press(key);
+            Engine.Tick();
+            Keyboard.current.Release(key);
+        }
+
+        static string Text(string path) => GameObject.Find(path).GetComponent<TMP_Text>().text;
+
+        [Fact]
+        public void BannerShowsThePauseForADroppedPlayerThenResumesWhenTheyReturn()
+        {
+            var (_, _, remoteConnection) = StartMatch();
+            remoteConnection.Disconnect(true);
+            Engine.RunFor(1.5f);
+
+            Assert.True(FootballGameManager.Instance.IsPlayFrozen);
+            Assert.Equal("MATCH PAUSED", Text("MatchCanvas/ConnectionBanner/Pause/Title"));
+            Assert.Equal("Alex disconnected. Waiting 59s for them to return, then they forfeit the match.", Text("MatchCanvas/ConnectionBanner/Pause/Detail"));
+
+            NetworkConnection back = m_Manager.ServerManager.ConnectSimulatedRemoteClient("76561198000000002");
+            Engine.RunFor(0.2f);
+            Named(back, "Alex", 76561198000000002);
+            Engine.Tick();
+            Assert.Equal("RESUMING", Text("MatchCanvas/ConnectionBanner/Pause/Title"));
+            Assert.Equal("Play resumes in 3", Text("MatchCanvas/ConnectionBanner/Pause/Detail"));
+            Engine.RunFor(3.1f);
+            Assert.False(GameObject.Find("MatchCanvas/ConnectionBanner").transform.Find("Pause").gameObject.activeSelf);
+            Assert.Empty(Engine.Exceptions);
+        }
+
+        [Fact]
+        public void GoalReplayShowsScorerAndWeaponAndEndsWhenEveryoneVotesToSkip()
+        {
+            var (host, _, remoteConnection) = StartMatch();
+            FootballGameManager game = FootballGameManager.Instance;
+            game.ServerScoreGoal(ArenaTeam.Red, host, "Wrench");
+            Engine.Tick();
+
+            Assert.Equal("REPLAY  /  Sam", Text("MatchCanvas/ReplayView/Information/Title"));
+            Assert.Equal("GOAL   •   WRENCH", Text("MatchCanvas/ReplayView/Information/Detail"));
+            Assert.Equal("C  CAMERA     SPACE  VOTE TO SKIP   0/2", Text("MatchCanvas/ReplayView/Information/Votes"));
+
+            Tap(Key.Space);
+            Assert.EndsWith("1/2", Text("MatchCanvas/ReplayView/Information/Votes"));
+            remoteConnection.SimulateBroadcast(new FootballGameManager.ReplaySkipVote());
+            Engine.Tick();
+
+            Assert.Equal(FootballGameManager.MatchPhase.Kickoff, game.Phase);
+            Assert.False(Object.FindFirstObjectByType<GoalReplayDirector>().IsPlaying);
+            Assert.Equal(1, game.RedScore);
+            Assert.Empty(Engine.Exceptions);
+        }
+
+        [Fact]
+        public void FinishedMatchNamesTheWinnerAndAllRematchVotesStartTheCountdownToRoundTwo()
+        {
+            var (host, _, remoteConnection) = StartMatch(60);
+            FootballGameManager.Instance.ServerScoreGoal(ArenaTeam.Blue, null, "");
+            Engine.RunFor(75f, 0.25f);
+            MatchSocialSession session = MatchSocialSession.Instance;
+            Assert.True(session.State.Ended);
+            Assert.Equal((1, 0, 1), (session.State.Winner, session.State.Red, session.State.Blue));
+
+            Assert.Equal("BLUE TEAM WINS", Text("MatchCanvas/Scoreboard/Panel/Title"));
+            Assert.Equal("RED   0  :  1   BLUE", Text("MatchCanvas/Scoreboard/Panel/FinalScore"));
+            Assert.Equal("CUSTOM MATCH • NO XP OR STATS", Text("MatchCanvas/Scoreboard/Panel/Progression"));
+            Assert.Equal("Sam", Text($"MatchCanvas/Scoreboard/Panel/{host.Team}/Row1/Name"));
+            Assert.Equal(0, PlayerProgressStore.TotalXp);
+
+            GameObject.Find("MatchCanvas/Scoreboard/Panel/Actions/Rematch").GetComponent<Button>().onClick.Invoke();
+            Engine.RunFor(0.5f);
+            Assert.Equal((1, 2, 0f), (session.State.Ready, session.State.Total, session.State.Countdown));
+            Assert.Equal("1/2 Players Ready", Text("MatchCanvas/Scoreboard/Panel/VoteStatus"));
+            remoteConnection.SimulateBroadcast(new MatchSocialSession.MatchRequest());
+            Engine.RunFor(0.5f);
+            Assert.InRange(session.State.Countdown, 4f, 5f);
+            Assert.Equal("REMATCH IN 5", Text("MatchCanvas/Scoreboard/Panel/VoteStatus"));
+
+            Engine.RunFor(5f);
+            Assert.Equal((2, false, 0, 0), (session.State.Round, session.State.Ended, session.State.Red, session.State.Blue));
+            Assert.Empty(Engine.Exceptions);
+        }
+
+        [Fact]
+        public void TiedMatchWithGoldenGoalPlaysOnUntilTheNextGoal()
+        {
+            CustomMatchSettings.SetGoldenGoal(true);
+            StartMatch(60);
+            Engine.RunFor(61f, 0.25f);
+            FootballGameManager game = FootballGameManager.Instance;
+            Assert.True(game.GoldenGoalActive);
+            Assert.False(game.MatchEnded);
+
+            game.ServerScoreGoal(ArenaTeam.Red, null, "");
+            Engine.RunFor(0.5f);
+            Assert.True(game.MatchEnded);
+            Assert.Equal(0, MatchSocialSession.Instance.State.Winner);
+        }
+    
+        [Fact]
+        public void RankedWinGrantsGoalAndFinishRewardsTheMmrDeltaAndACareerRecord()
+        {
+            var (host, _, _) = StartMatch(60, ranked: true);
+            FootballGameManager.Instance.ServerScoreGoal(host.Team, host, "Wrench");
+            Engine.RunFor(75f, 0.25f);
+
+            Assert.Equal((150, 35), (PlayerProgressStore.TotalXp, PlayerProgressStore.Coins));
+            Assert.Equal((650, 50), (PlayerProgressStore.GetRank(1).Rating, PlayerProgressStore.GetRank(1).LastDelta));
+            Assert.Equal((1, 1, 1), (PlayerCareerStatsStore.MatchesPlayed, PlayerCareerStatsStore.Wins, PlayerCareerStatsStore.Goals));
+            Assert.Equal(host.Team.ToString().ToUpperInvariant() + " TEAM WINS", Text("MatchCanvas/Scoreboard/Panel/Title"));
+            Assert.StartsWith("MATCH XP +150 • ", Text("MatchCanvas/Scoreboard/Panel/Progression"));
+            Assert.EndsWith("650 MMR (+50)", Text("MatchCanvas/Scoreboard/Panel/Progression"));
+
+            Engine.RunFor(2f);
+            Assert.Equal(150, PlayerProgressStore.TotalXp);
+            Assert.Empty(Engine.Exceptions);
+        }
+
+        [Fact]
+        public void RankedLossCostsMmrAndGivesOnlyTheFinishReward()
+        {
+            var (_, remote, _) = StartMatch(60, ranked: true);
+            FootballGameManager.Instance.ServerScoreGoal(remote.Team, remote, "");
+            Engine.RunFor(75f, 0.25f);
+
+            Assert.Equal((50, 10), (PlayerProgressStore.TotalXp, PlayerProgressStore.Coins));
+            Assert.Equal((550, -50), (PlayerProgressStore.GetRank(1).Rating, PlayerProgressStore.GetRank(1).LastDelta));
+        }
+
+        [Fact]
+        public void ChatSendsToAllOrOnlyTheTeamAndQuickChatSendsTheCannedLine()
+        {
+            var (_, _, remoteConnection) = StartMatch();
+            Engine.RunFor(0.5f);
+            Tap(Key.Enter);
+            GameObject.Find("MatchCanvas/Chat/Composer/Input").GetComponent<TMP_InputField>().text = "<b>hello</b>";
+            Tap(Key.Enter);
+            Assert.EndsWith("[ALL] Sam</color>  bhello/b", Text("MatchCanvas/Chat/Messages"));
+            Assert.Single(remoteConnection.SimulatedBroadcasts.OfType<MatchChatMessage>());
+
+            Tap(Key.V);
+            Tap(Key.T);
+            Assert.Equal("TEAM  /  T: CHANNEL   V: CLOSE", Text("MatchCanvas/Chat/Quick/Channel"));
+            Tap(Key.Digit2);
+            Assert.EndsWith("[TEAM] Sam</color>  Nice shot!", Text("MatchCanvas/Chat/Messages"));
+            Assert.Single(remoteConnection.SimulatedBroadcasts.OfType<MatchChatMessage>());
+            Assert.Empty(Engine.Exceptions);
+        }
+
+        [Fact]
+        public void MutedPlayersChatIsHidden()
+        {
+            var (_, remote, remoteConnection) = StartMatch();
+            MatchSocialSession.Instance.ToggleMute(remote.SteamIdValue, remote.ObjectId);
+            remoteConnection.SimulateBroadcast(new MatchChatMessage { Text = "spam" });
+            Engine.Tick();
+            Assert.DoesNotContain("spam", Text("MatchCanvas/Chat/Messages") ?? "");
+        }
+
+        [Fact]
+        public void EscapeOpensThePauseMenuWhoseRowsWriteTheStoreAndLeaveReturnsToTheMenu()
+        {
+            StartMatch();
+            Tap(Key.Escape);
+            Assert.True(MatchUiState.PauseMenuOpen);
+            Assert.True(GameObject.Find("PauseMenu/Canvas - Pause Menu") != null);
+
+            GameObject.Find("PauseMenu/Canvas - Pause Menu/Settings/Mastervolume/Slider/Slider").GetComponent<Slider>().value = 0.4f;
+            Assert.Equal(0.4f, GameSettingsStore.MasterVolume, 3);
+
+            Tap(Key.Escape);
+            Assert.False(MatchUiState.PauseMenuOpen);
+
+            Object.FindFirstObjectByType<PitchFireHeatPauseMenu>().LeaveMatch();
+            Assert.True(Engine.RunUntil(() => SceneManager.GetActiveScene().name == "MainMenu", 5));
+        }
+
+        [Fact]
+        public void DebugMenuStaysLockedWithoutAnAdminOrigin()
+        {
+            Boot(typeof(PitchFireDebugMenu));
+            Keyboard.current.Press(Key.F12);
+            Engine.RunFor(0.5f);
+            var menu = Object.FindFirstObjectByType<PitchFireDebugMenu>();
+            Assert.False((bool)typeof(PitchFireDebugMenu).GetField("m_Open", BindingFlags.Instance | BindingFlags.NonPublic).GetValue(menu));
+            Assert.Equal("Debug menu: sign in online first (staff only).", typeof(PitchFireDebugMenu).GetField("m_Notice", BindingFlags.Instance | BindingFlags.NonPublic).GetValue(menu));
+        }
+
+        [Fact]
+        public void NetworkOverlayShowsTheMatchAndF9SavesTheCombatReport()
+        {
+            StartMatch();
+            Boot(typeof(NetworkDiagnosticsOverlay));
+            Tap(Key.F10);
+            Keyboard.current.Press(Key.F9);
+            Engine.RunFor(0.6f);
+            var overlay = Object.FindFirstObjectByType<NetworkDiagnosticsOverlay>();
+            string display = (string)typeof(NetworkDiagnosticsOverlay).GetField("display", BindingFlags.Instance | BindingFlags.NonPublic).GetValue(overlay);
+            Assert.StartsWith("PITCHFIRE / NETWORK   [F10]\n\nMatch ID: " + MatchIdentity.Current, display);
+            Assert.Contains("Artificial network delay: OFF", display);
+            string report = Directory.GetFiles(DataPath, "combat-report-*.txt").Single();
+            Assert.Contains("Combat: 2 players", File.ReadAllText(report));
+            Assert.Contains("Saved " + report, display);
+        }
+    }
+}
