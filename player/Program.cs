@@ -164,7 +164,8 @@ static class Program
         if (t.GetComponent<Button>() != null) line = t.GetComponent<Button>().interactable ? "[button]" : "[button, off]";
         else if (ClickEventOf(t.gameObject) != null) line = "[button]";
         if (t.GetComponent<Slider>() != null) line = "[slider " + t.GetComponent<Slider>().value.ToString("0.##", CultureInfo.InvariantCulture) + "]";
-        if (t.GetComponent<Toggle>() != null) line = "[toggle " + (t.GetComponent<Toggle>().isOn ? "on" : "off") + "]";
+        object isOn = t.GetComponents<MonoBehaviour>().Select(c => c.GetType().GetProperty("isOn")?.GetValue(c) ?? c.GetType().GetField("isOn")?.GetValue(c)).FirstOrDefault(v => v is bool);
+        if (isOn != null) line = "[switch " + ((bool)isOn ? "on" : "off") + "]";
         if (t.GetComponent<TMP_InputField>() != null) line = "[input] " + t.GetComponent<TMP_InputField>().text;
         if (text != null && text.enabled && !string.IsNullOrEmpty(text.text)) line = (line == null ? "" : line + " ") + text.text.Replace("\n", " | ");
         if (line != null) output.Append("  ").Append(PathOf(t)).Append(": ").Append(line).Append('\n');

@@ -229,6 +229,24 @@ namespace PitchFire.Tests
         }
 
         [Fact]
+        public void HoldingTabListsBothTeamsWithoutMuteOrReportOnTheOwnRow()
+        {
+            System.Environment.SetEnvironmentVariable("STEAM_STANDIN_USER", "Sam:76561198000000001");
+            try { Steamworks.SteamClient.Init(480); }
+            finally { System.Environment.SetEnvironmentVariable("STEAM_STANDIN_USER", null); }
+            var (host, remote, _) = StartMatch();
+            Keyboard.current.Press(Key.Tab);
+            Engine.RunFor(0.3f);
+
+            string own = $"MatchCanvas/Scoreboard/Panel/{host.Team}/Row1", other = $"MatchCanvas/Scoreboard/Panel/{remote.Team}/Row1";
+            Assert.Equal(("Sam", "Alex"), (Text(own + "/Name"), Text(other + "/Name")));
+            Assert.Null(GameObject.Find(own + "/Mute"));
+            Assert.Null(GameObject.Find(own + "/Report"));
+            Assert.Equal(("MUTE", "REPORT"), (Text(other + "/Mute/Label"), Text(other + "/Report/Label")));
+            Assert.Empty(Engine.Exceptions);
+        }
+
+        [Fact]
         public void MutedPlayersChatIsHidden()
         {
             var (_, remote, remoteConnection) = StartMatch();

@@ -140,6 +140,7 @@ namespace PitchFire.Tests
             SceneManager.LoadScene("MainMenu");
             SceneManager.LoadScene("MainScene", LoadSceneMode.Additive);
             Engine.Tick();
+            Object.FindFirstObjectByType<NativeShiftMenu>().OpenSettings();
             var shift = Object.FindFirstObjectByType<ShiftSettingsBinder>(FindObjectsInactive.Include);
             var heat = Object.FindFirstObjectByType<HeatSettingsBinder>(FindObjectsInactive.Include);
             TMP_Text fov = System.Array.Find(shift.Rows, r => r.Setting == SettingId.FieldOfView).Choice.transform.Find("Text").GetComponent<TMP_Text>();

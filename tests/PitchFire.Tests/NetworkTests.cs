@@ -82,28 +82,11 @@ namespace PitchFire.Tests
         [Fact] // jobs 2/3/5/24: offline local host, body spawns, member row + count
         public void LocalPartyHostSpawnsItsBodyAndListsOneMember()
         {
-            SceneManager.LoadScene("MainMenu");
-            Engine.Tick();
-            PartySession.MarkActive();
-            Assert.True(UnityEngine.Object.FindFirstObjectByType<PartyNetworkBootstrap>().StartLocalHost());
-            Assert.True(Engine.RunUntil(() => NetworkPlayer.LocalPartyPlayer != null, 5));
+            StartLocalParty();
             Assert.True(Engine.RunUntil(() => GameObject.Find("PartyMemberList/Header/Count")
                 .GetComponent<TMPro.TMP_Text>().text == "1 / 6", 5));
             Assert.NotNull(GameObject.Find("PartyMemberList/PartyMembers").transform.GetChild(0));
             Assert.Empty(Engine.Exceptions);
-        }
-
-        [Fact] // job 24: a remote connection gets a lobby body
-        public void RemoteConnectionGetsALobbyBody()
-        {
-            SceneManager.LoadScene("MainMenu");
-            Engine.Tick();
-            PartySession.MarkActive();
-            UnityEngine.Object.FindFirstObjectByType<PartyNetworkBootstrap>().StartLocalHost();
-            Engine.RunUntil(() => NetworkPlayer.LocalPartyPlayer != null, 5);
-            var remote = InstanceFinder.ServerManager.ConnectSimulatedRemoteClient("76561198000000002");
-            Assert.True(Engine.RunUntil(() => remote.FirstObject != null, 5));
-            Assert.Equal(2, NetworkPlayer.ActivePlayers.Count(p => p.IsPartyLobbyMode));
         }
 
         [Fact] // job 27: the ladder 5/15/30/60 over the last 24 h
@@ -140,12 +123,13 @@ namespace PitchFire.Tests
             Assert.Empty(Engine.Exceptions);
         }
 
-        [Fact] // jobs 5/24/34: the host kicks a member; a banned Steam id is removed and turned away when it returns
+        [Fact] // jobs 5/24/34: a remote connection gets a lobby body; the host kicks it; a banned Steam id is removed and turned away when it returns
         public void KickedMemberLeavesAndABannedIdIsTurnedAway()
         {
             StartLocalParty();
             NetworkConnection bob = InstanceFinder.ServerManager.ConnectSimulatedRemoteClient("76561198000000002");
             Assert.True(Engine.RunUntil(() => bob.FirstObject != null, 5));
+            Assert.Equal(2, NetworkPlayer.ActivePlayers.Count(p => p.IsPartyLobbyMode));
             PartyPartyActions.KickMember(bob.FirstObject.GetComponent<NetworkPlayer>());
             Assert.False(bob.IsActive);
 

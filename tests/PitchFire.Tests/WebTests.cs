@@ -35,6 +35,9 @@ namespace PitchFire.Tests
         public override void Dispose()
         {
             m_Server?.Dispose();
+            PartySession.EndMatch();
+            PartySession.StartedFromMatchmaking = PartySession.ReturningToMenu = false;
+            typeof(MenuNewsFeed).GetField("s_Cached", BindingFlags.Static | BindingFlags.NonPublic).SetValue(null, null);
             Environment.SetEnvironmentVariable("STEAM_STANDIN_USER", null);
             Environment.SetEnvironmentVariable("STEAM_STANDIN_FRIENDS", null);
             base.Dispose();
@@ -210,6 +213,7 @@ namespace PitchFire.Tests
         [Fact]
         public void HeartbeatBansKickTheBannedAndTheKickedSeeAccountBanned()
         {
+            PartySession.StartedFromMatchmaking = PartySession.ReturningToMenu = false;
             BootSignedIn();
             Server.State.BannedSteamIds.Add("76561198000000002");
             Server.State.BannedSteamIds.Add(SteamUser.ToString());
@@ -220,7 +224,7 @@ namespace PitchFire.Tests
             UnityEngine.SceneManagement.SceneManager.LoadScene("MainScene");
             var remote = manager.ServerManager.ConnectSimulatedRemoteClient("76561198000000002");
             Engine.RunFor(1f);
-            FootballGameManager.Instance.ServerBeginOpeningKickoff();
+            FootballGameManager.Instance?.ServerBeginOpeningKickoff(); // absent when the first heartbeat has already kicked the host
 
             Assert.True(Engine.RunUntil(() => PopupManager.IsOpen, 60));
             Assert.Single(Server.State.Matches);
