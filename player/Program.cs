@@ -128,23 +128,26 @@ static class Program
         string[] parts = rest.Split(' ', StringSplitOptions.RemoveEmptyEntries);
         int dot = parts[0].LastIndexOf('.');
         string typeName = parts[0].Substring(0, dot), methodName = parts[0].Substring(dot + 1);
-        Type type = AppDomain.CurrentDomain.GetAssemblies().SelectMany(a => a.GetTypes())
-            .FirstOrDefault(t => typeof(Component).IsAssignableFrom(t) && (t.FullName == typeName || t.Name == typeName));
-        if (type == null) { Console.WriteLine($"[Player] no type '{typeName}'"); return; }
-        MethodInfo find = typeof(Object).GetMethods(BindingFlags.Public | BindingFlags.Static)
-            .First(m => m.Name == "FindObjectsByType" && m.IsGenericMethod && m.GetParameters().Length == 2)
-            .MakeGenericMethod(type);
-        var all = (Object[])find.Invoke(null, new object[] { FindObjectsInactive.Include, FindObjectsSortMode.None });
-        Component target = all.Cast<Component>().OrderByDescending(c => c.gameObject.activeInHierarchy).FirstOrDefault();
-        if (target == null) { Console.WriteLine($"[Player] no live {typeName}"); return; }
         string[] args = parts.Skip(1).ToArray();
-        MethodInfo method = type.GetMethods(BindingFlags.Public | BindingFlags.Instance)
-            .FirstOrDefault(m => m.Name == methodName && m.GetParameters().Length == args.Length);
-        if (method == null) { Console.WriteLine($"[Player] no public {typeName}.{methodName} taking {args.Length} arguments"); return; }
-        object[] values = method.GetParameters().Select((p, i) => p.ParameterType.IsEnum
-            ? Enum.Parse(p.ParameterType, args[i], true)
-            : Convert.ChangeType(args[i], p.ParameterType, CultureInfo.InvariantCulture)).ToArray();
-        method.Invoke(target, values);
+        // Types of that name (two UI kits may share one), each tried for a matching public method and a live component.
+        foreach (Type type in AppDomain.CurrentDomain.GetAssemblies().SelectMany(a => a.GetTypes())
+            .Where(t => typeof(Component).IsAssignableFrom(t) && (t.FullName == typeName || t.Name == typeName)))
+        {
+            MethodInfo method = type.GetMethods(BindingFlags.Public | BindingFlags.Instance | BindingFlags.Static)
+                .FirstOrDefault(m => m.Name == methodName && m.GetParameters().Length == args.Length);
+            if (method == null) continue;
+            object[] values = method.GetParameters().Select((p, i) => p.ParameterType.IsEnum
+                ? Enum.Parse(p.ParameterType, args[i], true)
+                : Convert.ChangeType(args[i], p.ParameterType, CultureInfo.InvariantCulture)).ToArray();
+            if (method.IsStatic) { method.Invoke(null, values); return; }
+            MethodInfo find = typeof(Object).GetMethods(BindingFlags.Public | BindingFlags.Static)
+                .First(m => m.Name == "FindObjectsByType" && m.IsGenericMethod && m.GetParameters().Length == 2)
+                .MakeGenericMethod(type);
+            var all = (Object[])find.Invoke(null, new object[] { FindObjectsInactive.Include, FindObjectsSortMode.None });
+            Component target = all.Cast<Component>().OrderByDescending(c => c.gameObject.activeInHierarchy).FirstOrDefault();
+            if (target != null) { method.Invoke(target, values); return; }
+        }
+        Console.WriteLine($"[Player] no live {typeName} with a public {methodName} taking {args.Length} arguments");
     }
 
     // What the screen shows: the active objects that carry text or a control, by path, with their text.
