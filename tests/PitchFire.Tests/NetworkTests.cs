@@ -1,12 +1,16 @@
+using System;
 using System.Linq;
 using FishNet;
 using FishNet.Connection;
 using FishNet.Managing;
 using FishNet.Object;
+using Steamworks;
+using TMPro;
 using Unity.FPS.Gameplay;
 using Unity.FPS.Party;
 using UnityEngine;
 using UnityEngine.SceneManagement;
+using UnityEngine.UI;
 using Xunit;
 
 namespace PitchFire.Tests
@@ -141,6 +145,142 @@ namespace PitchFire.Tests
             Engine.RunFor(0.5f);
             Assert.False(again.IsActive);
             Assert.Single(NetworkPlayer.ActivePlayers);
+            Assert.Empty(Engine.Exceptions);
+        }
+
+        public override void Dispose()
+        {
+            Environment.SetEnvironmentVariable("STEAM_STANDIN_USER", null);
+            base.Dispose();
+        }
+
+        static void SignIn(string user)
+        {
+            Environment.SetEnvironmentVariable("STEAM_STANDIN_USER", user);
+            SteamClient.Init(SteamLobby.SteamAppId);
+        }
+
+        // The program's start with Alice signed in to Steam: the menu builds a Steam lobby with a Fishy host.
+        static PartyMainMenu BootSteamParty()
+        {
+            Environment.SetEnvironmentVariable("STEAM_STANDIN_USER", "Alice:76561198000000001");
+            typeof(SteamProfilePersistence).GetField("s_HydratedAfterSteam", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Static)
+                .SetValue(null, false); // hydration (progress load) runs once per program run; each test is a fresh run
+            Engine.Boot(new string[0]);
+            Assert.True(Engine.RunUntil(() => NetworkPlayer.LocalPartyPlayer != null && SteamLobby.CurrentLobby.Id.IsValid, 5));
+            return UnityEngine.Object.FindFirstObjectByType<PartyMainMenu>();
+        }
+
+        static NetworkConnection JoinRemote(string steamId)
+        {
+            NetworkConnection connection = InstanceFinder.ServerManager.ConnectSimulatedRemoteClient(steamId);
+            Assert.True(Engine.RunUntil(() => connection.FirstObject != null, 5));
+            return connection;
+        }
+
+        static string PopupTitle() => PopupManager.IsOpen ? PopupText("Title") : null;
+
+        static string PopupText(string path) => PopupManager.Instance.transform.Find("Popup/" + path).GetComponent<TMP_Text>().text;
+
+        static void Click(string path) => GameObject.Find(path).GetComponent<Button>().onClick.Invoke();
+
+        static void Search(PartyMainMenu menu, string mode)
+        {
+            menu.SearchForGame();
+            Click("Menu Canvas/PlaylistPicker/Content/SELECT MODE/" + mode);
+            Click("Menu Canvas/PlaylistPicker/Actions/SEARCH FOR GAME");
+        }
+
+        [Fact] // job 20: the picker's 2V2 search advertises the queue on the Steam lobby; cancel takes it down
+        public void SearchFor2v2AdvertisesTheQueueOnTheLobbyAndCancelClearsIt()
+        {
+            PartyMainMenu menu = BootSteamParty();
+            Search(menu, "2V2");
+            Assert.Equal("SEARCHING 2V2", GameObject.Find("Menu Canvas/PartyMenu/SearchingStatus/Label").GetComponent<TMP_Text>().text);
+            Assert.Equal(("matchmaking", "2"), (SteamLobby.CurrentLobby.GetData("Queue"), SteamLobby.CurrentLobby.GetData("Mode")));
+            Engine.RunFor(2f);
+            Assert.True(PartyMatchmaking.IsSearching); // a lone host keeps searching
+
+            menu.CancelSearch();
+            Assert.False(PartyMatchmaking.IsSearching);
+            Assert.Null(GameObject.Find("Menu Canvas/PartyMenu/SearchingStatus"));
+            Assert.Equal(("0", "0"), (SteamLobby.CurrentLobby.GetData("Queue"), SteamLobby.CurrentLobby.GetData("Mode")));
+            Assert.Empty(Engine.Exceptions);
+        }
+
+        [Fact] // job 20: a party larger than the playlist, a leaver lock and a party client are refused
+        public void SearchIsRefusedForALargePartyALeaverLockAndANonHost()
+        {
+            PartyMainMenu menu = BootSteamParty();
+            JoinRemote("76561198000000002");
+            Search(menu, "1V1");
+            Assert.Equal("PARTY TOO LARGE", PopupTitle());
+
+            Assert.Equal(5, PlayerProgressStore.ApplyLeaverPenalty());
+            Search(menu, "2V2");
+            Assert.Equal("MATCHMAKING LOCKED", PopupTitle());
+
+            // The same process becomes Bob, who enters Alice's lobby as a party client.
+            Steamworks.Data.Lobby lobby = SteamLobby.CurrentLobby;
+            SteamClient.Shutdown();
+            SteamLobby.LeaveLobby();
+            SignIn("Bob:76561198000000002");
+            SteamLobby.Singleton.AcceptLobbyInvite(lobby);
+            Assert.True(Engine.RunUntil(() => SteamLobby.CurrentLobby.Id == lobby.Id, 2));
+            Search(menu, "2V2");
+            Assert.Equal("HOST ONLY", PopupTitle());
+            Assert.False(PartyMatchmaking.IsSearching);
+        }
+
+        [Fact] // job 5: a lobby member who is not its host cannot kick
+        public void KickByANonHostMemberShowsHostOnlyAndKeepsTheMember()
+        {
+            BootSteamParty();
+            NetworkConnection carol = JoinRemote("76561198000000003");
+            SteamClient.Shutdown(); // the same process becomes Bob, a member of Alice's lobby
+            SignIn("Bob:76561198000000002");
+            Assert.Equal(RoomEnter.Success, SteamLobby.CurrentLobby.Join().Result);
+            PartyPartyActions.KickMember(carol.FirstObject.GetComponent<NetworkPlayer>());
+            Assert.Equal("HOST ONLY", PopupTitle());
+            Assert.True(carol.IsActive);
+        }
+
+        [Fact] // job 28: a match with another human keeps the resume record; losing the host shows DISCONNECTED, then RECONNECT FAILED
+        public void HostLossInAMatchShowsDisconnectedAfterTheResumeRecordWasKept()
+        {
+            BootSteamParty();
+            JoinRemote("76561198000000002");
+            PartyGameManager.StartCustomGame();
+            Assert.True(Engine.RunUntil(() => SceneManager.GetActiveScene().name == "MainScene"
+                && NetworkPlayer.ActivePlayers.Count(p => !p.IsPartyLobbyMode) == 2, 10));
+            Engine.RunFor(16f); // the record is refreshed every 15 s
+            Assert.True(PartyNetworkResilience.TryParseResume(PlayerPrefs.GetString("PitchFire.PendingMatch"),
+                SteamClient.SteamId.Value, DateTimeOffset.UtcNow.ToUnixTimeSeconds(), out ulong lobby));
+            Assert.Equal(SteamLobby.CurrentLobby.Id.Value, lobby);
+
+            InstanceFinder.ServerManager.StopConnection(true);
+            Assert.Equal("DISCONNECTED", PopupTitle());
+            Engine.RunFor(PartyNetworkResilience.ReconnectTimeoutSeconds + 1f);
+            Assert.Equal("RECONNECT FAILED", PopupTitle());
+            Click("PopupManager/Popup/NoButton"); // MAIN MENU
+            Assert.True(Engine.RunUntil(() => SceneManager.GetActiveScene().name == "MainMenu" && NetworkPlayer.LocalPartyPlayer != null, 5));
+            Assert.Empty(Engine.Exceptions);
+        }
+
+        [Fact] // job 28: on restart a live record offers the match; its lobby is gone, so RECONNECT ends in MATCH UNAVAILABLE
+        public void ResumeRecordOffersTheMatchAndAGoneLobbyEndsUnavailable()
+        {
+            PlayerPrefs.SetString("PitchFire.PendingMatch", $"76561198000000001|109775240917155999|{DateTimeOffset.UtcNow.ToUnixTimeSeconds() + 100}");
+            BootSteamParty();
+            Assert.True(Engine.RunUntil(() => PopupTitle() == "MATCH STILL IN PROGRESS", 5));
+            Assert.Equal(("RECONNECT", "ABANDON MATCH"), (PopupText("YesButton/Label"), PopupText("NoButton/Label")));
+            Click("PopupManager/Popup/YesButton");
+            Assert.Equal("DISCONNECTED", PopupTitle());
+            Engine.RunFor(PartyNetworkResilience.ReconnectTimeoutSeconds + 1f);
+            Assert.Equal("MATCH UNAVAILABLE", PopupTitle());
+
+            Click("PopupManager/Popup/NoButton"); // ABANDON MATCH
+            Assert.False(PlayerPrefs.HasKey("PitchFire.PendingMatch"));
             Assert.Empty(Engine.Exceptions);
         }
     }
