@@ -8,19 +8,13 @@ namespace FishyFacepunch
 {
     public class FishyFacepunch : Transport
     {
-        static bool s_RelayAccessRequested;
-
         /// <summary>Asks Steam to initialise relay network access (nothing to wait for in this stand-in).</summary>
         public static void EnsureRelayNetworkAccess()
         {
-            s_RelayAccessRequested = true;
         }
 
         /// <summary>True when the relay can be used: a Steam user is signed in.</summary>
         public static bool IsRelayNetworkReady() => SteamClient.IsValid;
-
-        /// <summary>Whether EnsureRelayNetworkAccess was called in this process.</summary>
-        public static bool RelayAccessRequested => s_RelayAccessRequested;
 
         protected override bool CanStartServer() => SteamClient.IsValid;
 

@@ -27,9 +27,6 @@ namespace PlayFab
         /// <summary>The service's clock (matchmaking give-up times). Tests may replace it.</summary>
         public static Func<DateTime> Clock = () => DateTime.UtcNow;
 
-        /// <summary>Raised when a player writes user data through the client API (player id, key, value or null when removed).</summary>
-        public static event Action<string, string, string> UserDataChanged;
-
         sealed class Record
         {
             public string Value;
@@ -60,7 +57,6 @@ namespace PlayFab
                 ResetProgressionAndData();
                 ResetMultiplayer();
                 pendingEvents.Clear();
-                UserDataChanged = null;
                 Available = true;
                 Clock = () => DateTime.UtcNow;
             }
@@ -86,18 +82,6 @@ namespace PlayFab
             lock (gate) return FindOrCreate(titleId, "steam:" + steamId, steamId.ToString()).PlayFabId;
         }
 
-        /// <summary>The title player entity id of an account, or null.</summary>
-        public static string EntityIdOf(string playFabId)
-        {
-            lock (gate) return playFabId != null && accountsByPlayFabId.TryGetValue(playFabId, out Account a) ? a.EntityId : null;
-        }
-
-        /// <summary>The PlayFabId (master account) of a title player entity, or null.</summary>
-        public static string PlayFabIdOfEntity(string entityId)
-        {
-            lock (gate) return entityId != null && accountsByEntityId.TryGetValue(entityId, out Account a) ? a.PlayFabId : null;
-        }
-
         /// <summary>The title server's write of a player's read-only data (null value removes the key).
         /// As on PlayFab, the default permission is Private: other players only see Public keys.</summary>
         public static void SetReadOnlyData(string playFabId, string key, string value,
@@ -111,18 +95,6 @@ namespace PlayFab
         public static string ReadUserData(string playFabId, string key)
         {
             lock (gate) return AccountFor(playFabId).UserData.TryGetValue(key, out Record r) ? r.Value : null;
-        }
-
-        /// <summary>The title server's read of a player's read-only data, or null.</summary>
-        public static string ReadReadOnlyData(string playFabId, string key)
-        {
-            lock (gate) return AccountFor(playFabId).ReadOnlyData.TryGetValue(key, out Record r) ? r.Value : null;
-        }
-
-        /// <summary>Ends every session: the next call of a signed-in API fails with InvalidSessionTicket.</summary>
-        public static void ExpireSessions()
-        {
-            lock (gate) sessions.Clear();
         }
 
         static Account AccountFor(string playFabId)
@@ -298,11 +270,7 @@ namespace PlayFab
                     if (string.IsNullOrEmpty(entry.Key)) throw Fail(PlayFabErrorCode.InvalidParams, "Empty data key");
                 }
                 foreach (KeyValuePair<string, string> entry in request.Data)
-                {
                     Write(caller.UserData, entry.Key, entry.Value, permission);
-                    string player = caller.PlayFabId, key = entry.Key, value = entry.Value;
-                    Later(() => UserDataChanged?.Invoke(player, key, value));
-                }
                 return new UpdateUserDataResult();
             }
         }

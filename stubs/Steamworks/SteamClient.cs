@@ -32,10 +32,5 @@ namespace Steamworks
         {
             SteamSession.SignOut();
         }
-
-        /// <summary>Callbacks are raised as the calls happen, so there is nothing left to pump.</summary>
-        public static void RunCallbacks()
-        {
-        }
     }
 }

@@ -21,8 +21,6 @@ namespace UnityEngine
 
         static string[] ProcessArgs() => Environment.GetCommandLineArgs().Skip(1).ToArray();
 
-        public static string CommandLine => string.Join(" ", CommandLineArgs);
-
         public static string ScenesFolder { get; set; } = Path.Combine(AppContext.BaseDirectory, "Assets", "Scenes");
 
         public static string ResourcesFolder { get; set; } = Path.Combine(AppContext.BaseDirectory, "Assets", "Resources");

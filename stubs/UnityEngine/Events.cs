@@ -35,8 +35,6 @@ namespace UnityEngine.Events
 
         public void RemoveAllListeners() => m_Listeners.Clear();
 
-        public int GetPersistentEventCount() => 0;
-
         // Listener count (runtime listeners; the stand-in has no persistent ones).
         internal int ListenerCount => m_Listeners.Count;
 

@@ -53,8 +53,6 @@ namespace UnityEngine
 
         public HideFlags hideFlags { get; set; }
 
-        public int GetInstanceID() => m_InstanceId;
-
         internal int InstanceId => m_InstanceId;
 
         // True when the object was destroyed: Unity's "fake null".

@@ -24,12 +24,6 @@ namespace UnityEngine.SceneManagement
 
         public string name => SceneRegistry.NameOf(m_Handle);
 
-        public bool isLoaded => SceneRegistry.Exists(m_Handle);
-
-        public int buildIndex => SceneRegistry.BuildIndexOf(m_Handle);
-
-        public int rootCount => Engine.RootsOfScene(m_Handle).Count;
-
         public bool IsValid() => SceneRegistry.Exists(m_Handle);
 
         public GameObject[] GetRootGameObjects() => Engine.RootsOfScene(m_Handle).ToArray();
@@ -59,14 +53,6 @@ namespace UnityEngine.SceneManagement
         internal static string NameOf(int handle) => s_Names.TryGetValue(handle, out string n) ? n : null;
 
         internal static bool Exists(int handle) => s_Names.ContainsKey(handle);
-
-        internal static int BuildIndexOf(int handle)
-        {
-            string n = NameOf(handle);
-            if (n == "MainMenu") return 0;
-            if (n == "MainScene") return 1;
-            return -1;
-        }
 
         internal static int Create(string name)
         {

@@ -122,8 +122,6 @@ namespace UnityEngine
             siblings.Insert(index, this);
         }
 
-        public int GetSiblingIndex() => ReferenceEquals(m_Parent, null) ? 0 : m_Parent.m_Children.IndexOf(this);
-
         public bool IsChildOf(Transform p)
         {
             if (ReferenceEquals(p, null)) return false;

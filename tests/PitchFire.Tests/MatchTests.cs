@@ -254,6 +254,11 @@ namespace PitchFire.Tests
             remoteConnection.SimulateBroadcast(new MatchChatMessage { Text = "spam" });
             Engine.Tick();
             Assert.DoesNotContain("spam", Text("MatchCanvas/Chat/Messages") ?? "");
+            MatchSocialSession.Instance.ToggleMute(remote.SteamIdValue, remote.ObjectId);
+            remoteConnection.SimulateBroadcast(new MatchChatMessage { Text = "hello" });
+            Engine.Tick();
+            Assert.EndsWith("hello", Text("MatchCanvas/Chat/Messages"));
+            Assert.DoesNotContain("spam", Text("MatchCanvas/Chat/Messages"));
         }
 
         [Fact]

@@ -72,7 +72,17 @@ namespace PitchFire.Tests
             Keyboard.current.Press(Key.E);
             Engine.RunFor(0.1f);
             Assert.Equal(1, panels.currentPanelIndex);
-            Assert.Equal("SEARCH FOR GAME", Text("NativeShiftCanvas/Main Panels/Pages/Home/Search/SearchTitle") ?? "SEARCH FOR GAME");
+            Keyboard.current.Release(Key.E);
+            Keyboard.current.Press(Key.Q);
+            Engine.Tick();
+            Assert.True(PartyCharacterEditor.Instance.IsOpen);
+            Keyboard.current.Release(Key.Q);
+            Engine.RunFor(0.1f);
+            Keyboard.current.Press(Key.Q);
+            Engine.RunFor(0.1f);
+            Assert.False(PartyCharacterEditor.Instance.IsOpen);
+            Assert.Equal(0, panels.currentPanelIndex);
+            Assert.Equal("SEARCH FOR GAME", Text("NativeShiftCanvas/Main Panels/Pages/Home/Search/SearchTitle"));
             Assert.Equal("SEARCH FOR GAME", Text("Menu Canvas/PartyMenu/SearchToggleButton/Label"));
         }
 

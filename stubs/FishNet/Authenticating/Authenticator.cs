@@ -1,5 +1,5 @@
-// Stand-in for FishNet (the network library): Authenticator, the base of a server's admission check. The
-// ServerManager it is set on calls OnRemoteConnection for each new client and applies the results it raises.
+// Stand-in for FishNet (the network library): Authenticator, the base of a server's admission check (the members
+// that PlayFabMatchAuthenticator overrides).
 using System;
 using FishNet.Connection;
 using FishNet.Managing;

@@ -50,8 +50,6 @@ namespace FishNet.Connection
             => NetworkManager != null && ClientId >= 0 && NetworkManager.ClientManager.Started
                && ReferenceEquals(NetworkManager.ClientManager.Connection, this);
 
-        public bool IsHost => IsLocalClient && NetworkManager.ServerManager.Started;
-
         /// <summary>The first object spawned with this connection as owner that is still owned by it.</summary>
         public NetworkObject FirstObject { get; internal set; }
 
@@ -60,8 +58,6 @@ namespace FishNet.Connection
 
         /// <summary>The scenes this connection has loaded (the server's view).</summary>
         public HashSet<Scene> Scenes => m_Scenes;
-
-        public bool Disconnecting => m_Disconnecting;
 
         public bool LoadedStartScenes() => StartScenesLoaded;
 

@@ -84,8 +84,6 @@ namespace FishNet.Object
 
         public bool IsClientInitialized => NetworkObject != null && NetworkObject.IsClientInitialized;
 
-        public bool IsHostInitialized => IsServerInitialized && IsClientInitialized;
-
         // ---- callbacks ----
 
         /// <summary>Once per spawn, before OnStartServer / OnStartClient.</summary>

@@ -8,8 +8,6 @@ namespace FishNet.Object
     [AttributeUsage(AttributeTargets.Method, Inherited = true, AllowMultiple = false)]
     public sealed class ServerRpcAttribute : Attribute
     {
-        /// <summary>Only the owner may call it (FishNet's default).</summary>
-        public bool RequireOwnership = true;
         public bool RunLocally;
         public int DataLength = -1;
         public Channel Channel = Channel.Reliable;
@@ -18,7 +16,6 @@ namespace FishNet.Object
     [AttributeUsage(AttributeTargets.Method, Inherited = true, AllowMultiple = false)]
     public sealed class ObserversRpcAttribute : Attribute
     {
-        public bool BufferLast;
         public bool ExcludeOwner;
         public bool ExcludeServer;
         public bool RunLocally;
@@ -31,7 +28,6 @@ namespace FishNet.Object
     {
         public bool ExcludeServer;
         public bool RunLocally;
-        public bool ValidateTarget = true;
         public int DataLength = -1;
         public Channel Channel = Channel.Reliable;
     }

@@ -84,7 +84,7 @@ namespace Steamworks.Data
             }
         }
 
-        /// <summary>Sets a lobby data key (owner only); members are told through OnLobbyDataChanged when it changes.</summary>
+        /// <summary>Sets a lobby data key (owner only).</summary>
         public bool SetData(string key, string value)
         {
             LobbyRecord record = OwnedRecord;
@@ -101,8 +101,6 @@ namespace Steamworks.Data
                 else
                     record.Data[key] = value;
             }
-            Lobby lobby = this;
-            LobbyRegistry.NotifyMembers(record, () => SteamMatchmaking.RaiseLobbyDataChanged(lobby));
             return true;
         }
 
@@ -116,7 +114,7 @@ namespace Steamworks.Data
                 return record.Data.TryGetValue(key, out string value) ? value : "";
         }
 
-        /// <summary>Sets a data key of the signed-in member; members are told through OnLobbyMemberDataChanged.</summary>
+        /// <summary>Sets a data key of the signed-in member.</summary>
         public void SetMemberData(string key, string value)
         {
             LobbyRecord record = Record;
@@ -138,9 +136,6 @@ namespace Steamworks.Data
                 else
                     data[key] = value;
             }
-            Lobby lobby = this;
-            Friend member = new Friend(me);
-            LobbyRegistry.NotifyMembers(record, () => SteamMatchmaking.RaiseLobbyMemberDataChanged(lobby, member));
         }
 
         /// <summary>The value the member stored with SetMemberData; "" when unset.</summary>
@@ -168,12 +163,6 @@ namespace Steamworks.Data
         /// <summary>Lists the lobby in lobby searches (owner only).</summary>
         public bool SetPublic() => SetVisibility(LobbyVisibility.Public);
 
-        /// <summary>Unlisted; joined by invitation only (owner only).</summary>
-        public bool SetPrivate() => SetVisibility(LobbyVisibility.Private);
-
-        /// <summary>Unlisted; friends join through their friends list (owner only).</summary>
-        public bool SetFriendsOnly() => SetVisibility(LobbyVisibility.FriendsOnly);
-
         bool SetVisibility(LobbyVisibility visibility)
         {
             LobbyRecord record = OwnedRecord;
@@ -192,11 +181,8 @@ namespace Steamworks.Data
             if (record == null || me == 0 || !steamid.IsValid)
                 return false;
             lock (LobbyRegistry.Gate)
-            {
                 if (!record.Members.Contains(me))
                     return false;
-                record.Invited.Add(steamid.Value);
-            }
             Lobby lobby = this;
             Friend from = new Friend(me);
             ulong lobbyId = record.Id;
@@ -205,8 +191,7 @@ namespace Steamworks.Data
             return true;
         }
 
-        /// <summary>Enters the lobby as the signed-in user; raises OnLobbyEntered for him and OnLobbyMemberJoined
-        /// for the other members.</summary>
+        /// <summary>Enters the lobby as the signed-in user.</summary>
         public Task<RoomEnter> Join()
         {
             return Task.FromResult(JoinNow());
@@ -224,16 +209,12 @@ namespace Steamworks.Data
             {
                 if (record.Members.Contains(me))
                     return RoomEnter.Success;
-                if (!record.Joinable || (record.Visibility == LobbyVisibility.Private && !record.Invited.Contains(me)))
+                if (!record.Joinable)
                     return RoomEnter.NotAllowed;
                 if (record.Members.Count >= record.MaxMembers)
                     return RoomEnter.Full;
                 record.Members.Add(me);
             }
-            Lobby lobby = this;
-            Friend joiner = new Friend(me);
-            SteamMatchmaking.RaiseLobbyEntered(lobby);
-            LobbyRegistry.NotifyMembers(record, () => SteamMatchmaking.RaiseLobbyMemberJoined(lobby, joiner), skip: me);
             return RoomEnter.Success;
         }
 
@@ -255,13 +236,7 @@ namespace Steamworks.Data
                     record.Owner = record.Members[0];
             }
             if (empty)
-            {
                 LobbyRegistry.Remove(record.Id);
-                return;
-            }
-            Lobby lobby = this;
-            Friend leaver = new Friend(me);
-            LobbyRegistry.NotifyMembers(record, () => SteamMatchmaking.RaiseLobbyMemberLeave(lobby, leaver));
         }
 
         public override string ToString() => Id.ToString();

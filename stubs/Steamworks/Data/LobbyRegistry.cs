@@ -8,8 +8,6 @@ namespace Steamworks.Data
     internal enum LobbyVisibility
     {
         Invisible,
-        Private,
-        FriendsOnly,
         Public,
     }
 
@@ -23,7 +21,6 @@ namespace Steamworks.Data
         internal readonly List<ulong> Members = new List<ulong>();
         internal readonly Dictionary<string, string> Data = new Dictionary<string, string>(StringComparer.Ordinal);
         internal readonly Dictionary<ulong, Dictionary<string, string>> MemberData = new Dictionary<ulong, Dictionary<string, string>>();
-        internal readonly HashSet<ulong> Invited = new HashSet<ulong>();
     }
 
     internal static class LobbyRegistry
@@ -72,29 +69,6 @@ namespace Steamworks.Data
                 var list = new List<LobbyRecord>(lobbies.Values);
                 list.Sort((a, b) => a.Id.CompareTo(b.Id));
                 return list;
-            }
-        }
-
-        internal static bool IsMember(ulong lobby, ulong user)
-        {
-            lock (Gate)
-                return lobbies.TryGetValue(lobby, out LobbyRecord record) && record.Members.Contains(user);
-        }
-
-        /// <summary>Raises a callback for every member of the lobby (now for the signed-in user, later for the others),
-        /// optionally skipping one member.</summary>
-        internal static void NotifyMembers(LobbyRecord record, Action raise, ulong skip = 0)
-        {
-            List<ulong> members;
-            lock (Gate)
-                members = new List<ulong>(record.Members);
-            ulong lobby = record.Id;
-            foreach (ulong member in members)
-            {
-                if (member == skip)
-                    continue;
-                ulong user = member;
-                SteamSession.DeliverTo(user, raise, () => IsMember(lobby, user));
             }
         }
     }

@@ -9,8 +9,6 @@ namespace UnityEngine.EventSystems
     {
         static readonly List<EventSystem> s_Systems = new List<EventSystem>();
 
-        GameObject m_CurrentSelected;
-
         public static EventSystem current
         {
             get
@@ -27,9 +25,8 @@ namespace UnityEngine.EventSystems
             }
         }
 
-        public GameObject currentSelectedGameObject => m_CurrentSelected != null ? m_CurrentSelected : null;
-
-        public void SetSelectedGameObject(GameObject selected) => m_CurrentSelected = selected;
+        /// <summary>Nothing is selected here: there is no pointer or navigation to select with.</summary>
+        public GameObject currentSelectedGameObject => null;
 
         void OnEnable()
         {

@@ -17,11 +17,8 @@ namespace UnityEngine.Networking
     public class UnityWebRequest : IDisposable
     {
         public const string kHttpVerbGET = "GET";
-        public const string kHttpVerbHEAD = "HEAD";
         public const string kHttpVerbPOST = "POST";
         public const string kHttpVerbPUT = "PUT";
-        public const string kHttpVerbCREATE = "CREATE";
-        public const string kHttpVerbDELETE = "DELETE";
 
         public enum Result
         {
@@ -120,15 +117,6 @@ namespace UnityEngine.Networking
             if (m_Operation != null) throw new InvalidOperationException("UnityWebRequest has already been sent; its request headers cannot be altered");
             m_Headers.RemoveAll(h => string.Equals(h.Key, name, StringComparison.OrdinalIgnoreCase));
             m_Headers.Add(new KeyValuePair<string, string>(name, value ?? ""));
-        }
-
-        public string GetRequestHeader(string name)
-        {
-            foreach (KeyValuePair<string, string> header in m_Headers)
-            {
-                if (string.Equals(header.Key, name, StringComparison.OrdinalIgnoreCase)) return header.Value;
-            }
-            return null;
         }
 
         public UnityWebRequestAsyncOperation SendWebRequest()

@@ -60,10 +60,9 @@ namespace UnityEngine
 
     public sealed class CanvasRenderer : Component
     {
-        float m_Alpha = 1f;
-
-        public void SetAlpha(float alpha) => m_Alpha = alpha;
-
-        public float GetAlpha() => m_Alpha;
+        /// <summary>Nothing is drawn here, so the alpha goes nowhere.</summary>
+        public void SetAlpha(float alpha)
+        {
+        }
     }
 }

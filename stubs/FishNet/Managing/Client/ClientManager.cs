@@ -32,9 +32,6 @@ namespace FishNet.Managing.Client
 
         public event Action<ClientConnectionStateArgs> OnClientConnectionState;
 
-        /// <summary>Raised when the server has authenticated this client.</summary>
-        public event Action OnAuthenticated;
-
         public bool StartConnection() => m_NetworkManager.TransportManager.Transport.StartConnection(false);
 
         /// <summary>Sets the client address on the transport (for FishyFacepunch the host's SteamID) and connects.</summary>
@@ -96,15 +93,6 @@ namespace FishNet.Managing.Client
         }
 
         // ---- internal: state ----
-
-        internal void LocalClientAuthenticated()
-        {
-            var handler = OnAuthenticated;
-            if (handler == null)
-                return;
-            foreach (Delegate d in handler.GetInvocationList())
-                Guard(() => ((Action)d)());
-        }
 
         internal void HandleTransportState(LocalConnectionState state, int transportIndex)
         {

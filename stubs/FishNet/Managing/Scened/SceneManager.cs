@@ -85,16 +85,9 @@ namespace FishNet.Managing.Scened
         }
     }
 
-    public class SceneLoadStartEventArgs
-    {
-        public SceneLoadData SceneLoadData;
-        public bool AsServer;
-    }
-
     public class SceneLoadEndEventArgs
     {
         public Scene[] LoadedScenes = Array.Empty<Scene>();
-        public string[] SkippedSceneNames = Array.Empty<string>();
         public SceneLoadData SceneLoadData;
         public bool AsServer;
     }
@@ -111,11 +104,6 @@ namespace FishNet.Managing.Scened
         }
 
         public NetworkManager NetworkManager => m_NetworkManager;
-
-        /// <summary>Names of the scenes loaded with LoadGlobalScenes that are still loaded.</summary>
-        public string[] GlobalScenes => m_GlobalScenes.ToArray();
-
-        public event Action<SceneLoadStartEventArgs> OnLoadStart;
 
         public event Action<SceneLoadEndEventArgs> OnLoadEnd;
 
@@ -146,8 +134,6 @@ namespace FishNet.Managing.Scened
                 if (spawned != null && spawned.IsGlobal)
                     UnityEngine.Object.DontDestroyOnLoad(spawned.gameObject);
             }
-
-            RaiseLoadStart(new SceneLoadStartEventArgs { SceneLoadData = sceneLoadData, AsServer = true });
 
             // The last named scene is the one the engine ends on (single-scene engine); the preferred active
             // scene, when given, is loaded last.
@@ -200,24 +186,6 @@ namespace FishNet.Managing.Scened
                 try
                 {
                     ((Action<SceneLoadEndEventArgs>)d)(args);
-                }
-                catch (Exception exception)
-                {
-                    Debug.LogException(exception);
-                }
-            }
-        }
-
-        void RaiseLoadStart(SceneLoadStartEventArgs args)
-        {
-            var handler = OnLoadStart;
-            if (handler == null)
-                return;
-            foreach (Delegate d in handler.GetInvocationList())
-            {
-                try
-                {
-                    ((Action<SceneLoadStartEventArgs>)d)(args);
                 }
                 catch (Exception exception)
                 {

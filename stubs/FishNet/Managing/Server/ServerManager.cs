@@ -1,6 +1,6 @@
 // Stand-in for FishNet (the network library): ServerManager, the server side of this process. It follows the
 // transport's server state, keeps the connected clients (numbered from 0 per server start), admits them through
-// the Authenticator when one is set, spawns and despawns NetworkObjects and delivers broadcasts synchronously.
+// authentication (every client passes), spawns and despawns NetworkObjects and delivers broadcasts synchronously.
 using System;
 using System.Collections.Generic;
 using System.Linq;
@@ -19,7 +19,6 @@ namespace FishNet.Managing.Server
         readonly Dictionary<int, NetworkConnection> m_Clients = new Dictionary<int, NetworkConnection>();
         readonly Dictionary<Type, List<(Delegate Handler, bool RequireAuthentication)>> m_Handlers =
             new Dictionary<Type, List<(Delegate, bool)>>();
-        Authenticator m_Authenticator;
         int m_NextClientId;
 
         internal ServerManager(NetworkManager networkManager)
@@ -57,24 +56,8 @@ namespace FishNet.Managing.Server
 
         public bool StopConnection(bool sendDisconnectMessage) => m_NetworkManager.TransportManager.Transport.StopConnection(true);
 
-        // ---- authentication ----
-
-        public Authenticator GetAuthenticator() => m_Authenticator;
-
-        /// <summary>Sets the authenticator the server admits clients with (initialising it once).</summary>
-        public void SetAuthenticator(Authenticator value)
-        {
-            if (m_Authenticator != null)
-                m_Authenticator.OnAuthenticationResult -= AuthenticatorResult;
-            m_Authenticator = value;
-            if (value == null)
-                return;
-            if (!value.Initialized)
-                value.InitializeOnce(m_NetworkManager);
-            value.OnAuthenticationResult += AuthenticatorResult;
-        }
-
-        void AuthenticatorResult(NetworkConnection connection, bool authenticated) => ApplyAuthentication(connection, authenticated);
+        /// <summary>None: nothing in the game sets a server authenticator (its server half is not here), so every client is admitted.</summary>
+        public Authenticator GetAuthenticator() => null;
 
         // ---- spawning ----
 
@@ -228,43 +211,27 @@ namespace FishNet.Managing.Server
                 Guard(() => ((Action<NetworkConnection, RemoteConnectionStateArgs>)d)(connection, args));
         }
 
+        /// <summary>Admits a new client (see GetAuthenticator): raises OnAuthenticationResult and
+        /// shows it the spawned objects.</summary>
         internal void BeginAuthentication(NetworkConnection connection)
-        {
-            if (m_Authenticator != null && m_Authenticator)
-                Guard(() => m_Authenticator.OnRemoteConnection(connection));
-            else
-                ApplyAuthentication(connection, true);
-        }
-
-        void ApplyAuthentication(NetworkConnection connection, bool authenticated)
         {
             if (connection == null || !connection.IsActive || !m_Clients.ContainsKey(connection.ClientId))
                 return;
             if (connection.IsAuthenticated)
                 return;
-            connection.IsAuthenticated = authenticated;
-            if (authenticated)
-            {
-                connection.StartScenesLoaded = true;
-                m_NetworkManager.SceneManager.AddLoadedScenesTo(connection);
-            }
+            connection.IsAuthenticated = true;
+            connection.StartScenesLoaded = true;
+            m_NetworkManager.SceneManager.AddLoadedScenesTo(connection);
 
             var handler = OnAuthenticationResult;
             if (handler != null)
             {
                 foreach (Delegate d in handler.GetInvocationList())
-                    Guard(() => ((Action<NetworkConnection, bool>)d)(connection, authenticated));
+                    Guard(() => ((Action<NetworkConnection, bool>)d)(connection, true));
             }
 
-            if (!authenticated)
-            {
-                DisconnectClient(connection);
-                return;
-            }
             if (!connection.IsActive)
                 return;
-            if (connection.IsLocalClient)
-                m_NetworkManager.ClientManager.LocalClientAuthenticated();
             foreach (NetworkObject networkObject in Objects.SpawnedInOrder())
                 networkObject.ObserverAdded(connection);
         }

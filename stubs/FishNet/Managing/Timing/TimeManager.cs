@@ -37,16 +37,10 @@ namespace FishNet.Managing.Timing
 
         public uint Tick => m_Tick;
 
-        public uint LocalTick => m_Tick;
-
         public PhysicsMode PhysicsMode => m_PhysicsMode;
 
         /// <summary>Milliseconds; 0 with server and client in one process.</summary>
         public long RoundTripTime => 0;
-
-        public bool AllowTickDropping => _allowTickDropping;
-
-        public byte MaximumFrameTicks => _maximumFrameTicks;
 
         public void SetTickRate(ushort value)
         {
@@ -56,11 +50,7 @@ namespace FishNet.Managing.Timing
 
         public void SetPhysicsMode(PhysicsMode mode) => m_PhysicsMode = mode;
 
-        public double TicksToTime(uint ticks) => ticks * TickDelta;
-
-        public uint TimeToTicks(double time) => (uint)System.Math.Max(0, System.Math.Floor(time * m_TickRate));
-
-        /// <summary>Counts the ticks elapsed in this frame (at most MaximumFrameTicks when tick dropping is on).</summary>
+        /// <summary>Counts the ticks elapsed in this frame (at most _maximumFrameTicks when tick dropping is on).</summary>
         internal void AdvanceFrame()
         {
             m_Accumulated += Time.unscaledDeltaTime;

@@ -63,22 +63,23 @@ namespace FishNet.Managing.Transporting
         }
     }
 
+    /// <summary>Nothing travels over a wire in this one-process stand-in, so the conditions set here go nowhere.</summary>
     public class LatencySimulator
     {
-        public bool Enabled { get; private set; }
+        public void SetEnabled(bool value)
+        {
+        }
 
-        public long Latency { get; private set; }
+        public void SetLatency(long value)
+        {
+        }
 
-        public double PacketLoss { get; private set; }
+        public void SetPacketLoss(double value)
+        {
+        }
 
-        public double OutOfOrder { get; private set; }
-
-        public void SetEnabled(bool value) => Enabled = value;
-
-        public void SetLatency(long value) => Latency = value;
-
-        public void SetPacketLoss(double value) => PacketLoss = value;
-
-        public void SetOutOfOrder(double value) => OutOfOrder = value;
+        public void SetOutOfOrder(double value)
+        {
+        }
     }
 }

@@ -40,7 +40,6 @@ namespace FishNet.Object.Synchronizing
         }
 
         /// <summary>The items (the list itself; do not modify it directly).</summary>
-        public List<T> Collection => m_Items;
 
         public int Count => m_Items.Count;
 

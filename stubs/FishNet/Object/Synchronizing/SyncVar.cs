@@ -128,9 +128,6 @@ namespace FishNet.Object.Synchronizing
             set => SetValue(value);
         }
 
-        /// <summary>Sets the value without raising OnChange (an initial value).</summary>
-        public void SetInitialValues(T value) => m_Value = value;
-
         public void Dirty()
         {
         }

@@ -16,8 +16,6 @@ namespace FishNet.Transporting.Multipass
         /// <summary>The transports, in the order they were added (the list behind _transports).</summary>
         public IList<Transport> Transports => _transports;
 
-        public Transport ClientTransport => m_ClientTransport;
-
         public void SetClientTransport(Transport transport)
         {
             m_ClientTransport = transport;
