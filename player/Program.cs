@@ -7,9 +7,12 @@ using System.Collections.Generic;
 using System.Diagnostics;
 using System.Globalization;
 using System.Linq;
+using System.Linq.Expressions;
 using System.Reflection;
 using System.Text;
 using System.Threading;
+using FishNet;
+using FishNet.Connection;
 using TMPro;
 using UnityEngine;
 using UnityEngine.Events;
@@ -63,6 +66,7 @@ static class Program
             switch (words[0])
             {
                 case "press":
+                    if (GUI.Click(rest)) return 0.001; // an OnGUI button or grid entry (drawn on top): clicked on the next OnGUI pass
                     GameObject pressed = FindActive(rest);
                     Button button = pressed?.GetComponent<Button>();
                     UnityEvent onClick = button != null ? button.onClick : ClickEventOf(pressed);
@@ -71,6 +75,10 @@ static class Program
                     else onClick.Invoke();
                     return 0;
                 case "call": Call(rest); return 0;
+                case "join":
+                    NetworkConnection joined = InstanceFinder.ServerManager?.ConnectSimulatedRemoteClient(rest);
+                    Console.WriteLine(joined == null ? "[Player] no server is running" : $"[Player] {rest} joined as connection {joined.ClientId}");
+                    return 0;
                 case "type":
                     string[] pathAndText = rest.Split(' ', 2);
                     TMP_InputField field = FindActive(pathAndText[0])?.GetComponent<TMP_InputField>();
@@ -122,7 +130,9 @@ static class Program
             .Select(t => t.gameObject).FirstOrDefault();
     }
 
-    // What a scene button's persistent listener does: a public method on the first live component of TYPE.
+    // What a scene button's persistent listener does: a public method on the first live component of TYPE, or a public
+    // static method of any game type. A delegate parameter (not given on the line) gets one that prints its call;
+    // an IEnumerator result runs as a coroutine.
     static void Call(string rest)
     {
         string[] parts = rest.Split(' ', StringSplitOptions.RemoveEmptyEntries);
@@ -131,23 +141,57 @@ static class Program
         string[] args = parts.Skip(1).ToArray();
         // Types of that name (two UI kits may share one), each tried for a matching public method and a live component.
         foreach (Type type in AppDomain.CurrentDomain.GetAssemblies().SelectMany(a => a.GetTypes())
-            .Where(t => typeof(Component).IsAssignableFrom(t) && (t.FullName == typeName || t.Name == typeName)))
+            .Where(t => (typeof(Component).IsAssignableFrom(t) || t.Assembly == Engine.GameAssembly) && (t.FullName == typeName || t.Name == typeName)))
         {
             MethodInfo method = type.GetMethods(BindingFlags.Public | BindingFlags.Instance | BindingFlags.Static)
-                .FirstOrDefault(m => m.Name == methodName && m.GetParameters().Length == args.Length);
+                .FirstOrDefault(m => m.Name == methodName && (m.IsStatic || typeof(Component).IsAssignableFrom(type))
+                    && m.GetParameters().Count(p => !IsDelegate(p)) == args.Length);
             if (method == null) continue;
-            object[] values = method.GetParameters().Select((p, i) => p.ParameterType.IsEnum
-                ? Enum.Parse(p.ParameterType, args[i], true)
-                : Convert.ChangeType(args[i], p.ParameterType, CultureInfo.InvariantCulture)).ToArray();
-            if (method.IsStatic) { method.Invoke(null, values); return; }
+            int next = 0;
+            object[] values = method.GetParameters().Select(p => IsDelegate(p) ? Printer(p)
+                : p.ParameterType.IsEnum ? Enum.Parse(p.ParameterType, args[next++], true)
+                : Convert.ChangeType(args[next++], p.ParameterType, CultureInfo.InvariantCulture)).ToArray();
+            if (method.IsStatic) { RunResult(method.Invoke(null, values)); return; }
             MethodInfo find = typeof(Object).GetMethods(BindingFlags.Public | BindingFlags.Static)
                 .First(m => m.Name == "FindObjectsByType" && m.IsGenericMethod && m.GetParameters().Length == 2)
                 .MakeGenericMethod(type);
             var all = (Object[])find.Invoke(null, new object[] { FindObjectsInactive.Include, FindObjectsSortMode.None });
             Component target = all.Cast<Component>().OrderByDescending(c => c.gameObject.activeInHierarchy).FirstOrDefault();
-            if (target != null) { method.Invoke(target, values); return; }
+            if (target != null) { RunResult(method.Invoke(target, values)); return; }
         }
         Console.WriteLine($"[Player] no live {typeName} with a public {methodName} taking {args.Length} arguments");
+    }
+
+    static bool IsDelegate(ParameterInfo parameter) => typeof(Delegate).IsAssignableFrom(parameter.ParameterType);
+
+    // A callback of the parameter's delegate type that prints what it is called with.
+    static Delegate Printer(ParameterInfo parameter)
+    {
+        MethodInfo invoke = parameter.ParameterType.GetMethod("Invoke");
+        ParameterExpression[] inputs = invoke.GetParameters().Select(p => Expression.Parameter(p.ParameterType, p.Name)).ToArray();
+        Expression print = Expression.Call(typeof(Program).GetMethod(nameof(PrintCallback), BindingFlags.NonPublic | BindingFlags.Static),
+            Expression.Constant(parameter.Name), Expression.NewArrayInit(typeof(object), inputs.Select(i => Expression.Convert(i, typeof(object)))));
+        return Expression.Lambda(parameter.ParameterType, Expression.Block(print, Expression.Default(invoke.ReturnType)), inputs).Compile();
+    }
+
+    static void PrintCallback(string name, object[] values) => Console.WriteLine($"[Player] {name}({string.Join(", ", values)})");
+
+    // An IEnumerator result runs as a coroutine, on an object of the start's own that survives scene loads.
+    static void RunResult(object result)
+    {
+        if (!(result is System.Collections.IEnumerator routine)) return;
+        if (s_Coroutines == null)
+        {
+            s_Coroutines = new GameObject("Player calls").AddComponent<CallCoroutines>();
+            Object.DontDestroyOnLoad(s_Coroutines.gameObject);
+        }
+        s_Coroutines.StartCoroutine(routine);
+    }
+
+    static CallCoroutines s_Coroutines;
+
+    sealed class CallCoroutines : MonoBehaviour
+    {
     }
 
     // What the screen shows: the active objects that carry text or a control, by path, with their text.

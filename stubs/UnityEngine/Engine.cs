@@ -1,5 +1,5 @@
 // Stand-in for Unity's player (the host side of the engine): object registry, player loop (Start, Update,
-// coroutines, Invoke timers, LateUpdate, OnGUI, end of frame, deferred Destroy), the main-thread
+// coroutines, Invoke timers, LateUpdate, camera rendering events, OnGUI, end of frame, deferred Destroy), the main-thread
 // SynchronizationContext, RuntimeInitializeOnLoadMethod boot order and shutdown. Tests and player/ drive it.
 using System;
 using System.Collections;
@@ -201,6 +201,7 @@ namespace UnityEngine
             RunInvokes();
             StepCoroutines(false);
             foreach (Behaviour b in behaviours) CallLoopMessage(b, "LateUpdate");
+            Rendering.RenderPipelineManager.RenderCameras();
             foreach (Behaviour b in behaviours) CallLoopMessage(b, "OnGUI");
             StepCoroutines(true);
             ProcessDestroys();

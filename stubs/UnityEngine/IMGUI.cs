@@ -1,6 +1,7 @@
-// Stand-in for Unity's immediate-mode GUI (GUI, GUILayout, GUIStyle, GUIContent, GUISkin, GUIUtility): nothing is drawn
-// and nothing is clicked; buttons return false, toggles/fields/grids return the value they were given, layout windows
-// call their window function once per OnGUI as Unity's layout pass does.
+// Stand-in for Unity's immediate-mode GUI (GUI, GUILayout, GUIStyle, GUIContent, GUISkin, GUIUtility): nothing is drawn;
+// a button or selection grid entry is clicked only through GUI.Click (the start's `press`), on the next OnGUI pass;
+// toggles/fields return the value they were given, layout windows call their window function once per OnGUI as Unity's
+// layout pass does.
 namespace UnityEngine
 {
     public class GUIStyleState
@@ -114,7 +115,32 @@ namespace UnityEngine
 
         static readonly System.Collections.Generic.List<string> s_Drawn = new System.Collections.Generic.List<string>();
 
-        static GUI() => Engine.FrameStarted += () => s_Drawn.Clear();
+        // The labels of the buttons and grid entries the last frame drew, and the one clicked for the next OnGUI pass.
+        static readonly System.Collections.Generic.HashSet<string> s_Controls = new System.Collections.Generic.HashSet<string>();
+        static string s_Clicked;
+
+        static GUI()
+        {
+            Engine.FrameStarted += () => { s_Drawn.Clear(); s_Controls.Clear(); };
+            Engine.FrameEnded += () => s_Clicked = null;
+        }
+
+        // A mouse click on the button or grid entry with that label that the last frame drew: the next OnGUI pass answers
+        // it (the button returns true once, the grid returns that entry). False when no such control was drawn.
+        public static bool Click(string label)
+        {
+            if (!s_Controls.Contains(label)) return false;
+            s_Clicked = label;
+            return true;
+        }
+
+        internal static bool Clicked(string label)
+        {
+            s_Controls.Add(label);
+            if (s_Clicked != label) return false;
+            s_Clicked = null;
+            return true;
+        }
 
         // What the last frame's OnGUI drew, in order (the screen's immediate-mode part; the start's `show` prints it).
         public static System.Collections.Generic.IReadOnlyList<string> DrawnText => s_Drawn;
@@ -181,7 +207,7 @@ namespace UnityEngine
         public static bool Button(string text, params GUILayoutOption[] options)
         {
             GUI.Draw("[button] " + text);
-            return false;
+            return GUI.Clicked(text);
         }
 
         public static bool Toggle(bool value, string text, params GUILayoutOption[] options)
@@ -192,7 +218,15 @@ namespace UnityEngine
 
         public static string TextField(string text, params GUILayoutOption[] options) => text;
 
-        public static int SelectionGrid(int selected, string[] texts, int xCount, params GUILayoutOption[] options) => selected;
+        public static int SelectionGrid(int selected, string[] texts, int xCount, params GUILayoutOption[] options)
+        {
+            for (int i = 0; i < texts.Length; i++)
+            {
+                if (GUI.Clicked(texts[i])) selected = i;
+            }
+            GUI.Draw("[grid " + System.Linq.Enumerable.ElementAtOrDefault(texts, selected) + "] " + string.Join(" | ", texts));
+            return selected;
+        }
 
         public static GUILayoutOption Width(float width) => new GUILayoutOption();
 

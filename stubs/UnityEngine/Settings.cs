@@ -1,6 +1,9 @@
-// Stand-in for Unity's QualitySettings and SystemInfo: four quality levels, and a machine that is headless in batch mode.
+// Stand-in for Unity's QualitySettings and SystemInfo: four quality levels, each with its own URP pipeline asset as a URP
+// project ships them, and a machine that is headless in batch mode.
 using System;
+using System.Linq;
 using UnityEngine.Rendering;
+using UnityEngine.Rendering.Universal;
 
 namespace UnityEngine
 {
@@ -29,8 +32,15 @@ namespace UnityEngine
 
         public static RenderPipelineAsset renderPipeline { get; set; }
 
-        // No pipeline asset per level ships with the stand-in.
-        public static RenderPipelineAsset GetRenderPipelineAssetAt(int index) => null;
+        // One URP asset per level, named after it (project assets: made once, never changed by the stand-in).
+        static readonly RenderPipelineAsset[] s_PipelineAssets = names.Select(level =>
+        {
+            var asset = ScriptableObject.CreateInstance<UniversalRenderPipelineAsset>();
+            asset.name = "URP-" + level;
+            return (RenderPipelineAsset)asset;
+        }).ToArray();
+
+        public static RenderPipelineAsset GetRenderPipelineAssetAt(int index) => s_PipelineAssets[index];
     }
 
     public static class SystemInfo

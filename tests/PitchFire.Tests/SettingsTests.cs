@@ -1,6 +1,7 @@
 using Unity.FPS.Game;
 using Unity.FPS.Gameplay;
 using UnityEngine;
+using UnityEngine.Rendering.Universal;
 using Xunit;
 
 namespace PitchFire.Tests
@@ -19,6 +20,7 @@ namespace PitchFire.Tests
             GameObject player = new GameObject("Player");
             player.AddComponent<PlayerInputHandler>();
             PlayerWeaponsManager weapons = player.AddComponent<PlayerWeaponsManager>();
+            Camera camera = new GameObject("Camera").AddComponent<Camera>();
             Engine.Boot(new string[0], null); // GraphicsOptionsApplier subscribes before the first scene
 
             GameSettingsStore.SetOption(GraphicsOption.Anisotropic, 3);
@@ -28,6 +30,16 @@ namespace PitchFire.Tests
             GameSettingsStore.SetFieldOfView(90);
             Assert.Equal(90f, weapons.DefaultFov);
             Assert.NotNull(GameObject.Find("Player graphics options (runtime volume)"));
+
+            GameSettingsStore.SetOption(GraphicsOption.AntiAliasing, 5); // MSAA 4x
+            GameSettingsStore.SetOption(GraphicsOption.RenderScale, 1);
+            GameSettingsStore.SetOption(GraphicsOption.Shadows, 4);
+            var pipeline = (UniversalRenderPipelineAsset)QualitySettings.renderPipeline; // a copy: the quality tier is left as it is
+            Assert.NotSame(QualitySettings.GetRenderPipelineAssetAt(QualitySettings.GetQualityLevel()), pipeline);
+            Assert.Equal((4, 0.5f, 70f, 2), (pipeline.msaaSampleCount, pipeline.renderScale, pipeline.shadowDistance, pipeline.shadowCascadeCount));
+            GameSettingsStore.SetOption(GraphicsOption.AntiAliasing, 2); // FXAA: set on each game camera as it renders
+            Engine.Tick();
+            Assert.Equal(AntialiasingMode.FastApproximateAntialiasing, camera.GetUniversalAdditionalCameraData().antialiasing);
         }
 
         [Fact]

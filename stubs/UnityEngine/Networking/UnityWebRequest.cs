@@ -1,10 +1,12 @@
-// Stand-in for UnityEngine.Networking.UnityWebRequest (UnityWebRequestModule): real HTTP through HttpClient.
+// Stand-in for UnityEngine.Networking.UnityWebRequest (UnityWebRequestModule): real HTTP through HttpClient; a file:// GET
+// reads the local file, as Unity does (200 with its bytes, or a 404 ProtocolError when it cannot be read).
 // SendWebRequest runs the request in the background; the returned operation's isDone turns true on its own when the
 // response (or the failure) is in. Results as Unity reports them: Success below 400, ProtocolError from 400 with
 // responseCode, ConnectionError with responseCode 0 when no response came (refused, DNS, TLS, timeout, Abort).
 // A self-signed/untrusted server certificate is accepted only for localhost, 127.0.0.1 and ::1.
 using System;
 using System.Collections.Generic;
+using System.IO;
 using System.Net;
 using System.Net.Http;
 using System.Net.Security;
@@ -137,6 +139,11 @@ namespace UnityEngine.Networking
             m_Operation = new UnityWebRequestAsyncOperation(this);
             m_Cancel = new CancellationTokenSource();
             if (timeout > 0) m_Cancel.CancelAfter(TimeSpan.FromSeconds(timeout));
+            if (Uri.TryCreate(url, UriKind.Absolute, out Uri file) && file.IsFile && method == kHttpVerbGET)
+            {
+                Task.Run(() => ReadFile(file.LocalPath));
+                return m_Operation;
+            }
 
             HttpRequestMessage message;
             try
@@ -247,6 +254,19 @@ namespace UnityEngine.Networking
             catch (Exception e)
             {
                 Finish(Result.ConnectionError, 0, "Cannot connect to destination host", e);
+            }
+        }
+
+        void ReadFile(string path)
+        {
+            try
+            {
+                downloadHandler?.ReceiveData(File.ReadAllBytes(path), null);
+                Finish(Result.Success, 200, null, null);
+            }
+            catch (Exception e) when (e is IOException || e is UnauthorizedAccessException)
+            {
+                Finish(Result.ProtocolError, 404, "HTTP/1.1 404 Not Found", e);
             }
         }
 

@@ -1,5 +1,6 @@
 // Stand-in for UnityEngine.Rendering (core + SRP core): graphics device types, the render pipeline manager's camera
-// event (never raised: nothing renders), render pipeline assets, and volumes with their profiles and parameters.
+// event (raised for each enabled camera once a frame by the player loop; nothing is drawn), render pipeline assets, and
+// volumes with their profiles and parameters.
 // VolumeProfile.Add/TryGet really store and find the components.
 using System;
 using System.Collections.Generic;
@@ -25,6 +26,12 @@ namespace UnityEngine.Rendering
     public static class RenderPipelineManager
     {
         public static event Action<ScriptableRenderContext, Camera> beginCameraRendering;
+
+        // The player loop's render step, after LateUpdate: each enabled camera begins rendering.
+        internal static void RenderCameras()
+        {
+            foreach (Camera camera in Camera.allCameras) Engine.Guard(() => beginCameraRendering?.Invoke(default, camera));
+        }
     }
 
     public abstract class RenderPipelineAsset : ScriptableObject
