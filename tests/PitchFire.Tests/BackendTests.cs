@@ -100,6 +100,21 @@ namespace PitchFire.Tests
         }
 
         [Fact]
+        public void EntityProfileIsReadFromTheFileItsPointerNames()
+        {
+            BootSignedIn();
+            PlayFabMultiplayerInstanceAPI signedIn = backend.MultiplayerApi;
+            byte[] json = System.Text.Encoding.UTF8.GetBytes("{\"Goals\":7}");
+            string hash = EntityProfileStore.Hash(json);
+            PlayFabStandInBackend.SetEntityFile(backend.EntityId, "pf-profile-" + hash + ".json", json); // the title server's writes
+            PlayFabStandInBackend.SetEntityObject(backend.EntityId, EntityProfileStore.PointerName,
+                JsonUtility.ToJson(new EntityProfileStore.Pointer { File = "pf-profile-" + hash + ".json", Hash = hash, Revision = 1 }));
+
+            var store = new EntityProfileStore(new PlayFab.PlayFabDataInstanceAPI(signedIn.apiSettings, signedIn.authenticationContext), backend.EntityId, CancellationToken.None);
+            Assert.Equal("{\"Goals\":7}", Await(store.ReadAsync()).Json);
+        }
+
+        [Fact]
         public void LeaderboardPanelShowsRowsPagesAndTheEmptyState()
         {
             for (int i = 0; i < 25; i++)
