@@ -161,7 +161,7 @@ static class Program
 
     static void Show(Transform t, StringBuilder output)
     {
-        if (!t.gameObject.activeInHierarchy) return;
+        if (!t.gameObject.activeInHierarchy || t.GetComponent<CanvasGroup>()?.alpha == 0f) return; // hidden by a faded group
         var text = t.GetComponent<TMP_Text>();
         string line = null;
         if (t.GetComponent<Button>() != null) line = t.GetComponent<Button>().interactable ? "[button]" : "[button, off]";

@@ -257,20 +257,26 @@ namespace PitchFire.Tests
         }
 
         [Fact]
-        public void EscapeOpensThePauseMenuWhoseRowsWriteTheStoreAndLeaveReturnsToTheMenu()
+        public void EscapeOpensThePauseMenuWhoseRowsWriteTheStoreAndTheBodyAndLeaveReturnsToTheMenu()
         {
-            StartMatch();
+            NetworkPlayer host = StartMatch().host;
             Tap(Key.Escape);
             Assert.True(MatchUiState.PauseMenuOpen);
             Assert.True(GameObject.Find("PauseMenu/Canvas - Pause Menu") != null);
 
             GameObject.Find("PauseMenu/Canvas - Pause Menu/Settings/Mastervolume/Slider/Slider").GetComponent<Slider>().value = 0.4f;
             Assert.Equal(0.4f, GameSettingsStore.MasterVolume, 3);
+            GameObject.Find("PauseMenu/Canvas - Pause Menu/Settings/Camerasensitivity/Slider/Slider").GetComponent<Slider>().value = 2.5f;
+            GameObject.Find("PauseMenu/Canvas - Pause Menu/Settings/Reverselook/Switch").GetComponent<SwitchManager>().SetOn();
+            var input = host.GetComponent<PlayerInputHandler>();
+            Assert.Equal((2.5f, true), (input.LookSensitivity, input.InvertYAxis));
 
             Tap(Key.Escape);
             Assert.False(MatchUiState.PauseMenuOpen);
 
-            Object.FindFirstObjectByType<PitchFireHeatPauseMenu>().LeaveMatch();
+            Tap(Key.Escape);
+            Object.FindFirstObjectByType<ModalWindowManager>(FindObjectsInactive.Include).OpenWindow(); // the Leave button's listener
+            GameObject.Find("PauseMenu/Canvas - Pause Menu/LeaveModal/Confirm").GetComponent<ButtonManager>().onClick.Invoke();
             Assert.True(Engine.RunUntil(() => SceneManager.GetActiveScene().name == "MainMenu", 5));
         }
 

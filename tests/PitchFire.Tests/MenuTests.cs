@@ -2,6 +2,7 @@ using System.Collections.Generic;
 using System.Linq;
 using TMPro;
 using Unity.FPS.Game;
+using Unity.FPS.Gameplay;
 using Unity.FPS.Party;
 using UnityEngine;
 using UnityEngine.InputSystem;
@@ -64,6 +65,7 @@ namespace PitchFire.Tests
             Engine.RunUntil(() => PartySplashScreen.BootSplashFinished, 30);
             var panels = Object.FindFirstObjectByType<NativeShiftMenu>().Panels;
             Assert.Equal(0, panels.currentPanelIndex);
+            Assert.Equal(0f, Find("Menu Canvas/PartyMenu").GetComponent<CanvasGroup>().alpha); // the legacy menu hides in Shift style
             Keyboard.current.Press(Key.E);
             Engine.Tick();
             Assert.True(PartyCharacterEditor.Instance.IsOpen);
@@ -74,6 +76,19 @@ namespace PitchFire.Tests
             Assert.Equal(1, panels.currentPanelIndex);
             Assert.Equal("SEARCH FOR GAME", Text("NativeShiftCanvas/Main Panels/Pages/Home/Search/SearchTitle") ?? "SEARCH FOR GAME");
             Assert.Equal("SEARCH FOR GAME", Text("Menu Canvas/PartyMenu/SearchToggleButton/Label"));
+        }
+
+        [Fact]
+        public void AmbienceSwaysTheCameraAndShootsABallThatExplodesInTheGoalAndFlashesItsNeon()
+        {
+            SceneManager.LoadScene("MainMenu");
+            Vector3 camera = Find("Main Camera").transform.position;
+            Assert.True(Engine.RunUntil(() => Find("GoalExplosion(Clone)") != null, 15));
+            Engine.RunFor(0.1f);
+            Assert.NotEqual(camera, Find("Main Camera").transform.position);
+            var neon = new MaterialPropertyBlock();
+            Find("Menu Ambience/Goal Neon").GetComponent<Renderer>().GetPropertyBlock(neon, 0);
+            Assert.True(neon.GetColor(Shader.PropertyToID("_EmissionColor")).r > 2f);
         }
 
         [Fact]
@@ -94,10 +109,21 @@ namespace PitchFire.Tests
         }
 
         [Fact]
-        public void SettingsRowChangeIsSavedAcrossARestart()
+        public void SettingsRowChangesReachTheLocalBodyAndAreSavedAcrossARestart()
         {
             Boot();
+            Assert.True(Engine.RunUntil(() => NetworkPlayer.LocalPartyPlayer != null, 40));
             Object.FindFirstObjectByType<PartyMainMenu>().OpenSettings();
+            Press("Menu Canvas/SettingsPanel/Categories/CONTROLS");
+            Find("Menu Canvas/SettingsPanel/Content/CONTROLS/Look sensitivity/Slider").GetComponent<Slider>().value = 2.5f;
+            Press("Menu Canvas/SettingsPanel/Content/CONTROLS/Invert Y axis/Control");
+            Press("Menu Canvas/SettingsPanel/Categories/ADVANCED");
+            Press("Menu Canvas/SettingsPanel/Content/ADVANCED/Field of view/Control");
+            Engine.Tick();
+            var input = NetworkPlayer.LocalPartyPlayer.GetComponent<PlayerInputHandler>();
+            Assert.Equal((2.5f, true), (input.LookSensitivity, input.InvertYAxis));
+            Assert.Equal(65f, NetworkPlayer.LocalPartyPlayer.GetComponent<PlayerCharacterController>().PlayerCamera.fieldOfView);
+
             const string vsync = "Menu Canvas/SettingsPanel/Content/GRAPHICS/VSync/Control";
             bool before = GameSettingsStore.VSync;
             Press("Menu Canvas/SettingsPanel/Categories/GRAPHICS");

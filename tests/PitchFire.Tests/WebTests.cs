@@ -145,9 +145,15 @@ namespace PitchFire.Tests
             var printed = new StringWriter();
             TextWriter console = Console.Out;
             Console.SetOut(printed);
-            try { GameObject.Find("Menu Canvas/NewsFeed/Rows/News season-1").GetComponent<Button>().onClick.Invoke(); }
+            PitchFireBackendService.Instance.Configuration.AdministrationOrigin = Server.Origin;
+            try
+            {
+                GameObject.Find("Menu Canvas/NewsFeed/Rows/News season-1").GetComponent<Button>().onClick.Invoke();
+                GameObject.Find("Menu Canvas/NewsFeed/Leaderboard").GetComponent<OpenWebsitePage>().Open(); // the button's listener
+            }
             finally { Console.SetOut(console); }
             Assert.Contains("[OpenURL] " + Server.Origin.TrimEnd('/') + "/news?id=season-1", printed.ToString());
+            Assert.Contains("[OpenURL] " + Server.Origin.TrimEnd('/') + "/leaderboard", printed.ToString());
         }
 
         [Fact]

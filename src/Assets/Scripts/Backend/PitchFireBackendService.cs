@@ -212,9 +212,9 @@ namespace Unity.FPS.Party.Backend
             if (!IsAuthenticated) throw new InvalidOperationException("Backend disconnected");
             int epoch = generation;
             var result = await Request<GetUserDataResult>((ok, fail) => client.GetUserReadOnlyData(
-                new GetUserDataRequest { Keys = new List<string> { "PitchFire.MatchOffer.v1" } }, ok, fail), epoch);
+                new GetUserDataRequest { Keys = new List<string> { MatchOffer.DataKey } }, ok, fail), epoch);
             cancellation.ThrowIfCancellationRequested();
-            if (result.Data == null || !result.Data.TryGetValue("PitchFire.MatchOffer.v1", out var record)) return null;
+            if (result.Data == null || !result.Data.TryGetValue(MatchOffer.DataKey, out var record)) return null;
             var offer = JsonUtility.FromJson<MatchOffer>(record.Value);
             return offer != null && offer.MatchId == matchId ? offer : null;
         }
@@ -230,7 +230,7 @@ namespace Unity.FPS.Party.Backend
                 new UpdateUserDataRequest
                 {
                     Data = new Dictionary<string, string>
-                    { { "PitchFire.MatchDecision.v1", JsonUtility.ToJson(new MatchDecision
+                    { { MatchDecision.DataKey, JsonUtility.ToJson(new MatchDecision
                         { MatchId = matchId, Decision = decision }) } },
                     Permission = UserDataPermission.Private
                 }, ok, fail), epoch);

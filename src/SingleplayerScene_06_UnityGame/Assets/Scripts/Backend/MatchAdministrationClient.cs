@@ -358,7 +358,7 @@ namespace Unity.FPS.Party.Backend
 
     [Serializable] public sealed class MatchOffer
     {
-        public const string DataKey = "ZaldaVo.MatchOffer.v1";
+        public const string DataKey = "PitchFire.MatchOffer.v1";
         public string MatchId;
         public string Phase;
         public long DeadlineUtc;
@@ -369,7 +369,7 @@ namespace Unity.FPS.Party.Backend
 
     [Serializable] public sealed class MatchDecision
     {
-        public const string DataKey = "ZaldaVo.MatchDecision.v1";
+        public const string DataKey = "PitchFire.MatchDecision.v1";
         public string MatchId;
         public string Decision; // Ready / Accept / Decline
     }
