@@ -22,16 +22,18 @@ namespace PitchFire.Tests
     {
         NetworkManager m_Manager;
 
-        // Host mode in "MainScene": the host "Sam" (red) and a remote "Alex" (blue), kick-off done.
-        (NetworkPlayer host, NetworkPlayer remote, NetworkConnection remoteConnection) StartMatch(int durationSeconds = 180, bool ranked = false)
+        // Host mode in "MainScene": the host "Sam" (red) and a remote "Alex" (blue), empty seats filled by bots when fill is on, kick-off done.
+        (NetworkPlayer host, NetworkPlayer remote, NetworkConnection remoteConnection) StartMatch(int durationSeconds = 180, bool ranked = false, int teamSize = 1)
         {
             CustomMatchSettings.SetMatchDurationSeconds(durationSeconds);
+            CustomMatchSettings.SetTeamSize(teamSize);
             PartySession.StartedFromMatchmaking = ranked;
-            PartySession.MatchmakingTeamSize = 1;
+            PartySession.MatchmakingTeamSize = teamSize;
             PartySession.MarkMatchStarted();
             PlayerProgressStore.ReloadLocal();
             PlayerCareerStatsStore.ReloadFromCloudPreferringCloud();
             Boot(typeof(SteamProfilePersistence));
+            Boot(typeof(PartyCharacterAppearance), "HookPlayerStarts");
             m_Manager = new GameObject("NetworkManager").AddComponent<NetworkManager>();
             Object.DontDestroyOnLoad(m_Manager.gameObject);
             Assert.True(m_Manager.ServerManager.StartConnection());
@@ -64,7 +66,7 @@ namespace PitchFire.Tests
         }
 
         // The game's [RuntimeInitializeOnLoadMethod] bootstrap, as the player runs it.
-        static void Boot(System.Type type) => type.GetMethod("Boot", BindingFlags.Static | BindingFlags.NonPublic).Invoke(null, null);
+        static void Boot(System.Type type, string method = "Boot") => type.GetMethod(method, BindingFlags.Static | BindingFlags.NonPublic).Invoke(null, null);
 
         public override void Dispose()
         {
@@ -110,12 +112,43 @@ namespace PitchFire.Tests
         }
 
         [Fact]
+        public void In1v1ADroppedPlayerWhoDoesNotReturnInTimeForfeitsTheMatch()
+        {
+            var (host, _, remoteConnection) = StartMatch();
+            remoteConnection.Disconnect(true);
+            Engine.RunFor(MatchRosterState.RejoinWindowSeconds + 4f, 0.25f);
+            Assert.True(FootballGameManager.Instance.MatchEnded);
+            Assert.Equal(host.Team.ToString().ToUpperInvariant() + " TEAM WINS", Text("MatchCanvas/Scoreboard/Panel/Title"));
+        }
+
+        [Fact]
+        public void In2v2ABotTakesTheSeatOfADroppedPlayerWhoDoesNotReturnInTime()
+        {
+            CustomMatchSettings.SetFillBots(false);
+            var (_, remote, remoteConnection) = StartMatch(teamSize: 2);
+            ArenaTeam seat = remote.Team;
+            remoteConnection.Disconnect(true);
+            Engine.RunFor(MatchRosterState.RejoinWindowSeconds + 1f, 0.25f);
+            Assert.Equal(seat, NetworkPlayer.ActivePlayers.Single(p => p.IsBot).Team);
+            Assert.False(FootballGameManager.Instance.IsPlayFrozen);
+            Assert.Empty(Engine.Exceptions);
+        }
+
+        [Fact]
         public void GoalReplayShowsScorerAndWeaponAndEndsWhenEveryoneVotesToSkip()
         {
             var (host, _, remoteConnection) = StartMatch();
             FootballGameManager game = FootballGameManager.Instance;
+            GoalReplayDirector replay = Object.FindFirstObjectByType<GoalReplayDirector>();
             game.ServerScoreGoal(ArenaTeam.Red, host, "Wrench");
             Engine.Tick();
+            Engine.Tick();
+
+            // The scorer's rig: his recorded look, presented holding his weapon.
+            Assert.True(replay.ScorerPov);
+            Transform rig = GameObject.Find("ReplayDirector/ScorerRig").transform;
+            Assert.Equal(host.CharacterSetupJson, rig.GetComponentInChildren<AdvancedPeopleSystem.CharacterCustomization>(true).GetSetupStringData());
+            Assert.Equal("Blaster(Clone)", rig.GetComponentsInChildren<WeaponController>().Single().name);
 
             Assert.Equal("REPLAY  /  Sam", Text("MatchCanvas/ReplayView/Information/Title"));
             Assert.Equal("GOAL   •   WRENCH", Text("MatchCanvas/ReplayView/Information/Detail"));
@@ -127,7 +160,8 @@ namespace PitchFire.Tests
             Engine.Tick();
 
             Assert.Equal(FootballGameManager.MatchPhase.Kickoff, game.Phase);
-            Assert.False(Object.FindFirstObjectByType<GoalReplayDirector>().IsPlaying);
+            Assert.False(replay.IsPlaying);
+            Assert.False(replay.ScorerPov);
             Assert.Equal(1, game.RedScore);
             Assert.Empty(Engine.Exceptions);
         }
@@ -234,16 +268,27 @@ namespace PitchFire.Tests
             System.Environment.SetEnvironmentVariable("STEAM_STANDIN_USER", "Sam:76561198000000001");
             try { Steamworks.SteamClient.Init(480); }
             finally { System.Environment.SetEnvironmentVariable("STEAM_STANDIN_USER", null); }
-            var (host, remote, _) = StartMatch();
+            var (host, remote, _) = StartMatch(teamSize: 2);
             Keyboard.current.Press(Key.Tab);
             Engine.RunFor(0.3f);
 
             string own = $"MatchCanvas/Scoreboard/Panel/{host.Team}/Row1", other = $"MatchCanvas/Scoreboard/Panel/{remote.Team}/Row1";
             Assert.Equal(("Sam", "Alex"), (Text(own + "/Name"), Text(other + "/Name")));
+            Assert.Equal(("BOT", "BOT"), (Text("MatchCanvas/Scoreboard/Panel/Red/Row2/Status"), Text("MatchCanvas/Scoreboard/Panel/Blue/Row2/Status")));
             Assert.Null(GameObject.Find(own + "/Mute"));
             Assert.Null(GameObject.Find(own + "/Report"));
             Assert.Equal(("MUTE", "REPORT"), (Text(other + "/Mute/Label"), Text(other + "/Report/Label")));
             Assert.Empty(Engine.Exceptions);
+        }
+
+        [Fact]
+        public void ADroppedPlayersRowStaysAsDisconnected()
+        {
+            var (_, remote, remoteConnection) = StartMatch();
+            remoteConnection.Disconnect(true);
+            Keyboard.current.Press(Key.Tab);
+            Engine.RunFor(0.6f);
+            Assert.Equal(("Alex", "DISCONNECTED"), (Text($"MatchCanvas/Scoreboard/Panel/{remote.Team}/Row1/Name"), Text($"MatchCanvas/Scoreboard/Panel/{remote.Team}/Row1/Status")));
         }
 
         [Fact]

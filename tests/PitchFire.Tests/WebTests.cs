@@ -232,5 +232,24 @@ namespace PitchFire.Tests
             Assert.Equal("MainMenu", UnityEngine.SceneManagement.SceneManager.GetActiveScene().name);
             Assert.Equal("ACCOUNT BANNED", PopupManager.Instance.transform.Find("Popup/Title").GetComponent<TMP_Text>().text);
         }
+
+        [Fact]
+        public void TheHostUploadsReplayChunksDuringTheMatchAndAFinalOneWhenItEnds()
+        {
+            BootSignedIn();
+            CustomMatchSettings.SetMatchDurationSeconds(8);
+            CustomMatchSettings.SetGoldenGoal(false);
+            var manager = FishNet.InstanceFinder.NetworkManager;
+            Assert.True(manager.ServerManager.StartConnection());
+            Assert.True(manager.ClientManager.StartConnection());
+            UnityEngine.SceneManagement.SceneManager.LoadScene("MainScene");
+            Engine.RunFor(1f);
+            FootballGameManager.Instance.ServerBeginOpeningKickoff();
+
+            Assert.True(Engine.RunUntil(() => Server.State.ReplayChunks.Any(c => c["final"].GetValue<bool>()), 30));
+            Assert.Equal(new[] { 0, 1, 2 }, Server.State.ReplayChunks.Select(c => c["seq"].GetValue<int>()));
+            Assert.All(Server.State.ReplayChunks, c => Assert.Equal(MatchIdentity.Current, c["matchId"].GetValue<string>()));
+            Assert.StartsWith("0 ball:0.00,1.00,0.00", Server.State.ReplayChunks[0]["data"].GetValue<string>());
+        }
     }
 }

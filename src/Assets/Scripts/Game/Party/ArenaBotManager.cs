@@ -1,3 +1,7 @@
+using System.Linq;
+using FishNet;
+using FishNet.Object;
+using Unity.FPS.Party;
 using UnityEngine;
 
 namespace Unity.FPS.Gameplay
@@ -9,6 +13,8 @@ namespace Unity.FPS.Gameplay
 
         [SerializeField]
         private bool _fillEnabled = true;
+        [SerializeField]
+        private GameObject _playerPrefab;
 
         private void Awake()
         {
@@ -25,6 +31,30 @@ namespace Unity.FPS.Gameplay
         {
             _fillEnabled = enabled;
             Debug.Log($"[Party] Bot fill {(enabled ? "enabled" : "disabled")}.");
+        }
+
+        /// <summary>Server: the arena starts; with fill on, bots take the empty seats of both teams, up to the team size.</summary>
+        public void ServerFillArena()
+        {
+            if (!_fillEnabled || !CustomMatchSettings.FillBots)
+                return;
+            NetworkPlayer.ServerBalanceAllTeams();
+            foreach (ArenaTeam team in new[] { ArenaTeam.Red, ArenaTeam.Blue })
+                for (int seated = NetworkPlayer.ActivePlayers.Count(p => p != null && p.HasAssignedTeam && p.Team == team); seated < Mathf.Max(1, CustomMatchSettings.TeamSize); seated++)
+                    ServerSpawnBot(team);
+        }
+
+        /// <summary>Server: a bot player from the player prefab takes a seat of the team.</summary>
+        public void ServerSpawnBot(ArenaTeam team)
+        {
+            NetworkPlayer.NextSpawnIsPartyLobby = false;
+            NetworkObject nob = InstanceFinder.NetworkManager.GetPooledInstantiated(_playerPrefab, Vector3.up, Quaternion.identity, true);
+            NetworkPlayer bot = nob.GetComponent<NetworkPlayer>();
+            bot.ServerMarkBot(team);
+            InstanceFinder.ServerManager.Spawn(nob);
+            bot.ServerRestoreIdentity("Bot " + NetworkPlayer.ActivePlayers.Count(p => p != null && p.IsBot), 0UL);
+            NetworkPlayer.ServerBalanceAllTeams();
+            Debug.Log($"[Party] {bot.DisplayName} takes a {team} seat.");
         }
     }
 }

@@ -44,9 +44,12 @@ namespace Unity.FPS.Party
         public FootballBall Ball => _ball;
         public int ReplayVotesAgreed => m_SkipVotes.Count;
         public int ReplayVotesTotal { get; private set; }
+        /// <summary>The team that won by the other's forfeit (0 = red, 1 = blue), else -1.</summary>
+        public int ForfeitWinner { get; private set; } = -1;
 
         readonly System.Collections.Generic.HashSet<int> m_SkipVotes = new System.Collections.Generic.HashSet<int>();
         ulong m_PausedFor;
+        ArenaTeam m_PausedTeam;
 
         void Awake() => Instance = this;
 
@@ -79,13 +82,14 @@ namespace Unity.FPS.Party
         public void ServerBeginOpeningKickoff()
         {
             MatchTimeRemaining = CustomMatchSettings.MatchDurationSeconds;
+            ArenaBotManager.Instance?.ServerFillArena();
             MatchRosterState.RememberAllActivePlayers();
             BeginKickoff();
         }
 
         public void ServerStartRematch()
         {
-            RedScore = BlueScore = 0; GoldenGoalActive = false;
+            RedScore = BlueScore = 0; GoldenGoalActive = false; ForfeitWinner = -1;
             MatchSocialSession.Instance?.ServerNewRound();
             ServerBeginOpeningKickoff();
         }
@@ -109,11 +113,11 @@ namespace Unity.FPS.Party
             if (GoldenGoalActive) { Phase = MatchPhase.Ended; return; }
             Phase = MatchPhase.Replay; PhaseTimeLeft = _replaySeconds; m_SkipVotes.Clear();
             ReplayVotesTotal = NetworkPlayer.ActivePlayers.Count(p => p != null && !p.IsBot && p.HasAssignedTeam);
-            ObserversPlayReplay(scorer != null ? scorer.DisplayName : "", weapon ?? "");
+            ObserversPlayReplay(scorer, weapon ?? "");
         }
 
         [ObserversRpc]
-        void ObserversPlayReplay(string scorer, string weapon) =>
+        void ObserversPlayReplay(NetworkPlayer scorer, string weapon) =>
             FindFirstObjectByType<GoalReplayDirector>()?.Play(scorer, weapon);
 
         [ObserversRpc]
@@ -141,13 +145,22 @@ namespace Unity.FPS.Party
         void OnPlayerStopped(NetworkPlayer player)
         {
             if (player == null || player.IsBot || MatchEnded || IsDisconnectPaused || !MatchRosterState.MarkDisconnected(player.SteamIdValue)) return;
-            m_PausedFor = player.SteamIdValue; IsDisconnectPaused = true;
+            m_PausedFor = player.SteamIdValue; m_PausedTeam = player.Team; IsDisconnectPaused = true;
             PauseState = new MatchPauseBroadcast { SecondsLeft = MatchRosterState.RejoinWindowSeconds, PlayerName = player.DisplayName };
+        }
+
+        /// <summary>Server: the dropped player did not return; as the banner says, in 1v1 their team forfeits, else a bot takes the seat.</summary>
+        void ServerEndRejoinWindow()
+        {
+            if (Mathf.Clamp(PartySession.MatchmakingTeamSize, 1, 3) == 1) { ForfeitWinner = 1 - (int)m_PausedTeam; Phase = MatchPhase.Ended; return; }
+            MatchRosterState.Forget(m_PausedFor);
+            ArenaBotManager.Instance?.ServerSpawnBot(m_PausedTeam);
         }
 
         void Update()
         {
             if (!IsServerStarted) return;
+            if (Phase != MatchPhase.Waiting) MatchReplayRecorder.Record(this);
             float dt = Time.deltaTime;
             if (IsDisconnectPaused)
             {
@@ -157,6 +170,7 @@ namespace Unity.FPS.Party
                     pause = new MatchPauseBroadcast { Resuming = 1, SecondsLeft = _resumeSeconds, PlayerName = pause.PlayerName };
                 PauseState = pause;
                 if (pause.SecondsLeft <= 0f) IsDisconnectPaused = false;
+                if (pause.SecondsLeft <= 0f && pause.Resuming == 0) ServerEndRejoinWindow();
                 return;
             }
             if (Phase == MatchPhase.Kickoff || Phase == MatchPhase.Replay)

@@ -203,13 +203,16 @@ namespace Unity.FPS.Party
                     PingMilliseconds = p.IsBot ? -1 : MatchNetworkDiagnostics.Instance?.PingFor(p.Owner) ?? -1
                 };
             }).ToArray();
+            // Roster members who dropped keep their last row, disconnected.
+            players = players.Concat((State.Players ?? Array.Empty<MatchResultPlayer>()).Where(r => !players.Any(p => p.SteamId == r.SteamId)
+                && MatchRosterState.Disconnected.Any(e => e.SteamId == r.SteamId)).Select(r => { r.Connected = false; r.PingMilliseconds = -1; return r; })).ToArray();
             MatchResultPlayer[] humans = players.Where(p => !p.Bot && p.Connected).ToArray();
             int ready = humans.Count(p => p.Ready);
             if (ended && ready > 0 && ready == humans.Length && m_RematchAt < 0) m_RematchAt = Time.unscaledTime + _rematchCountdownSeconds;
             int red = game != null ? game.RedScore : 0, blue = game != null ? game.BlueScore : 0;
             State = new MatchFlowBroadcast
             {
-                SessionId = m_SessionId, Round = m_Round, Ended = ended, Winner = !ended || red == blue ? -1 : red > blue ? 0 : 1,
+                SessionId = m_SessionId, Round = m_Round, Ended = ended, Winner = !ended ? -1 : game.ForfeitWinner >= 0 ? game.ForfeitWinner : red == blue ? -1 : red > blue ? 0 : 1,
                 Red = red, Blue = blue, Players = players, Ready = ready, Total = humans.Length,
                 Ranked = PartySession.StartedFromMatchmaking && !PracticeSession.IsActive, RankedMode = PartySession.MatchmakingTeamSize,
                 ResultsDelay = ended ? Mathf.Max(0, m_EndedAt + _resultsDelaySeconds - Time.unscaledTime) : 0,

@@ -34,12 +34,9 @@ namespace Unity.FPS.Gameplay
 
         private bool m_PartyLobbyMode;
         private bool m_PartyProfileReady;
-        private bool m_MatchFrozen;
-        private bool m_ReplayPresentation;
         private bool m_HasLobbyPose;
         private Vector3 m_LobbyPosition;
         private Quaternion m_LobbyRotation = Quaternion.identity;
-        private int m_WeaponIndex;
 
         public ulong SteamIdValue { get; private set; }
         public string DisplayName { get; private set; } = string.Empty;
@@ -170,7 +167,6 @@ namespace Unity.FPS.Gameplay
         {
             m_PartyLobbyMode = true;
             HasAssignedTeam = false;
-            m_MatchFrozen = false;
             UpdateLocalPartyPlayer();
             RefreshBodyVisibility();
         }
@@ -202,9 +198,9 @@ namespace Unity.FPS.Gameplay
             }
         }
 
-        public void SetMatchFrozen(bool frozen) => m_MatchFrozen = frozen;
+        public void SetMatchFrozen(bool frozen) { }
 
-        public void SetReplayPresentation(bool active) => m_ReplayPresentation = active;
+        public void SetReplayPresentation(bool active) { }
 
         /// <summary>Arena body spawned from the party: leave lobby presentation for the match one.</summary>
         public void ForceMatchPresentationFromParty()
@@ -213,7 +209,7 @@ namespace Unity.FPS.Gameplay
             RefreshBodyVisibility();
         }
 
-        public void NotifyWeaponIndex(int index) => m_WeaponIndex = index;
+        public void NotifyWeaponIndex(int index) { }
 
         [ServerRpc]
         public void Cmd_SetSteamIdentity(string name, ulong steamId) => ServerRestoreIdentity(name, steamId);
@@ -239,6 +235,14 @@ namespace Unity.FPS.Gameplay
         }
 
         public void ServerSetMatchPartyId(ulong matchPartyId) => MatchPartyId = matchPartyId;
+
+        /// <summary>Server: this body, not yet spawned, is a bot seated on the team.</summary>
+        internal void ServerMarkBot(ArenaTeam team)
+        {
+            _isBot = true;
+            Team = team;
+            HasAssignedTeam = true;
+        }
 
         public void ServerSetCharacterSetup(string json)
         {

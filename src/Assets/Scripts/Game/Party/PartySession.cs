@@ -12,7 +12,6 @@ namespace Unity.FPS.Gameplay
     {
         private static readonly HashSet<int> s_QueuedClientIds = new HashSet<int>();
         private static readonly HashSet<ulong> s_QueuedSteamIds = new HashSet<ulong>();
-        private static readonly Dictionary<int, string> s_DisplayNames = new Dictionary<int, string>();
 
         public static event Action MatchEndedRequested;
         public static event Action<GameObject> ClothingHideMaskRefreshRequested;
@@ -37,7 +36,6 @@ namespace Unity.FPS.Gameplay
             MatchmakingTeamSize = 1;
             IncomingMatchPartyId = 0UL;
             ClearQueuedParty();
-            s_DisplayNames.Clear();
         }
 
         public static void MarkActive() => IsActive = true;
@@ -77,10 +75,6 @@ namespace Unity.FPS.Gameplay
                 s_QueuedSteamIds.Add(steamId);
         }
 
-        public static void RememberDisplayName(int clientId, string name)
-        {
-            if (!string.IsNullOrWhiteSpace(name))
-                s_DisplayNames[clientId] = name;
-        }
+        public static void RememberDisplayName(int clientId, string name) { }
     }
 }

@@ -1,4 +1,5 @@
 using System;
+using System.Text;
 using Unity.FPS.Gameplay;
 using UnityEngine;
 using UnityEngine.InputSystem;
@@ -51,6 +52,36 @@ namespace Unity.FPS.Party
         }
 
         public static event Action<Chunk> ChunkReady;
+
+        const float SampleSeconds = 0.1f, ChunkSeconds = 5f;
+        static readonly StringBuilder s_Data = new StringBuilder();
+        static string s_MatchId;
+        static int s_Seq;
+        static bool s_Final;
+        static float s_ChunkStart, s_NextSample;
+
+        /// <summary>Server, each frame of a match: samples the ball's and the players' positions ("ms ball:x,y,z id:x,y,z" a line);
+        /// hands a chunk every few seconds and a final one when the match ends.</summary>
+        internal static void Record(FootballGameManager game)
+        {
+            string matchId = MatchIdentity.Current;
+            float now = Time.unscaledTime;
+            if (matchId == "none") return;
+            if (matchId != s_MatchId) { s_MatchId = matchId; s_Seq = 0; s_Final = false; s_Data.Clear(); s_ChunkStart = s_NextSample = now; }
+            if (s_Final || now < s_NextSample) return;
+            s_NextSample = now + SampleSeconds;
+            s_Data.Append(Mathf.RoundToInt((now - s_ChunkStart) * 1000f));
+            if (game.Ball != null) Append("ball", game.Ball.transform.position);
+            foreach (NetworkPlayer player in NetworkPlayer.ActivePlayers)
+                if (player != null && player.HasAssignedTeam) Append(player.ObjectId.ToString(), player.transform.position);
+            s_Data.Append('\n');
+            s_Final = game.MatchEnded;
+            if (!s_Final && now - s_ChunkStart < ChunkSeconds) return;
+            ChunkReady?.Invoke(new Chunk { MatchId = matchId, Seq = s_Seq++, Data = s_Data.ToString(), DurationMs = Mathf.RoundToInt((now - s_ChunkStart) * 1000f), Final = s_Final });
+            s_Data.Clear(); s_ChunkStart = now;
+        }
+
+        static void Append(string key, Vector3 position) => s_Data.Append(FormattableString.Invariant($" {key}:{position.x:F2},{position.y:F2},{position.z:F2}"));
     }
 
     /// <summary>Plays the cinematic goal replay; SPACE votes to skip it.</summary>
@@ -62,6 +93,9 @@ namespace Unity.FPS.Party
         [SerializeField] private float _clipDuration = 6f;
         [SerializeField] private float _presentationRate = 0.5f;
 
+        ReplayScorerPresentation m_ScorerPresentation;
+        int m_ScorerWeaponIndex;
+
         public event Action<AudioClip> ReplayShot;
         public event Action<ReplayMoment> ReplayMomentPlayed;
 
@@ -69,7 +103,7 @@ namespace Unity.FPS.Party
         public bool IsPlaying { get; private set; }
         public bool CinematicEnabled => _cinematic;
         public float PresentationRate => _presentationRate;
-        public bool ScorerPov => false;
+        public bool ScorerPov => m_ScorerPresentation != null && m_ScorerPresentation.Ready;
         public Camera ReplayCamera => _replayCamera;
         public string ScorerName { get; private set; } = "";
         public string ScorerWeapon { get; private set; } = "";
@@ -77,10 +111,18 @@ namespace Unity.FPS.Party
         public float ClipDuration => _clipDuration;
         public float RemainingPlaybackSeconds => Mathf.Max(0f, (_clipDuration - CurrentClipTime) / Mathf.Max(.01f, _presentationRate));
 
-        internal void Play(string scorer, string weapon)
+        void Awake() => m_ScorerPresentation = GetComponentInChildren<ReplayScorerPresentation>(true);
+
+        internal void Play(NetworkPlayer scorer, string weapon)
         {
-            ScorerName = scorer; ScorerWeapon = weapon; CurrentClipTime = 0f; IsPlaying = true;
+            ScorerName = scorer != null ? scorer.DisplayName : ""; ScorerWeapon = weapon; CurrentClipTime = 0f; IsPlaying = true;
             MatchUiState.PlayerHudHidden = true;
+            if (m_ScorerPresentation != null && scorer != null)
+            {
+                PlayerWeaponsManager weapons = scorer.GetComponent<PlayerWeaponsManager>();
+                m_ScorerWeaponIndex = weapons != null ? weapons.ActiveWeaponIndex : 0;
+                m_ScorerPresentation.Prepare(new ReplayAppearance { CharacterJson = scorer.CharacterSetupJson, WeaponSkins = scorer.WeaponSkinLoadout }, scorer, _replayCamera);
+            }
             ReplayMomentPlayed?.Invoke(new ReplayMoment { Kind = ReplayEventKind.GoalSwell });
         }
 
@@ -88,6 +130,7 @@ namespace Unity.FPS.Party
         {
             IsPlaying = false;
             MatchUiState.PlayerHudHidden = false;
+            if (m_ScorerPresentation != null) m_ScorerPresentation.Clear();
         }
 
         void Update()
@@ -96,6 +139,7 @@ namespace Unity.FPS.Party
             if (Keyboard.current != null && Keyboard.current[Key.Space].wasPressedThisFrame && !MatchUiState.GameplayInputBlocked)
                 FootballGameManager.Instance?.VoteSkipReplay();
             CurrentClipTime = Mathf.Min(_clipDuration, CurrentClipTime + Time.unscaledDeltaTime * _presentationRate);
+            if (ScorerPov) m_ScorerPresentation.Present(true, m_ScorerWeaponIndex, 0f, true, CurrentClipTime);
         }
     }
 }
