@@ -136,6 +136,10 @@ namespace Unity.FPS.Gameplay
         public override void OnStartClient()
         {
             OnNetworkPlayerStarted?.Invoke(this);
+            // Only the body this machine plays reads its input (and is the one the local settings reach).
+            PlayerInputHandler input = GetComponent<PlayerInputHandler>();
+            if (input != null)
+                input.enabled = IsOwner && !IsBot;
             UpdateLocalPartyPlayer();
         }
 
@@ -198,6 +202,7 @@ namespace Unity.FPS.Gameplay
             }
         }
 
+        // Nothing here moves or draws the body, so neither state has a reader.
         public void SetMatchFrozen(bool frozen) { }
 
         public void SetReplayPresentation(bool active) { }
@@ -209,6 +214,7 @@ namespace Unity.FPS.Gameplay
             RefreshBodyVisibility();
         }
 
+        // The replay reads the held weapon from PlayerWeaponsManager itself.
         public void NotifyWeaponIndex(int index) { }
 
         [ServerRpc]

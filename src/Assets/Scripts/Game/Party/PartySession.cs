@@ -75,6 +75,7 @@ namespace Unity.FPS.Gameplay
                 s_QueuedSteamIds.Add(steamId);
         }
 
+        // Bodies carry their own DisplayName; nothing reads the names by client id.
         public static void RememberDisplayName(int clientId, string name) { }
     }
 }
