@@ -21,6 +21,15 @@ namespace PitchFire.Tests
         static string Text(string path) => Find(path)?.GetComponent<TMP_Text>()?.text;
         static void Press(string path) => Find(path).GetComponent<Button>().onClick.Invoke();
 
+        // A key held for one frame, then a moment to let the menu settle.
+        static void Tap(Key key)
+        {
+            Keyboard.current.Press(key);
+            Engine.Tick();
+            Keyboard.current.Release(key);
+            Engine.RunFor(0.1f);
+        }
+
         void Boot()
         {
             Engine.Boot(new string[0]);
@@ -66,22 +75,13 @@ namespace PitchFire.Tests
             var panels = Object.FindFirstObjectByType<NativeShiftMenu>().Panels;
             Assert.Equal(0, panels.currentPanelIndex);
             Assert.Equal(0f, Find("Menu Canvas/PartyMenu").GetComponent<CanvasGroup>().alpha); // the legacy menu hides in Shift style
-            Keyboard.current.Press(Key.E);
-            Engine.Tick();
+            Tap(Key.E);
             Assert.True(PartyCharacterEditor.Instance.IsOpen);
-            Keyboard.current.Release(Key.E);
-            Engine.RunFor(0.1f);
-            Keyboard.current.Press(Key.E);
-            Engine.RunFor(0.1f);
+            Tap(Key.E);
             Assert.Equal(1, panels.currentPanelIndex);
-            Keyboard.current.Release(Key.E);
-            Keyboard.current.Press(Key.Q);
-            Engine.Tick();
+            Tap(Key.Q);
             Assert.True(PartyCharacterEditor.Instance.IsOpen);
-            Keyboard.current.Release(Key.Q);
-            Engine.RunFor(0.1f);
-            Keyboard.current.Press(Key.Q);
-            Engine.RunFor(0.1f);
+            Tap(Key.Q);
             Assert.False(PartyCharacterEditor.Instance.IsOpen);
             Assert.Equal(0, panels.currentPanelIndex);
             Assert.Equal("SEARCH FOR GAME", Text("NativeShiftCanvas/Main Panels/Pages/Home/Search/SearchTitle"));
