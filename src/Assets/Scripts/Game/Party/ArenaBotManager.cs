@@ -40,7 +40,7 @@ namespace Unity.FPS.Gameplay
                 return;
             NetworkPlayer.ServerBalanceAllTeams();
             foreach (ArenaTeam team in new[] { ArenaTeam.Red, ArenaTeam.Blue })
-                for (int seated = NetworkPlayer.ActivePlayers.Count(p => p != null && p.HasAssignedTeam && p.Team == team); seated < Mathf.Max(1, CustomMatchSettings.TeamSize); seated++)
+                for (int seated = NetworkPlayer.ActivePlayers.Count(p => p != null && p.HasAssignedTeam && p.Team == team); seated < CustomMatchSettings.TeamSize; seated++)
                     ServerSpawnBot(team);
         }
 
