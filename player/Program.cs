@@ -80,10 +80,14 @@ static class Program
                     Console.WriteLine(joined == null ? "[Player] no server is running" : $"[Player] {rest} joined as connection {joined.ClientId}");
                     return 0;
                 case "type":
-                    string[] pathAndText = rest.Split(' ', 2);
-                    TMP_InputField field = FindActive(pathAndText[0])?.GetComponent<TMP_InputField>();
-                    if (field == null) Console.WriteLine($"[Player] no active input field '{pathAndText[0]}'");
-                    else field.text = pathAndText.Length > 1 ? pathAndText[1] : "";
+                    string path = rest, text = ""; // the path is the longest start of the line that names an active object
+                    for (int space = rest.LastIndexOf(' '); FindActive(path) == null && space > 0; space = rest.LastIndexOf(' ', space - 1))
+                        (path, text) = (rest.Substring(0, space), rest.Substring(space + 1));
+                    TMP_InputField field = FindActive(path)?.GetComponent<TMP_InputField>();
+                    Slider slider = FindActive(path)?.GetComponentInChildren<Slider>(); // a UI Slider, or a kit slider holding one
+                    if (field != null) field.text = text;
+                    else if (slider != null) slider.value = float.Parse(text, CultureInfo.InvariantCulture); // fires onValueChanged, as a drag
+                    else Console.WriteLine($"[Player] no active input field or slider '{path}'");
                     return 0;
                 case "key":
                     Key key = (Key)Enum.Parse(typeof(Key), rest, true);
@@ -130,7 +134,7 @@ static class Program
             .Select(t => t.gameObject).FirstOrDefault();
     }
 
-    // What a scene button's persistent listener does: a public method on the first live component of TYPE, or a public
+    // A public method that no scene button reaches: on the first live component of TYPE, or a public
     // static method of any game type. A delegate parameter (not given on the line) gets one that prints its call;
     // an IEnumerator result runs as a coroutine.
     static void Call(string rest)

@@ -1,6 +1,8 @@
-// Stand-in for UnityEngine.Events: UnityAction delegates and UnityEvent with listeners invoked in add order.
+// Stand-in for UnityEngine.Events: UnityAction delegates and UnityEvent with listeners invoked in add order, after the
+// persistent calls a scene view gives it (a method on a component; a dynamic one gets the event's argument).
 using System;
 using System.Collections.Generic;
+using System.Reflection;
 
 namespace UnityEngine.Events
 {
@@ -14,6 +16,7 @@ namespace UnityEngine.Events
     public abstract class UnityEventBase
     {
         internal readonly List<Delegate> m_Listeners = new List<Delegate>();
+        internal readonly List<(Object target, MethodInfo method)> m_PersistentCalls = new List<(Object, MethodInfo)>();
 
         protected void AddDelegate(Delegate listener)
         {
@@ -35,10 +38,19 @@ namespace UnityEngine.Events
 
         public void RemoveAllListeners() => m_Listeners.Clear();
 
-        // Listener count (runtime listeners; the stand-in has no persistent ones).
+        // Listener count (runtime listeners only).
         internal int ListenerCount => m_Listeners.Count;
 
-        protected Delegate[] Snapshot() => m_Listeners.ToArray();
+        // Runs the persistent calls (first, as Unity does) and gives the runtime listeners to run after them.
+        protected Delegate[] RunPersistentCalls(params object[] args)
+        {
+            foreach ((Object target, MethodInfo method) in m_PersistentCalls.ToArray())
+            {
+                try { method.Invoke(target, method.GetParameters().Length == 0 ? null : args); }
+                catch (TargetInvocationException e) { Report(e.InnerException); }
+            }
+            return m_Listeners.ToArray();
+        }
 
         protected static void Report(Exception e) => Debug.LogException(e);
     }
@@ -56,7 +68,7 @@ namespace UnityEngine.Events
 
         public void Invoke()
         {
-            foreach (Delegate d in Snapshot())
+            foreach (Delegate d in RunPersistentCalls())
             {
                 try { ((UnityAction)d)(); }
                 catch (Exception e) { Report(e); }
@@ -77,7 +89,7 @@ namespace UnityEngine.Events
 
         public void Invoke(T0 arg0)
         {
-            foreach (Delegate d in Snapshot())
+            foreach (Delegate d in RunPersistentCalls(arg0))
             {
                 try { ((UnityAction<T0>)d)(arg0); }
                 catch (Exception e) { Report(e); }
@@ -98,7 +110,7 @@ namespace UnityEngine.Events
 
         public void Invoke(T0 arg0, T1 arg1)
         {
-            foreach (Delegate d in Snapshot())
+            foreach (Delegate d in RunPersistentCalls(arg0, arg1))
             {
                 try { ((UnityAction<T0, T1>)d)(arg0, arg1); }
                 catch (Exception e) { Report(e); }
@@ -119,7 +131,7 @@ namespace UnityEngine.Events
 
         public void Invoke(T0 arg0, T1 arg1, T2 arg2)
         {
-            foreach (Delegate d in Snapshot())
+            foreach (Delegate d in RunPersistentCalls(arg0, arg1, arg2))
             {
                 try { ((UnityAction<T0, T1, T2>)d)(arg0, arg1, arg2); }
                 catch (Exception e) { Report(e); }

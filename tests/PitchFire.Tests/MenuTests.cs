@@ -150,7 +150,8 @@ namespace PitchFire.Tests
         {
             Boot();
             Assert.True(Engine.RunUntil(() => FishNet.InstanceFinder.IsServerStarted, 40));
-            Object.FindFirstObjectByType<PartyMainMenu>().CreateCustomMatch();
+            Press("NativeShiftCanvas/Main Panels/Pages/Home/CustomMatch"); // the Shift Home page's CUSTOM MATCH button
+            Assert.NotNull(Find("Menu Canvas/CustomMatchPanel")); // open (active)
             Press("Menu Canvas/CustomMatchPanel/Categories/TEAMS & TIME");
             Press("Menu Canvas/CustomMatchPanel/Content/TEAMS & TIME/Team size/Control");
             int size = CustomMatchSettings.TeamSize;
