@@ -1,5 +1,6 @@
 // Stand-in for Unity's audio components in the core namespace: AudioSource plays a clip for the clip's length in
-// unscaled time (isPlaying turns false at the end unless looping), AudioClip, AudioListener, AudioLowPassFilter.
+// unscaled time (isPlaying turns false at the end unless looping) and prints a one-shot ("[Audio] ..."), AudioClip,
+// AudioListener, AudioLowPassFilter.
 using UnityEngine.Audio;
 
 namespace UnityEngine
@@ -98,8 +99,7 @@ namespace UnityEngine
         }
 
         public void PlayOneShot(AudioClip clip, float volumeScale)
-        {
-        }
+            => System.Console.WriteLine(System.FormattableString.Invariant($"[Audio] {name} plays {clip.name} (volume {volumeScale:F2}, pitch {pitch:F2})"));
     }
 
     public sealed class AudioListener : Behaviour

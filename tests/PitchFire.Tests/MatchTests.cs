@@ -13,6 +13,7 @@ using Unity.FPS.Gameplay;
 using Unity.FPS.Party;
 using UnityEngine;
 using UnityEngine.InputSystem;
+using UnityEngine.Rendering.Universal;
 using UnityEngine.SceneManagement;
 using Xunit;
 
@@ -140,9 +141,22 @@ namespace PitchFire.Tests
             var (host, _, remoteConnection) = StartMatch();
             FootballGameManager game = FootballGameManager.Instance;
             GoalReplayDirector replay = Object.FindFirstObjectByType<GoalReplayDirector>();
-            game.ServerScoreGoal(ArenaTeam.Red, host, "Wrench");
-            Engine.Tick();
-            Engine.Tick();
+            var printed = new StringWriter();
+            TextWriter console = System.Console.Out;
+            System.Console.SetOut(printed);
+            try
+            {
+                game.ServerScoreGoal(ArenaTeam.Red, host, "Wrench");
+                Engine.Tick();
+                Engine.Tick();
+            }
+            finally { System.Console.SetOut(console); }
+
+            // Slow-motion audio, the transition cue and the replay volume's overrides.
+            ReplayPresentationView view = Object.FindFirstObjectByType<ReplayPresentationView>();
+            Assert.Equal(0.85f, view.ReplayAudio.pitch, 0.01f);
+            Assert.Contains("[Audio] ReplayView plays TransitionCue (volume 0.40", printed.ToString());
+            Assert.True(view.ReplayVolume.profile.TryGet(out Vignette vignette) && vignette.intensity.value == 0.3f);
 
             // The scorer's rig: his recorded look, presented holding his weapon.
             Assert.True(replay.ScorerPov);
