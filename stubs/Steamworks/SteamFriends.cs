@@ -47,10 +47,8 @@ namespace Steamworks
             return true;
         }
 
-        /// <summary>Opens the overlay's invite dialog for a lobby; there is no overlay, so nothing is shown.</summary>
-        public static void OpenGameInviteOverlay(SteamId lobby)
-        {
-        }
+        /// <summary>Opens the overlay's invite dialog for a lobby; there is no overlay, so it is printed.</summary>
+        public static void OpenGameInviteOverlay(SteamId lobby) => Console.WriteLine("[Steam] Invite overlay opened for lobby " + lobby.Value);
 
         /// <summary>A blank 184x184 avatar for a user the client knows; null otherwise.</summary>
         public static Task<Image?> GetLargeAvatarAsync(SteamId steamid)

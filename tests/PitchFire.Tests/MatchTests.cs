@@ -92,7 +92,8 @@ namespace PitchFire.Tests
         [Fact]
         public void BannerShowsThePauseForADroppedPlayerThenResumesWhenTheyReturn()
         {
-            var (_, _, remoteConnection) = StartMatch();
+            var (host, remote, remoteConnection) = StartMatch();
+            ArenaTeam seat = remote.Team;
             remoteConnection.Disconnect(true);
             Engine.RunFor(1.5f);
 
@@ -102,12 +103,18 @@ namespace PitchFire.Tests
 
             NetworkConnection back = m_Manager.ServerManager.ConnectSimulatedRemoteClient("76561198000000002");
             Engine.RunFor(0.2f);
-            Named(back, "Alex", 76561198000000002);
+            NetworkPlayer returned = Named(back, "Alex", 76561198000000002);
             Engine.Tick();
             Assert.Equal("RESUMING", Text("MatchCanvas/ConnectionBanner/Pause/Title"));
             Assert.Equal("Play resumes in 3", Text("MatchCanvas/ConnectionBanner/Pause/Detail"));
             Engine.RunFor(3.1f);
             Assert.False(GameObject.Find("MatchCanvas/ConnectionBanner").transform.Find("Pause").gameObject.activeSelf);
+
+            // He is back on his own team, in a connected row; dropping again past the window forfeits his team.
+            Assert.Equal((seat, true, true), (returned.Team, returned.HasAssignedTeam, MatchSocialSession.Instance.State.Players.Single(p => p.SteamId == 76561198000000002).Connected));
+            back.Disconnect(true);
+            Engine.RunFor(MatchRosterState.RejoinWindowSeconds + 4f, 0.25f);
+            Assert.Equal(host.Team.ToString().ToUpperInvariant() + " TEAM WINS", Text("MatchCanvas/Scoreboard/Panel/Title"));
             Assert.Empty(Engine.Exceptions);
         }
 

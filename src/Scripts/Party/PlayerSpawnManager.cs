@@ -841,6 +841,8 @@ namespace Unity.FPS.Party
                     steamId);
             }
 
+            NetworkPlayer.ServerBalanceAllTeams();
+
             if (VerifiedServerPlayers.Required && spawned != null && FootballGameManager.Instance != null)
             {
                 // Late joiners must not power kick-off or fill while the match is frozen.

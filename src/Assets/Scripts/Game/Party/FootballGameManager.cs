@@ -199,7 +199,7 @@ namespace Unity.FPS.Party
     /// <summary>Networked ball sync with client interpolation.</summary>
     public class NetworkedFootball : NetworkBehaviour
     {
-        public static int ClientInterpolationTicks { get; set; } = 2;
+        public static int ClientInterpolationTicks { get; set; } = 3;
         public static NetworkedFootball Current { get; private set; }
 
         public override void OnStartNetwork() => Current = this;

@@ -12,6 +12,7 @@ namespace Unity.FPS.Party
         {
             public ulong SteamId;
             public long LeftAt;
+            public ArenaTeam Team;
         }
 
         public const int RejoinWindowSeconds = 60;
@@ -24,7 +25,7 @@ namespace Unity.FPS.Party
         {
             foreach (NetworkPlayer player in NetworkPlayer.ActivePlayers)
                 if (player != null && !player.IsBot && player.SteamIdValue != 0)
-                    s_Seats[player.SteamIdValue] = new Entry { SteamId = player.SteamIdValue };
+                    s_Seats[player.SteamIdValue] = new Entry { SteamId = player.SteamIdValue, Team = player.Team };
         }
 
         public static void PruneExpired()
@@ -38,6 +39,15 @@ namespace Unity.FPS.Party
         public static void MarkLeaving(ulong steamId) => s_Seats.Remove(steamId);
 
         public static void Forget(ulong steamId) => s_Seats.Remove(steamId);
+
+        /// <summary>Server: a dropped player is back; his seat is connected again and gives him its team.</summary>
+        internal static bool Rejoin(ulong steamId, out ArenaTeam team)
+        {
+            bool back = s_Seats.TryGetValue(steamId, out Entry entry) && entry.LeftAt > 0;
+            if (back) entry.LeftAt = 0;
+            team = back ? entry.Team : default;
+            return back;
+        }
 
         /// <summary>Server: a seated player dropped; their seat is kept for the rejoin window.</summary>
         internal static bool MarkDisconnected(ulong steamId)

@@ -71,7 +71,7 @@ namespace Unity.FPS.Gameplay
             return null;
         }
 
-        /// <summary>Server: gives every arena player without a team the smaller team, then numbers the slots per team.</summary>
+        /// <summary>Server: gives every arena player without a team his dropped seat's team, else the smaller team, then numbers the slots per team.</summary>
         public static void ServerBalanceAllTeams()
         {
             int red = 0;
@@ -94,7 +94,7 @@ namespace Unity.FPS.Gameplay
             {
                 if (arena[i].HasAssignedTeam)
                     continue;
-                arena[i].Team = red <= blue ? ArenaTeam.Red : ArenaTeam.Blue;
+                arena[i].Team = MatchRosterState.Rejoin(arena[i].SteamIdValue, out ArenaTeam seat) ? seat : red <= blue ? ArenaTeam.Red : ArenaTeam.Blue;
                 arena[i].HasAssignedTeam = true;
                 if (arena[i].Team == ArenaTeam.Red)
                     red++;
