@@ -252,7 +252,7 @@ namespace PitchFire.Tests
             Engine.RunFor(1f);
             FootballGameManager.Instance.ServerBeginOpeningKickoff();
 
-            Assert.True(Engine.RunUntil(() => Server.State.ReplayChunks.Any(c => c["final"].GetValue<bool>()), 30));
+            Assert.True(Engine.RunUntil(() => { lock (Server.State) return Server.State.ReplayChunks.Any(c => c["final"].GetValue<bool>()); }, 30));
             Assert.Equal(new[] { 0, 1, 2 }, Server.State.ReplayChunks.Select(c => c["seq"].GetValue<int>()));
             Assert.All(Server.State.ReplayChunks, c => Assert.Equal(MatchIdentity.Current, c["matchId"].GetValue<string>()));
             Assert.StartsWith("0 ball:0.00,1.00,0.00", Server.State.ReplayChunks[0]["data"].GetValue<string>());
