@@ -83,8 +83,9 @@ static class Program
                     string path = rest, text = ""; // the path is the longest start of the line that names an active object
                     for (int space = rest.LastIndexOf(' '); FindActive(path) == null && space > 0; space = rest.LastIndexOf(' ', space - 1))
                         (path, text) = (rest.Substring(0, space), rest.Substring(space + 1));
-                    TMP_InputField field = FindActive(path)?.GetComponent<TMP_InputField>();
-                    Slider slider = FindActive(path)?.GetComponentInChildren<Slider>(); // a UI Slider, or a kit slider holding one
+                    GameObject target = FindActive(path);
+                    TMP_InputField field = target?.GetComponent<TMP_InputField>();
+                    Slider slider = target?.GetComponentInChildren<Slider>(); // a UI Slider, or a kit slider holding one
                     if (field != null) field.text = text;
                     else if (slider != null) slider.value = float.Parse(text, CultureInfo.InvariantCulture); // fires onValueChanged, as a drag
                     else Console.WriteLine($"[Player] no active input field or slider '{path}'");

@@ -148,21 +148,17 @@ namespace PitchFire.Tests
             var (host, _, remoteConnection) = StartMatch();
             FootballGameManager game = FootballGameManager.Instance;
             GoalReplayDirector replay = Object.FindFirstObjectByType<GoalReplayDirector>();
-            var printed = new StringWriter();
-            TextWriter console = System.Console.Out;
-            System.Console.SetOut(printed);
-            try
+            string printed = Printed(() =>
             {
                 game.ServerScoreGoal(ArenaTeam.Red, host, "Wrench");
                 Engine.Tick();
                 Engine.Tick();
-            }
-            finally { System.Console.SetOut(console); }
+            });
 
             // Slow-motion audio, the transition cue and the replay volume's overrides.
             ReplayPresentationView view = Object.FindFirstObjectByType<ReplayPresentationView>();
             Assert.Equal(0.85f, view.ReplayAudio.pitch, 0.01f);
-            Assert.Contains("[Audio] ReplayView plays TransitionCue (volume 0.40", printed.ToString());
+            Assert.Contains("[Audio] ReplayView plays TransitionCue (volume 0.40", printed);
             Assert.True(view.ReplayVolume.profile.TryGet(out Vignette vignette) && vignette.intensity.value == 0.3f);
 
             // The scorer's rig: his recorded look, presented holding his weapon.
@@ -346,7 +342,7 @@ namespace PitchFire.Tests
             Assert.False(MatchUiState.PauseMenuOpen);
 
             Tap(Key.Escape);
-            Object.FindFirstObjectByType<ModalWindowManager>(FindObjectsInactive.Include).OpenWindow(); // the Leave button's listener
+            GameObject.Find("PauseMenu/Canvas - Pause Menu/Leave").GetComponent<ButtonManager>().onClick.Invoke();
             GameObject.Find("PauseMenu/Canvas - Pause Menu/LeaveModal/Confirm").GetComponent<ButtonManager>().onClick.Invoke();
             Assert.True(Engine.RunUntil(() => SceneManager.GetActiveScene().name == "MainMenu", 5));
         }

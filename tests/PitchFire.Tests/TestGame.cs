@@ -24,6 +24,17 @@ namespace PitchFire.Tests
             Unity.FPS.Party.PartyArenaTransition.Clear(); // no reset hook; a test may end before the arena consumed it
         }
 
+        // What is printed to standard output (stand-in effects such as "[OpenURL] ...") while the action runs.
+        protected static string Printed(Action action)
+        {
+            var printed = new StringWriter();
+            TextWriter console = Console.Out;
+            Console.SetOut(printed);
+            try { action(); }
+            finally { Console.SetOut(console); }
+            return printed.ToString();
+        }
+
         // Ends like the program does (quit, OnDestroy: the network stops and forgets its players), then wipes the engine.
         public virtual void Dispose()
         {

@@ -1,6 +1,5 @@
 using System;
 using System.Collections;
-using System.IO;
 using System.Linq;
 using System.Reflection;
 using PitchFire.AdminApi;
@@ -142,18 +141,14 @@ namespace PitchFire.Tests
             Assert.True(Engine.RunUntil(() => GameObject.Find("Menu Canvas/NewsFeed/Rows/News season-1") != null, 20));
             Assert.Equal("Welcome to PitchFire", Text("Menu Canvas/NewsFeed/Rows/News welcome/Title"));
             Assert.StartsWith("PINNED  ·  ", Text("Menu Canvas/NewsFeed/Rows/News welcome/Meta"));
-            var printed = new StringWriter();
-            TextWriter console = Console.Out;
-            Console.SetOut(printed);
             PitchFireBackendService.Instance.Configuration.AdministrationOrigin = Server.Origin;
-            try
+            string printed = Printed(() =>
             {
                 GameObject.Find("Menu Canvas/NewsFeed/Rows/News season-1").GetComponent<Button>().onClick.Invoke();
-                GameObject.Find("Menu Canvas/NewsFeed/Leaderboard").GetComponent<OpenWebsitePage>().Open(); // the button's listener
-            }
-            finally { Console.SetOut(console); }
-            Assert.Contains("[OpenURL] " + Server.Origin.TrimEnd('/') + "/news?id=season-1", printed.ToString());
-            Assert.Contains("[OpenURL] " + Server.Origin.TrimEnd('/') + "/leaderboard", printed.ToString());
+                GameObject.Find("Menu Canvas/NewsFeed/Leaderboard").GetComponent<Button>().onClick.Invoke();
+            });
+            Assert.Contains("[OpenURL] " + Server.Origin.TrimEnd('/') + "/news?id=season-1", printed);
+            Assert.Contains("[OpenURL] " + Server.Origin.TrimEnd('/') + "/leaderboard", printed);
         }
 
         [Fact]
@@ -201,17 +196,13 @@ namespace PitchFire.Tests
             Assert.Equal("Administration endpoint is not configured.", Field(administration, "status"));
 
             m_Backend.Configuration.AdministrationOrigin = Server.Origin;
-            var printed = new StringWriter();
-            TextWriter console = Console.Out;
-            Console.SetOut(printed);
-            try
+            string printed = Printed(() =>
             {
                 administration.StartCoroutine(Pair());
                 Assert.True(Engine.RunUntil(() => ((string)Field(administration, "code")).Length > 0, 20));
-            }
-            finally { Console.SetOut(console); }
+            });
             Assert.Equal(Server.State.PairCodes.Single(), GUIUtility.systemCopyBuffer);
-            Assert.Contains("[OpenURL] " + Server.Origin + "admin.html", printed.ToString());
+            Assert.Contains("[OpenURL] " + Server.Origin + "admin.html", printed);
             Engine.RunFor(2.1f);
             Assert.Equal("", Field(administration, "code"));
         }
