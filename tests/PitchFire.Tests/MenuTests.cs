@@ -86,6 +86,9 @@ namespace PitchFire.Tests
             Assert.Equal(0, panels.currentPanelIndex);
             Assert.Equal("SEARCH FOR GAME", Text("NativeShiftCanvas/Main Panels/Pages/Home/Search/SearchTitle"));
             Assert.Equal("SEARCH FOR GAME", Text("Menu Canvas/PartyMenu/SearchToggleButton/Label"));
+            Press("NativeShiftCanvas/Main Panels/Top Panel/Button List/Settings");
+            Press("NativeShiftCanvas/Main Panels/Top Panel/Button List/Home");
+            Assert.Equal(0, panels.currentPanelIndex);
         }
 
         [Fact]
