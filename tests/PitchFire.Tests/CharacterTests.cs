@@ -33,10 +33,12 @@ namespace PitchFire.Tests
 
         static void PopupYes() => PopupManager.Instance.transform.Find("Popup/YesButton").GetComponent<Button>().onClick.Invoke();
 
-        static PartyCharacterEditor OpenEditor()
+        static PartyCharacterEditor OpenEditor(bool leftoverVisual = false)
         {
             Engine.Boot(new string[0]);
             Engine.Tick();
+            if (leftoverVisual) // a saved visual left under the preview is removed, never bound
+                new GameObject("SavedCharacterVisual").AddComponent<CharacterCustomization>().transform.SetParent(GameObject.Find("EditCharacterPreview").transform);
             Object.FindFirstObjectByType<PartyMainMenu>().EditCharacter();
             PartyCharacterEditor editor = PartyCharacterEditor.Instance;
             Assert.True(editor.IsOpen);
@@ -70,7 +72,7 @@ namespace PitchFire.Tests
         public void EditorSellsAnItemOnceAndDoneSavesTheLook()
         {
             PlayerProgressStore.AddCoins(200);
-            PartyCharacterEditor editor = OpenEditor();
+            PartyCharacterEditor editor = OpenEditor(leftoverVisual: true);
             CharacterCustomization preview = Object.FindFirstObjectByType<PartyCharacterCustomizeUI>().Preview;
             Assert.Equal("EditCharacterPreviewModel", preview.name);
 

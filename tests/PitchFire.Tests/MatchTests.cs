@@ -280,6 +280,20 @@ namespace PitchFire.Tests
         }
 
         [Fact]
+        public void ADamagedCloudCareerFallsBackToTheLocalCopyInsteadOfBeingOverwritten()
+        {
+            System.Environment.SetEnvironmentVariable("STEAM_STANDIN_USER", "Sam:76561198000000001");
+            try { Steamworks.SteamClient.Init(480); }
+            finally { System.Environment.SetEnvironmentVariable("STEAM_STANDIN_USER", null); }
+            PlayerPrefs.SetString("PitchFire.CareerStatsJson", "{\"Goals\":5,\"MatchesPlayed\":3}");
+            Steamworks.SteamRemoteStorage.FileWrite(PlayerCareerStatsStore.CloudFileName, System.Text.Encoding.UTF8.GetBytes("{\"Goals\":5,\"Matc"));
+            PlayerCareerStatsStore.ReloadFromCloudPreferringCloud();
+            PlayerCareerStatsStore.AddIncremental(1, 0, 0);
+            Assert.Equal((6, 3), (PlayerCareerStatsStore.Goals, PlayerCareerStatsStore.MatchesPlayed));
+            Assert.Contains("\"Goals\": 6", System.Text.Encoding.UTF8.GetString(Steamworks.SteamRemoteStorage.FileRead(PlayerCareerStatsStore.CloudFileName)));
+        }
+
+        [Fact]
         public void HoldingTabListsBothTeamsWithoutMuteOrReportOnTheOwnRow()
         {
             System.Environment.SetEnvironmentVariable("STEAM_STANDIN_USER", "Sam:76561198000000001");
@@ -327,8 +341,19 @@ namespace PitchFire.Tests
         public void EscapeOpensThePauseMenuWhoseRowsWriteTheStoreAndTheBodyAndLeaveReturnsToTheMenu()
         {
             NetworkPlayer host = StartMatch().host;
+            // A row on a hidden panel is still read from the store; a dropdown of another setting keeps its choice.
+            Transform settings = GameObject.Find("PauseMenu").transform.Find("Canvas - Pause Menu/Settings");
+            settings.Find("Camerasensitivity").gameObject.SetActive(false);
+            GameSettingsStore.SetLookSensitivity(3f);
+            GameObject resolution = Object.Instantiate(settings.Find("Graphicsquality").gameObject, settings);
+            typeof(SettingsDescription).GetField("title", BindingFlags.Instance | BindingFlags.NonPublic).SetValue(resolution.GetComponent<SettingsDescription>(), "Resolution");
+            var resolutionChoice = resolution.GetComponentInChildren<Michsky.UI.Heat.Dropdown>(true);
+            int chosen = resolutionChoice.selectedItemIndex = GameSettingsStore.QualityLevel == 0 ? 1 : 0;
             Tap(Key.Escape);
             Assert.True(MatchUiState.PauseMenuOpen);
+            Assert.Equal(3f, settings.Find("Camerasensitivity/Slider/Slider").GetComponent<Slider>().value, 3);
+            Assert.Equal(chosen, resolutionChoice.selectedItemIndex);
+            settings.Find("Camerasensitivity").gameObject.SetActive(true);
             Assert.True(GameObject.Find("PauseMenu/Canvas - Pause Menu") != null);
 
             GameObject.Find("PauseMenu/Canvas - Pause Menu/Settings/Mastervolume/Slider/Slider").GetComponent<Slider>().value = 0.4f;

@@ -62,6 +62,7 @@ namespace PitchFire.Tests
                 }, 30));
                 Assert.Equal("CHECKING CONNECTION", seen[0]);
                 Assert.Equal("READY", seen[^1]);
+                Assert.False(PartySplashScreen.IsFadingToMenu);
                 Assert.Empty(Engine.Exceptions);
             }
             finally { System.Environment.SetEnvironmentVariable("STEAM_STANDIN_USER", null); }

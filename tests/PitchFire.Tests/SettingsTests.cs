@@ -40,6 +40,8 @@ namespace PitchFire.Tests
             GameSettingsStore.SetOption(GraphicsOption.AntiAliasing, 2); // FXAA: set on each game camera as it renders
             Engine.Tick();
             Assert.Equal(AntialiasingMode.FastApproximateAntialiasing, camera.GetUniversalAdditionalCameraData().antialiasing);
+            GameSettingsStore.SetOption(GraphicsOption.DynamicResolution, 1); // the camera keeps its shadows: only the Shadows switch turns them off
+            Assert.True(camera.GetUniversalAdditionalCameraData().renderShadows);
         }
 
         [Fact]

@@ -221,7 +221,9 @@ namespace Unity.FPS.Party
                 Transform avatarT = FindDeepChild(transform, "PlayerAvatar");
                 if (avatarT != null)
                 {
-                    m_PlayerAvatar = avatarT.GetComponent<Image>() ?? avatarT.GetComponentInChildren<Image>(true);
+                    m_PlayerAvatar = avatarT.GetComponent<Image>();
+                    if (m_PlayerAvatar == null)
+                        m_PlayerAvatar = avatarT.GetComponentInChildren<Image>(true);
                 }
             }
 

@@ -46,6 +46,7 @@ namespace Unity.FPS.Party
                 if (card == null || card.Label == null) continue;
                 PlayerProgressStore.RankProgress rank = PlayerProgressStore.GetRank(i + 1);
                 card.Label.text = PlayerProgressStore.RankTitle(i + 1) + "\n" + rank.Rating + " MMR";
+                if (card.Emblem == null) continue;
                 card.Emblem.sprite = config?.GetEmblem(rank.Rating, rank.Games);
                 card.Emblem.enabled = card.Emblem.sprite != null;
             }

@@ -16,6 +16,7 @@ namespace Unity.FPS.Party
         [SerializeField] private GameObject _rowPrefab;
 
         private readonly List<GameObject> m_Rows = new List<GameObject>();
+        private readonly List<Texture2D> m_Avatars = new List<Texture2D>();
 
         public void SetRowPrefab(GameObject prefab)
         {
@@ -31,6 +32,9 @@ namespace Unity.FPS.Party
                 if (row != null)
                     Destroy(row);
             m_Rows.Clear();
+            foreach (Texture2D avatar in m_Avatars)
+                Destroy(avatar);
+            m_Avatars.Clear();
 
             if (!SteamClient.IsValid || _rowPrefab == null)
                 return;
@@ -57,7 +61,11 @@ namespace Unity.FPS.Party
                 Steamworks.Data.Image? avatar = await SteamFriends.GetMediumAvatarAsync(friend.Id);
                 RawImage picture = row != null ? row.GetComponentInChildren<RawImage>(true) : null;
                 if (picture != null && avatar.HasValue)
-                    picture.texture = avatar.Value.GetTextureFromImage();
+                {
+                    Texture2D texture = avatar.Value.GetTextureFromImage();
+                    m_Avatars.Add(texture);
+                    picture.texture = texture;
+                }
             }
         }
 

@@ -28,7 +28,7 @@ namespace Unity.FPS.Game
         TextureQuality,
         /// <summary>Default, Off, On, Forced.</summary>
         Anisotropic,
-        /// <summary>Switch: 0 off, 1 on (on also turns dynamic shadows off).</summary>
+        /// <summary>Switch: 0 off, 1 on.</summary>
         DynamicResolution,
     }
 }

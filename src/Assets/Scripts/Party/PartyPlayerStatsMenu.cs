@@ -470,6 +470,8 @@ namespace Unity.FPS.Party
                     _avatar.texture = texture;
                     _avatar.enabled = texture != null;
                 }
+                else
+                    _avatar.enabled = false;
             }
             catch (Exception e)
             {
@@ -553,28 +555,28 @@ namespace Unity.FPS.Party
             Transform overview = panel.Find("CareerOverview");
             if (overview != null)
             {
-                if (_matchesValue is null)
+                if (_matchesValue == null)
                     _matchesValue = overview.Find("Matches/Value")?.GetComponent<TMP_Text>();
-                if (_winsValue is null)
+                if (_winsValue == null)
                     _winsValue = overview.Find("Wins/Value")?.GetComponent<TMP_Text>();
-                if (_goalsValue is null)
+                if (_goalsValue == null)
                     _goalsValue = overview.Find("Goals/Value")?.GetComponent<TMP_Text>();
-                if (_killsValue is null)
+                if (_killsValue == null)
                     _killsValue = overview.Find("Kills/Value")?.GetComponent<TMP_Text>();
-                if (_mvpsValue is null)
+                if (_mvpsValue == null)
                     _mvpsValue = overview.Find("Mvps/Value")?.GetComponent<TMP_Text>();
             }
 
             Transform middleRow = panel.Find("MiddleRow");
             if (middleRow != null)
             {
-                if (_playtimeValue is null)
+                if (_playtimeValue == null)
                     _playtimeValue = middleRow.Find("Playtime/Value")?.GetComponent<TMP_Text>();
-                if (_favoriteModeLabel is null)
+                if (_favoriteModeLabel == null)
                     _favoriteModeLabel = middleRow.Find("FavoriteMode/ModeLabel")?.GetComponent<TMP_Text>();
-                if (_favoriteModeMeta is null)
+                if (_favoriteModeMeta == null)
                     _favoriteModeMeta = middleRow.Find("FavoriteMode/Meta")?.GetComponent<TMP_Text>();
-                if (_streakValue is null)
+                if (_streakValue == null)
                     _streakValue = middleRow.Find("Streak/Value")?.GetComponent<TMP_Text>();
             }
 

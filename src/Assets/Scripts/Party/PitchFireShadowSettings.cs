@@ -45,8 +45,7 @@ namespace Unity.FPS.Party
 
         static void Refresh()
         {
-            shadows = GameSettingsStore.ShadowsEnabled
-                && GameSettingsStore.GetOption(GraphicsOption.DynamicResolution) != 1;
+            shadows = GameSettingsStore.ShadowsEnabled;
             foreach (var camera in Object.FindObjectsByType<Camera>(FindObjectsInactive.Include, FindObjectsSortMode.None))
                 Apply(camera);
         }

@@ -133,7 +133,7 @@ namespace Unity.FPS.Party
             Changed?.Invoke();
         }
 
-        static void Reload()
+        static void Reload(bool localOnly = false)
         {
             s_Data = new Data();
 
@@ -141,7 +141,7 @@ namespace Unity.FPS.Party
             // device must carry over. PlayerPrefs stays as a last resort only
             // when Steam Cloud is unavailable.
             string json = null;
-            if (SteamCloudStore.TryReadText(CloudFileName, out string cloudJson))
+            if (!localOnly && SteamCloudStore.TryReadText(CloudFileName, out string cloudJson))
                 json = cloudJson;
             else if (PlayerPrefs.HasKey(PrefsKey))
                 json = PlayerPrefs.GetString(PrefsKey, string.Empty);
@@ -161,6 +161,12 @@ namespace Unity.FPS.Party
                 catch (Exception e)
                 {
                     Debug.LogWarning($"[CareerStats] Failed to parse save: {e.Message}");
+                    // A damaged cloud copy falls back to the local one: empty totals would be saved over both.
+                    if (!localOnly && PlayerPrefs.GetString(PrefsKey, string.Empty) != json)
+                    {
+                        Reload(localOnly: true);
+                        return;
+                    }
                 }
             }
 

@@ -133,15 +133,17 @@ namespace Unity.FPS.Party
             canvas.renderMode = RenderMode.ScreenSpaceOverlay;
             canvas.overrideSorting = true;
             canvas.sortingOrder = _sortingOrder;
+            m_Root.AddComponent<GraphicRaycaster>();
             Image shade = m_Root.AddComponent<Image>();
             shade.color = new Color(0f, 0f, 0f, 0.6f);
 
-            m_Title = AddText("Title", 36f);
+            // Title on top, the message below it, then OK alone or YES and NO side by side.
+            m_Title = AddText("Title", 36f, new Rect(0f, 140f, 800f, 60f));
             m_Title.fontStyle = FontStyles.Bold;
-            m_Message = AddText("Message", 24f);
-            m_OkButton = AddButton("OkButton", "OK", out _);
-            m_YesButton = AddButton("YesButton", "YES", out m_YesLabel);
-            m_NoButton = AddButton("NoButton", "NO", out m_NoLabel);
+            m_Message = AddText("Message", 24f, new Rect(0f, 20f, 800f, 140f));
+            m_OkButton = AddButton("OkButton", "OK", new Rect(0f, -120f, 220f, 64f), out _);
+            m_YesButton = AddButton("YesButton", "YES", new Rect(-130f, -120f, 220f, 64f), out m_YesLabel);
+            m_NoButton = AddButton("NoButton", "NO", new Rect(130f, -120f, 220f, 64f), out m_NoLabel);
             m_OkButton.onClick.AddListener(Dismiss);
             m_YesButton.onClick.AddListener(() => Choose(true));
             m_NoButton.onClick.AddListener(() => Choose(false));
@@ -149,10 +151,11 @@ namespace Unity.FPS.Party
             m_Root.SetActive(false);
         }
 
-        private TextMeshProUGUI AddText(string name, float size)
+        private TextMeshProUGUI AddText(string name, float size, Rect area)
         {
             GameObject go = new GameObject(name, typeof(RectTransform));
             go.transform.SetParent(m_Root.transform, false);
+            Place(go, area);
             TextMeshProUGUI text = go.AddComponent<TextMeshProUGUI>();
             text.fontSize = size;
             text.alignment = TextAlignmentOptions.Center;
@@ -160,10 +163,11 @@ namespace Unity.FPS.Party
             return text;
         }
 
-        private Button AddButton(string name, string caption, out TextMeshProUGUI label)
+        private Button AddButton(string name, string caption, Rect area, out TextMeshProUGUI label)
         {
             GameObject go = new GameObject(name, typeof(RectTransform));
             go.transform.SetParent(m_Root.transform, false);
+            Place(go, area);
             go.AddComponent<Image>();
             Button button = go.AddComponent<Button>();
             GameObject labelObject = new GameObject("Label", typeof(RectTransform));
@@ -173,6 +177,14 @@ namespace Unity.FPS.Party
             label.alignment = TextAlignmentOptions.Center;
             label.text = caption;
             return button;
+        }
+
+        // Centred at the area's position, with its size.
+        private static void Place(GameObject go, Rect area)
+        {
+            RectTransform rect = (RectTransform)go.transform;
+            rect.anchoredPosition = area.position;
+            rect.sizeDelta = area.size;
         }
     }
 }

@@ -200,7 +200,8 @@ namespace Unity.FPS.Party
             }
             else
             {
-                model.GetComponentsInChildren(false, m_PreviewRenderers);
+                model.GetComponentsInChildren(false, m_WeaponRenderers);
+                m_PreviewRenderers.AddRange(m_WeaponRenderers);
             }
 
             foreach (Renderer renderer in m_PreviewRenderers)

@@ -84,7 +84,8 @@ namespace Unity.FPS.Party
                 {
                     visualText.gameObject.SetActive(false);
                 }
-                label.font = Font;
+                if (Font)
+                    label.font = Font;
                 label.color = Color.white;
             }
         }

@@ -529,6 +529,7 @@ namespace Unity.FPS.Party
 
             if (!m_MatchTransition)
                 BootSplashFinished = true;
+            m_Closing = false;
         }
     }
 }

@@ -419,7 +419,7 @@ namespace Unity.FPS.Party
                     continue;
                 }
 
-                SettingsDescription parent = sliders[i].GetComponentInParent<SettingsDescription>();
+                SettingsDescription parent = sliders[i].GetComponentInParent<SettingsDescription>(true);
                 string key = parent != null ? GetSettingsTitle(parent).ToLowerInvariant() : string.Empty;
                 if (key.Contains("master volume") || key.Contains("ui volume") || key.Contains("sfx"))
                 {
@@ -439,7 +439,7 @@ namespace Unity.FPS.Party
                     continue;
                 }
 
-                SettingsDescription parent = switches[i].GetComponentInParent<SettingsDescription>();
+                SettingsDescription parent = switches[i].GetComponentInParent<SettingsDescription>(true);
                 string key = parent != null ? GetSettingsTitle(parent).ToLowerInvariant() : string.Empty;
                 if (key.Contains("reverse look") || key.Contains("invert"))
                 {
@@ -466,7 +466,10 @@ namespace Unity.FPS.Party
             Dropdown[] dropdowns = _pauseCanvas.GetComponentsInChildren<Dropdown>(true);
             for (int i = 0; i < dropdowns.Length; i++)
             {
-                if (!OwnedByBinder(dropdowns[i]) && dropdowns[i].items.Count > 0)
+                SettingsDescription parent = dropdowns[i].GetComponentInParent<SettingsDescription>(true);
+                string key = parent != null ? GetSettingsTitle(parent).ToLowerInvariant() : string.Empty;
+                if (!OwnedByBinder(dropdowns[i]) && dropdowns[i].items.Count > 0
+                    && (key.Contains("texture") || key.Contains("quality") || key.Contains("graphics")))
                 {
                     SetDropdown(dropdowns[i], GameSettingsStore.QualityLevel);
                 }

@@ -89,7 +89,7 @@ namespace Unity.FPS.Party
         /// <summary>Same as Shift's Q/E keys, available to controller input too.</summary>
         public void NavigatePage(int direction)
         {
-            if (Style != MenuStyle.Shift || IsBlocked() || Typing()) return;
+            if (Style != MenuStyle.Shift || !NativeShiftCanvas || IsBlocked() || Typing()) return;
             var menu = NativeShiftCanvas.GetComponent<NativeShiftMenu>();
             if (PartyCharacterEditor.Instance != null && PartyCharacterEditor.Instance.IsOpen)
             {

@@ -179,7 +179,7 @@ namespace Unity.FPS.Party
             {
                 Transform child = _previewRoot.transform.GetChild(i);
                 if (child.name == "SavedCharacterVisual" || child.name.StartsWith("SavedCharacterVisual"))
-                    Destroy(child.gameObject);
+                    DestroyImmediate(child.gameObject);
             }
 
             CharacterCustomization existing =
