@@ -1,4 +1,4 @@
-// Stand-in for Unity's rendering objects in the core namespace: Camera, Renderer and its kinds, Material, Shader,
+// Stand-in for Unity's rendering objects in the core namespace: Camera, Renderer and its kinds, Mesh, MeshFilter, Material, Shader,
 // Texture/Texture2D, Sprite, Font, RenderSettings, TrailRenderer, ParticleSystem. Nothing is drawn; values are kept.
 using System;
 using System.Collections.Generic;
@@ -129,7 +129,17 @@ namespace UnityEngine
     {
     }
 
+    public sealed class MeshFilter : Component
+    {
+        public Mesh sharedMesh { get; set; }
+    }
+
     public class SkinnedMeshRenderer : Renderer
+    {
+        public Mesh sharedMesh { get; set; }
+    }
+
+    public sealed class Mesh : Object
     {
     }
 

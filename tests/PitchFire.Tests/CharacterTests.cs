@@ -138,6 +138,13 @@ namespace PitchFire.Tests
             Assert.False(string.IsNullOrEmpty(bot.CharacterSetupJson));
             Assert.Equal(bot.CharacterSetupJson, Body(bot).GetSetupStringData());
             Assert.NotEqual(human.CharacterSetupJson, bot.CharacterSetupJson);
+
+            // The first-person arms rebuilt from the body wear its mesh.
+            SkinnedMeshRenderer skin = human.GetComponent<PlayerAnimDriver>().BodyInstance.GetComponentInChildren<SkinnedMeshRenderer>();
+            skin.sharedMesh = new Mesh();
+            PitchFireFirstPersonArms arms = human.GetComponent<PitchFireFirstPersonArms>();
+            arms.OnAppearanceChanged();
+            Assert.Same(skin.sharedMesh, arms.ArmsAnchor.GetComponentInChildren<SkinnedMeshRenderer>().sharedMesh);
             Assert.Empty(Engine.Exceptions);
         }
 

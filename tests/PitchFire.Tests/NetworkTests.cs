@@ -8,6 +8,7 @@ using Steamworks;
 using TMPro;
 using Unity.FPS.Gameplay;
 using Unity.FPS.Party;
+using Unity.FPS.Party.Backend;
 using UnityEngine;
 using UnityEngine.SceneManagement;
 using UnityEngine.UI;
@@ -134,7 +135,10 @@ namespace PitchFire.Tests
             NetworkConnection bob = InstanceFinder.ServerManager.ConnectSimulatedRemoteClient("76561198000000002");
             Assert.True(Engine.RunUntil(() => bob.FirstObject != null, 5));
             Assert.Equal(2, NetworkPlayer.ActivePlayers.Count(p => p.IsPartyLobbyMode));
-            PartyPartyActions.KickMember(bob.FirstObject.GetComponent<NetworkPlayer>());
+            NetworkPlayer bobBody = bob.FirstObject.GetComponent<NetworkPlayer>();
+            bobBody.Cmd_SetSteamIdentity("Bob", 76561198000000009); // the server keeps the id it knows the connection by
+            Assert.Equal(("Bob", 76561198000000002UL), (bobBody.DisplayName, bobBody.SteamIdValue));
+            PartyPartyActions.KickMember(bobBody);
             Assert.False(bob.IsActive);
 
             NetworkConnection carol = InstanceFinder.ServerManager.ConnectSimulatedRemoteClient("76561198000000003");
@@ -191,7 +195,7 @@ namespace PitchFire.Tests
             Click("Menu Canvas/PlaylistPicker/Actions/SEARCH FOR GAME");
         }
 
-        [Fact] // job 20: the picker's 2V2 search advertises the queue on the Steam lobby; cancel takes it down
+        [Fact] // job 20: the picker's 2V2 search advertises the queue on the Steam lobby; cancel takes it down; a fill that fails searches on; strangers are dissolved
         public void SearchFor2v2AdvertisesTheQueueOnTheLobbyAndCancelClearsIt()
         {
             PartyMainMenu menu = BootSteamParty();
@@ -205,7 +209,38 @@ namespace PitchFire.Tests
             Assert.False(PartyMatchmaking.IsSearching);
             Assert.Null(GameObject.Find("Menu Canvas/PartyMenu/SearchingStatus"));
             Assert.Equal(("0", "0"), (SteamLobby.CurrentLobby.GetData("Queue"), SteamLobby.CurrentLobby.GetData("Mode")));
+
+            // The 1V1 lobby fills, but Bob never connects and leaves: it searches again, and cancel lifts the splash.
+            Search(menu, "1V1");
+            Steamworks.Data.Lobby lobby = SteamLobby.CurrentLobby;
+            AsSteamUser("Bob:76561198000000002", () => lobby.Join());
+            Assert.True(Engine.RunUntil(() => PartySplashScreen.IsMatchTransition, 3));
+            AsSteamUser("Bob:76561198000000002", () => lobby.Leave());
+            Engine.RunFor(20f);
+            Assert.Equal(("matchmaking", "0", "0"), (lobby.GetData("Queue"), lobby.GetData("MmMatch"), lobby.GetData("MatchGate")));
+            menu.CancelSearch();
+            Assert.True(Engine.RunUntil(() => !PartySplashScreen.IsMatchTransition, 5));
+
+            // Leftover strangers in the lobby: after the dissolve the configured backend search runs.
+            AsSteamUser("Bob:76561198000000002", () => lobby.Join());
+            AsSteamUser("Carol:76561198000000003", () => lobby.Join());
+            PitchFireBackendService.Instance.Configuration.UsePlayFabMatchmaking = true;
+            Search(menu, "1V1");
+            Assert.True(Engine.RunUntil(() => SteamLobby.CurrentLobby.Id != lobby.Id && PartyMatchmaking.Instance.AwaitingAllocatedMatch, 10));
+            Assert.NotEqual("matchmaking", SteamLobby.CurrentLobby.GetData("Queue"));
+            menu.CancelSearch();
+            PitchFireBackendService.Instance.Configuration.UsePlayFabMatchmaking = false;
             Assert.Empty(Engine.Exceptions);
+        }
+
+        // Another Steam user of this process does one thing, then Alice is signed in again.
+        static void AsSteamUser(string user, Action action)
+        {
+            SteamClient.Shutdown();
+            SignIn(user);
+            action();
+            SteamClient.Shutdown();
+            SignIn("Alice:76561198000000001");
         }
 
         [Fact] // job 20: a party larger than the playlist, a leaver lock and a party client are refused
@@ -219,6 +254,12 @@ namespace PitchFire.Tests
             Assert.Equal(5, PlayerProgressStore.ApplyLeaverPenalty());
             Search(menu, "2V2");
             Assert.Equal("MATCHMAKING LOCKED", PopupTitle());
+            PopupManager.Popup_Close();
+            PitchFireBackendService.Instance.Configuration.UsePlayFabMatchmaking = true; // the backend search is locked too
+            Search(menu, "2V2");
+            Assert.Equal("MATCHMAKING LOCKED", PopupTitle());
+            Assert.False(PartyMatchmaking.IsSearching);
+            PitchFireBackendService.Instance.Configuration.UsePlayFabMatchmaking = false;
 
             // The same process becomes Bob, who enters Alice's lobby as a party client.
             Steamworks.Data.Lobby lobby = SteamLobby.CurrentLobby;

@@ -113,7 +113,7 @@ namespace Unity.FPS.Party.Backend
                         for (int i = inbox.messages.Length - 1; i >= 0; i--)
                         {
                             Message message = inbox.messages[i];
-                            if (message != null && !string.IsNullOrEmpty(message.id) &&
+                            if (message != null && !string.IsNullOrEmpty(message.id) && s_Pending.Count < 20 &&
                                 m_Seen.Add(message.id)) Arrive(message);
                         }
                 }

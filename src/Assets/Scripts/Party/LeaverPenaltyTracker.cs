@@ -59,6 +59,7 @@ namespace Unity.FPS.Party
             if (InLiveMatchmakingMatch())
             {
                 PlayerPrefs.SetString(Key, Now.ToString());
+                PlayerPrefs.Save();
                 return;
             }
 

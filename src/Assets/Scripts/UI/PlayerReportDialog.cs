@@ -60,6 +60,7 @@ namespace Unity.FPS.Party
         {
             if (steamId == 0 || Root == null)
                 return;
+            CancelInvoke(nameof(Close));
             m_SteamId = steamId;
             m_Name = playerName;
             m_Sending = false;
@@ -118,8 +119,9 @@ namespace Unity.FPS.Party
                 Submit.interactable = false;
             SetStatus("Sending…");
             string matchIdentity = MatchIdentity.Format(MatchSocialSession.Instance?.State ?? default);
+            ulong steamId = m_SteamId;
             StartCoroutine(PlayerReportClient.Submit(
-                m_SteamId,
+                steamId,
                 m_Name,
                 PlayerReportClient.Reasons[m_Reason].Item1,
                 Details != null ? Details.text : string.Empty,
@@ -130,7 +132,7 @@ namespace Unity.FPS.Party
                     SetStatus(message);
                     if (ok)
                     {
-                        s_Reported.Add(Key(m_SteamId));
+                        s_Reported.Add(Key(steamId));
                         Invoke(nameof(Close), 1.2f);
                     }
                     else if (Submit != null)

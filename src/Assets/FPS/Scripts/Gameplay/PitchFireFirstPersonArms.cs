@@ -39,7 +39,9 @@ namespace Unity.FPS.Gameplay
             {
                 GameObject part = new GameObject(source.name);
                 part.transform.SetParent(ArmsAnchor, false);
-                part.AddComponent<SkinnedMeshRenderer>().sharedMaterials = source.sharedMaterials;
+                SkinnedMeshRenderer arm = part.AddComponent<SkinnedMeshRenderer>();
+                arm.sharedMaterials = source.sharedMaterials;
+                arm.sharedMesh = source is SkinnedMeshRenderer skinned ? skinned.sharedMesh : source.GetComponent<MeshFilter>()?.sharedMesh;
                 ArmRendererCount++;
             }
             if (weapon != null)

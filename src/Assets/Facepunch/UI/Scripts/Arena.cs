@@ -115,7 +115,8 @@ namespace Unity.FPS.Party
                 return;
             }
 
-            if (PitchFireBackendService.Instance?.Configuration?.UsePlayFabMatchmaking == true)
+            // A leaver lock goes on to BeginSearch, which shows it.
+            if (PitchFireBackendService.Instance?.Configuration?.UsePlayFabMatchmaking == true && PlayerProgressStore.LeaverPenaltySecondsLeft <= 0L)
             {
                 StartPlayFabSearch(teamSize);
                 return;
@@ -223,7 +224,10 @@ namespace Unity.FPS.Party
                 yield break;
             }
 
-            BeginSearch(teamSize);
+            // Update puts this player's backend entity on the rebuilt lobby first; the backend search reads it.
+            m_NextBackendTick = 0f;
+            yield return null;
+            StartSearch(teamSize);
         }
 
         /// <summary>
@@ -314,7 +318,7 @@ namespace Unity.FPS.Party
                         if (!IsPlayerInQueuedParty(player, keepPartyId))
                             continue;
 
-                        player.ServerSendJoinMatchmakingLobby(homeId, 0UL);
+                        player.ServerSendJoinMatchmakingLobby(player.Owner, homeId, 0UL);
 
                         try
                         {
@@ -594,6 +598,15 @@ namespace Unity.FPS.Party
                         Debug.LogWarning($"[Party] Steam lobby filled ({steamMembers}) but only " +
                             $"{readyMembers}/{targetPlayers} FishNet clients — keep waiting.");
                         m_StartingMatch = false;
+                        // Not started: unmarked and ungated (a lobby search back in the queue) until the lobby fills again.
+                        PartySession.StartedFromMatchmaking = false;
+                        if (!m_PlayFabMatched)
+                            ApplyQueueLobbyFlags(true);
+                        if (SteamLobby.CurrentLobby.Id.IsValid)
+                        {
+                            SteamLobby.CurrentLobby.SetData(MatchmakingMatchKey, "0");
+                            SteamLobby.CurrentLobby.SetData("MatchGate", "0");
+                        }
                         PartySplashScreen.SetMatchStatus($"CONNECTING {readyMembers}/{targetPlayers}");
                         yield return new WaitForSecondsRealtime(1f);
                         continue;
@@ -726,7 +739,7 @@ namespace Unity.FPS.Party
                     if (member.Owner == null || !member.Owner.IsValid || member.Owner.IsLocalClient)
                         continue;
 
-                    member.ServerSendJoinMatchmakingLobby(lobbyId, PartySession.QueuedMatchPartyId);
+                    member.ServerSendJoinMatchmakingLobby(member.Owner, lobbyId, PartySession.QueuedMatchPartyId);
                 }
 
                 yield return new WaitForSecondsRealtime(1.25f);

@@ -214,12 +214,12 @@ namespace Unity.FPS.Party
 
     public static class ArenaCameraUtil
     {
-        /// <summary>Keeps exactly one enabled AudioListener: the main camera's, else the first.</summary>
+        /// <summary>Keeps exactly one enabled AudioListener: the main camera's, else the first enabled one, else the first.</summary>
         public static void EnforceSingleListener()
         {
-            AudioListener[] listeners = Object.FindObjectsByType<AudioListener>(FindObjectsInactive.Exclude, FindObjectsSortMode.None).Where(l => l.enabled).ToArray();
+            AudioListener[] listeners = Object.FindObjectsByType<AudioListener>(FindObjectsInactive.Exclude, FindObjectsSortMode.None);
             Camera main = Camera.main;
-            AudioListener keep = listeners.FirstOrDefault(l => main != null && l.gameObject == main.gameObject) ?? listeners.FirstOrDefault();
+            AudioListener keep = listeners.FirstOrDefault(l => main != null && l.gameObject == main.gameObject) ?? listeners.FirstOrDefault(l => l.enabled) ?? listeners.FirstOrDefault();
             foreach (AudioListener listener in listeners) listener.enabled = listener == keep;
         }
     }

@@ -217,8 +217,9 @@ namespace Unity.FPS.Gameplay
         // The replay reads the held weapon from PlayerWeaponsManager itself.
         public void NotifyWeaponIndex(int index) { }
 
+        // The server keeps the SteamID it knows this connection by, not the one the client sends.
         [ServerRpc]
-        public void Cmd_SetSteamIdentity(string name, ulong steamId) => ServerRestoreIdentity(name, steamId);
+        public void Cmd_SetSteamIdentity(string name, ulong steamId) => ServerRestoreIdentity(name, Unity.FPS.Party.Backend.MatchBanEnforcement.Identity(Owner));
 
         [ServerRpc]
         public void Cmd_ClaimMatchPartyId(ulong matchPartyId) => ServerSetMatchPartyId(matchPartyId);
@@ -274,7 +275,7 @@ namespace Unity.FPS.Gameplay
 
         /// <summary>Server → owner: join the given Steam lobby (matchmaking queue or the home party).</summary>
         [TargetRpc]
-        public void ServerSendJoinMatchmakingLobby(ulong lobbyId, ulong matchPartyId)
+        public void ServerSendJoinMatchmakingLobby(NetworkConnection conn, ulong lobbyId, ulong matchPartyId)
         {
             if (!Owner.IsLocalClient || lobbyId == 0UL)
                 return;

@@ -541,7 +541,7 @@ namespace Unity.FPS.Party
                 Row("Matches / W / L / D", $"{career.MatchesPlayed} / {career.Wins} / {career.Losses} / {career.Draws}");
                 Row("Goals / assists / saves", $"{career.Goals} / {career.Assists} / {career.Saves}");
                 Row("Kills / deaths / MVPs", $"{career.Kills} / {career.Deaths} / {career.Mvps}");
-                Row("Playtime", TimeSpan.FromSeconds(career.TotalPlaytimeSeconds).ToString(@"h\:mm\:ss"));
+                Row("Playtime", career.TotalPlaytimeSeconds / 3600 + TimeSpan.FromSeconds(career.TotalPlaytimeSeconds).ToString(@"\:mm\:ss"));
             }
 
             Row("Leaver penalties active", PlayerProgressStore.LeaverPenaltiesEnabled);
