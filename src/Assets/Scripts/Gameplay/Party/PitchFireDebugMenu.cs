@@ -506,6 +506,8 @@ namespace Unity.FPS.Party
                 using (System.Threading.CancellationTokenSource cancel = new System.Threading.CancellationTokenSource(TimeSpan.FromSeconds(20)))
                 {
                     Dictionary<string, int> results = await PlayFabLatency.MeasureAsync(backend.MultiplayerApi, ProbeRegions.Take(4).ToArray(), cancel.Token);
+                    foreach (KeyValuePair<string, int> rest in await PlayFabLatency.MeasureAsync(backend.MultiplayerApi, ProbeRegions.Skip(4).ToArray(), cancel.Token))
+                        results[rest.Key] = rest.Value;
                     m_LatencyResult = string.Join("\n", ProbeRegions.Select(r =>
                     {
                         int ms;
