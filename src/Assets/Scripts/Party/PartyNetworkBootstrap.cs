@@ -260,12 +260,13 @@ namespace Unity.FPS.Party
 
         public bool StartSteamClient(string hostSteamId)
         {
-            PreferFishy();
             if (InstanceFinder.IsClientStarted)
             {
                 Debug.LogWarning("[Party] Client already connected.");
                 return true;
             }
+
+            PreferFishy();
 
             if (string.IsNullOrEmpty(hostSteamId))
             {
@@ -274,8 +275,7 @@ namespace Unity.FPS.Party
             }
 
             Debug.Log($"[Party] StartSteamClient host={hostSteamId}");
-            InstanceFinder.ClientManager.StartConnection(hostSteamId);
-            return true;
+            return InstanceFinder.ClientManager.StartConnection(hostSteamId);
         }
 
         /// <summary>Local test — host and join via UDP localhost (no Steam).</summary>
@@ -300,6 +300,12 @@ namespace Unity.FPS.Party
             ConfigureServerTiming();
             multipass.SetClientAddress("localhost");
             bool serverOk = multipass.StartConnection(true, tugIndex);
+            if (!serverOk)
+            {
+                StopPriorConnections();
+                return false;
+            }
+
             bool clientOk = InstanceFinder.ClientManager.StartConnection();
             Debug.Log($"[Party] StartLocalHost serverOk={serverOk} clientOk={clientOk}");
             return serverOk && clientOk;
@@ -307,12 +313,13 @@ namespace Unity.FPS.Party
 
         public bool StartLocalClient()
         {
-            PreferTugboat();
             if (InstanceFinder.IsClientStarted)
             {
                 Debug.LogWarning("[Party] Client already connected.");
                 return true;
             }
+
+            PreferTugboat();
 
             var multipass = ResolveMultipass();
             multipass?.SetClientAddress("localhost");
