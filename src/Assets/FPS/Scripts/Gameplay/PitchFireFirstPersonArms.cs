@@ -41,7 +41,8 @@ namespace Unity.FPS.Gameplay
                 part.transform.SetParent(ArmsAnchor, false);
                 SkinnedMeshRenderer arm = part.AddComponent<SkinnedMeshRenderer>();
                 arm.sharedMaterials = source.sharedMaterials;
-                arm.sharedMesh = source is SkinnedMeshRenderer skinned ? skinned.sharedMesh : source.GetComponent<MeshFilter>()?.sharedMesh;
+                MeshFilter filter = source.GetComponent<MeshFilter>();
+                arm.sharedMesh = source is SkinnedMeshRenderer skinned ? skinned.sharedMesh : filter != null ? filter.sharedMesh : null;
                 ArmRendererCount++;
             }
             if (weapon != null)
