@@ -100,9 +100,9 @@ namespace Unity.FPS.Party
                 else menu.Panels.OpenPanel("Home");
                 return;
             }
-            bool backFromHome = direction < 0 && menu.Panels.currentPanelIndex == 1;
-            bool editFromEleven = direction > 0 && menu.Panels.currentPanelIndex == 0;
-            if (backFromHome || editFromEleven) menu.EditCharacter();
+            bool backFromSettings = direction < 0 && menu.Panels.currentPanelIndex == 1;
+            bool forwardFromHome = direction > 0 && menu.Panels.currentPanelIndex == 0;
+            if (backFromSettings || forwardFromHome) menu.EditCharacter();
         }
 
         private void LateUpdate()
@@ -128,8 +128,7 @@ namespace Unity.FPS.Party
                 }
                 else
                 {
-                    bool wanted = visible;
-                    if (NativeShiftCanvas.activeSelf != wanted) NativeShiftCanvas.SetActive(wanted);
+                    if (NativeShiftCanvas.activeSelf != visible) NativeShiftCanvas.SetActive(visible);
                 }
             }
         }
