@@ -99,8 +99,7 @@ namespace Unity.FPS.Party
             Image img = go.GetComponent<Image>();
             img.color = new Color(0.35f, 0.1f, 0.12f, 0.92f);
 
-            Button btn = go.GetComponent<Button>();
-            _leavePartyButton = btn;
+            _leavePartyButton = go.GetComponent<Button>();
 
             GameObject labelGo = new GameObject("Label", typeof(RectTransform));
             labelGo.layer = go.layer;
@@ -149,12 +148,12 @@ namespace Unity.FPS.Party
         {
             bool steamConnected = SteamClient.IsValid && SteamLobby.CurrentLobby.Id.IsValid;
             bool iAmHost = PartyPartyActions.IsLocalSteamLobbyHost();
-            bool inMatch = FishNet.InstanceFinder.IsClientStarted && !FishNet.InstanceFinder.IsServerStarted;
+            bool remoteClient = FishNet.InstanceFinder.IsClientStarted && !FishNet.InstanceFinder.IsServerStarted;
 
             if (_leavePartyButton != null)
             {
-                bool showLeaveJson = steamConnected && !iAmHost && inMatch;
-                _leavePartyButton.gameObject.SetActive(showLeaveJson);
+                bool showLeave = steamConnected && !iAmHost && remoteClient;
+                _leavePartyButton.gameObject.SetActive(showLeave);
             }
         }
 
