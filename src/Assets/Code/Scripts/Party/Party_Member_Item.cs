@@ -135,8 +135,7 @@ namespace Unity.FPS.Party
             var img = go.GetComponent<Image>();
             img.color = KickBg;
 
-            var btn = go.GetComponent<Button>();
-            _kickButton = btn;
+            _kickButton = go.GetComponent<Button>();
 
             var label = new GameObject("Label", typeof(RectTransform));
             label.layer = 5;
@@ -349,7 +348,7 @@ namespace Unity.FPS.Party
 
             int avatarSlotIndex = 0;
             var members = CollectPartyMembers();
-            int targetPlayers = PartyMatchmaking.IsSearching ? PartyMatchmaking.TargetPlayers : 6;
+            int targetPlayers = PartyMatchmaking.IsSearching ? PartyMatchmaking.TargetPlayers : PartyMatchmaking.MaxPartyPlayers;
 
             if (_partyCountLabel != null)
                 _partyCountLabel.text = string.Format("{0} / {1}", members.Count, targetPlayers);
