@@ -419,7 +419,7 @@ namespace Unity.FPS.Party
             string result,
             string score,
             string kills,
-            string assists,
+            string deaths,
             string goals,
             string mvp,
             bool win,
@@ -439,7 +439,7 @@ namespace Unity.FPS.Party
                 texts[1].color = win ? WinColor : loss ? LossColor : MutedColor;
                 texts[2].text = score;
                 texts[3].text = kills;
-                texts[4].text = assists;
+                texts[4].text = deaths;
                 texts[5].text = goals;
                 texts[6].text = mvp;
             }
