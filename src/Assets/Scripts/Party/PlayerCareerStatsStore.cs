@@ -211,7 +211,7 @@ namespace Unity.FPS.Party
             s_Data.MatchesPlayed = Mathf.Max(0, s_Data.MatchesPlayed + 1);
             s_Data.TotalPlaytimeSeconds = Mathf.Max(0, s_Data.TotalPlaytimeSeconds + Mathf.Max(0, playtimeSeconds));
 
-            var result = (MatchResult)(byte)record.Result;
+            var result = (MatchResult)record.Result;
             if (result == MatchResult.Win)
             {
                 s_Data.Wins++;
