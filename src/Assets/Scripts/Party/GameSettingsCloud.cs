@@ -88,7 +88,7 @@ namespace Unity.FPS.Party
                 MusicVolume = Unity.FPS.Game.GameSettingsStore.MusicVolume,
                 LookSensitivity = Unity.FPS.Game.GameSettingsStore.LookSensitivity,
                 InvertY = Unity.FPS.Game.GameSettingsStore.InvertY,
-                ShadowsEnabled = Unity.FPS.Game.GameSettingsStore.GetOption(Unity.FPS.Game.GraphicsOption.Shadows) != 1,
+                ShadowsEnabled = Unity.FPS.Game.GameSettingsStore.ShadowsEnabled,
                 ShowFps = Unity.FPS.Game.GameSettingsStore.ShowFps,
                 Fullscreen = Unity.FPS.Game.GameSettingsStore.Fullscreen,
                 QualityLevel = Unity.FPS.Game.GameSettingsStore.QualityLevel
