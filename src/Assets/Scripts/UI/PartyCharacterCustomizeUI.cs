@@ -299,18 +299,18 @@ namespace Unity.FPS.Party
                 m_EditorRect.offsetMax = m_EditorOffsetMax;
                 return;
             }
-            RectTransform skillAnchor = m_NativeMenu.TopNavigation;
+            RectTransform navigationAnchor = m_NativeMenu.TopNavigation;
             RectTransform parent = m_EditorRect.parent as RectTransform;
-            if (skillAnchor == null || parent == null)
+            if (navigationAnchor == null || parent == null)
             {
                 return;
             }
-            Canvas skillCanvas = skillAnchor.GetComponentInParent<Canvas>().rootCanvas;
+            Canvas navigationCanvas = navigationAnchor.GetComponentInParent<Canvas>().rootCanvas;
             Canvas localCanvas = GetComponentInParent<Canvas>().rootCanvas;
-            Camera skillCamera = skillCanvas.renderMode == RenderMode.ScreenSpaceOverlay ? null : skillCanvas.worldCamera;
+            Camera navigationCamera = navigationCanvas.renderMode == RenderMode.ScreenSpaceOverlay ? null : navigationCanvas.worldCamera;
             Camera localCamera = localCanvas.renderMode == RenderMode.ScreenSpaceOverlay ? null : localCanvas.worldCamera;
-            skillAnchor.GetWorldCorners(m_NavigationCorners);
-            Vector2 topScreen = RectTransformUtility.WorldToScreenPoint(skillCamera, m_NavigationCorners[0]);
+            navigationAnchor.GetWorldCorners(m_NavigationCorners);
+            Vector2 topScreen = RectTransformUtility.WorldToScreenPoint(navigationCamera, m_NavigationCorners[0]);
             if (!RectTransformUtility.ScreenPointToLocalPointInRectangle(parent, topScreen, localCamera, out Vector2 topLocal))
             {
                 return;
