@@ -135,15 +135,15 @@ namespace Unity.FPS.Party
                 return;
             }
             panel.GetWorldCorners(m_NavigationCorners);
-            Vector2 nativeMin = RectTransformUtility.WorldToScreenPoint(coordinateCamera, m_NavigationCorners[0]);
-            Vector2 nativeMax = RectTransformUtility.WorldToScreenPoint(coordinateCamera, m_NavigationCorners[2]);
+            Vector2 panelMin = RectTransformUtility.WorldToScreenPoint(coordinateCamera, m_NavigationCorners[0]);
+            Vector2 panelMax = RectTransformUtility.WorldToScreenPoint(coordinateCamera, m_NavigationCorners[2]);
             Rect screen = camera.pixelRect;
             float edgeMargin = Mathf.Min(screen.width, screen.height) * 0.025f;
             Rect region = Rect.MinMaxRect(
-                Mathf.Max(nativeMax.x, screen.xMin) + edgeMargin,
-                Mathf.Max(nativeMin.y, screen.yMin) + edgeMargin,
+                Mathf.Max(panelMax.x, screen.xMin) + edgeMargin,
+                Mathf.Max(panelMin.y, screen.yMin) + edgeMargin,
                 screen.xMax - edgeMargin,
-                Mathf.Min(nativeMax.y, screen.yMax) - edgeMargin);
+                Mathf.Min(panelMax.y, screen.yMax) - edgeMargin);
             if (region.width <= 1f || region.height <= 1f)
             {
                 return;
@@ -261,8 +261,8 @@ namespace Unity.FPS.Party
                 }
             }
             // Scale about the framed center in world space so it lands on the target point.
-            Vector3 pivotLocal = camera.transform.TransformPoint(bounds.center);
-            model.position = targetCenter + (model.position - pivotLocal) * requiredScale;
+            Vector3 pivotWorld = camera.transform.TransformPoint(bounds.center);
+            model.position = targetCenter + (model.position - pivotWorld) * requiredScale;
             model.localScale *= requiredScale;
             if (m_WeaponPreview != null && m_WeaponPreview.Guns != null)
             {
@@ -272,7 +272,7 @@ namespace Unity.FPS.Party
                     {
                         continue;
                     }
-                    target.transform.position = targetCenter + (target.transform.position - pivotLocal) * requiredScale;
+                    target.transform.position = targetCenter + (target.transform.position - pivotWorld) * requiredScale;
                     target.transform.localScale *= requiredScale;
                 }
             }
