@@ -48,7 +48,7 @@ namespace Unity.FPS.Party
                 return;
 
             string gate = SteamLobby.CurrentLobby.GetData(MatchGateLobbyKey);
-            string match = SteamLobby.CurrentLobby.GetData("MmMatch");
+            string match = SteamLobby.CurrentLobby.GetData(PartyMatchmaking.MatchmakingMatchKey);
             if (gate == "1" || match == "1")
                 PartySplashScreen.ShowMatchTransition(match == "1" ? "MATCH FOUND" : "LOADING");
         }
@@ -141,7 +141,7 @@ namespace Unity.FPS.Party
             if (PartySession.StartedFromMatchmaking)
             {
                 int teamSize = Mathf.Clamp(PartySession.MatchmakingTeamSize, 1, 3);
-                CustomMatchSettings.SetMatchDurationSeconds(300);
+                CustomMatchSettings.SetMatchDurationSeconds(PartyMatchmaking.MatchDurationSeconds);
                 CustomMatchSettings.SetFillBots(false);
                 CustomMatchSettings.SetTeamSize(teamSize);
                 PartyMatchmaking.ApplyPlaylistRules(teamSize);

@@ -446,7 +446,7 @@ namespace Unity.FPS.Party
 
             PartySession.ClearQueuedParty();
 
-            ulong matchPartyId = (ulong)(SteamClient.IsValid ? SteamClient.SteamId.Value : 1UL);
+            ulong matchPartyId = SteamClient.IsValid ? SteamClient.SteamId.Value : 1UL;
             if (matchPartyId == 0UL)
                 matchPartyId = 1UL;
 
@@ -516,7 +516,7 @@ namespace Unity.FPS.Party
             if (PartySession.StartedFromMatchmaking == false && PartySession.MatchStarted == false)
             {
                 if (SteamLobby.CurrentLobby.Id.IsValid)
-                    SteamLobby.CurrentLobby.SetData("MatchGate", "0");
+                    SteamLobby.CurrentLobby.SetData(PartyGameManager.MatchGateLobbyKey, "0");
                 if (PartySplashScreen.IsMatchTransition)
                     PartySplashScreen.ReleaseMatchTransition();
             }
@@ -567,12 +567,12 @@ namespace Unity.FPS.Party
 
                     if (SteamLobby.CurrentLobby.Id.IsValid)
                     {
-                        Steamworks.Data.Lobby ml = SteamLobby.CurrentLobby;
-                        ml.SetData(QueueKey, "0");
-                        ml.SetData(MatchmakingMatchKey, "1");
-                        ml.SetData("MatchGate", "1");
-                        ml.SetData(ModeKey, QueuedTeamSize.ToString());
-                        ml.MaxMembers = MaxPartyPlayers;
+                        Steamworks.Data.Lobby lobby = SteamLobby.CurrentLobby;
+                        lobby.SetData(QueueKey, "0");
+                        lobby.SetData(MatchmakingMatchKey, "1");
+                        lobby.SetData(PartyGameManager.MatchGateLobbyKey, "1");
+                        lobby.SetData(ModeKey, QueuedTeamSize.ToString());
+                        lobby.MaxMembers = MaxPartyPlayers;
                     }
 
                     // One continuous interstitial: do not drop to lobby UI between
@@ -588,7 +588,7 @@ namespace Unity.FPS.Party
                         m_StartingMatch = false;
                         PartySession.StartedFromMatchmaking = false;
                         if (SteamLobby.CurrentLobby.Id.IsValid)
-                            SteamLobby.CurrentLobby.SetData("MatchGate", "0");
+                            SteamLobby.CurrentLobby.SetData(PartyGameManager.MatchGateLobbyKey, "0");
                         yield break;
                     }
 
@@ -605,7 +605,7 @@ namespace Unity.FPS.Party
                         if (SteamLobby.CurrentLobby.Id.IsValid)
                         {
                             SteamLobby.CurrentLobby.SetData(MatchmakingMatchKey, "0");
-                            SteamLobby.CurrentLobby.SetData("MatchGate", "0");
+                            SteamLobby.CurrentLobby.SetData(PartyGameManager.MatchGateLobbyKey, "0");
                         }
                         PartySplashScreen.SetMatchStatus($"CONNECTING {readyMembers}/{targetPlayers}");
                         yield return new WaitForSecondsRealtime(1f);
@@ -706,12 +706,12 @@ namespace Unity.FPS.Party
 
             Debug.Log($"[Party] Joining {QueuedTeamSize}v{QueuedTeamSize} queue lobby {best.Id} " +
                 $"({bestMembers}+{ourSize}/{targetPlayers}).");
-            int advertisedPlayers = QueuedTeamSize;
+            int teamSize = QueuedTeamSize;
             IsSearching = false;
             PartySession.MatchmakingSearchActive = false;
             OnSearchingChanged?.Invoke(false);
             ApplyQueueLobbyFlags(false);
-            yield return MigratePartyIntoQueueLobby(best, advertisedPlayers, ourSize);
+            yield return MigratePartyIntoQueueLobby(best, teamSize, ourSize);
             if (!SteamLobby.CurrentLobby.Id.IsValid || InstanceFinder.IsServerStarted)
             {
                 // Rebuild a lobby if the migration left us without one.
