@@ -266,11 +266,11 @@ namespace Unity.FPS.Gameplay
         }
 
         /// <summary>Server: a jetpack pickup unlocks this player's jetpack, full, for the given seconds.</summary>
-        public void ServerGrantJetpackPickup(float amount)
+        public void ServerGrantJetpackPickup(float seconds)
         {
             Jetpack jetpack = GetComponent<Jetpack>();
             if (jetpack != null)
-                jetpack.Grant(amount);
+                jetpack.Grant(seconds);
         }
 
         /// <summary>Server → owner: join the given Steam lobby (matchmaking queue or the home party).</summary>
