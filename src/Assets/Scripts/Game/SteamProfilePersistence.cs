@@ -108,8 +108,8 @@ namespace Unity.FPS.Party
             CustomMatchSettings.EnsureLoaded();
             int red = state.Red, blue = state.Blue, winner = state.Winner;
             ArenaTeam myTeam = (ArenaTeam)local.Team;
-            int team = myTeam == ArenaTeam.Red ? red : blue;
-            int opponent = myTeam == ArenaTeam.Red ? blue : red;
+            int teamScore = myTeam == ArenaTeam.Red ? red : blue;
+            int opponentScore = myTeam == ArenaTeam.Red ? blue : red;
             PlayerCareerStatsStore.MatchResult result = PlayerCareerStatsStore.MatchResult.Draw;
             if (winner >= 0)
                 result = (int)myTeam == winner
@@ -132,7 +132,7 @@ namespace Unity.FPS.Party
                 Mode = CustomMatchSettings.TeamSize,
                 Goals = local.Goals, Assists = local.Assists, Saves = local.Saves,
                 Kills = local.Kills, Deaths = local.Deaths,
-                TeamScore = team, OpponentScore = opponent,
+                TeamScore = teamScore, OpponentScore = opponentScore,
                 Result = (byte)result,
                 Mvp = IsMvp(local)
             }, duration);
