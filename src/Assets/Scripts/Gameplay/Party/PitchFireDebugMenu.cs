@@ -334,7 +334,7 @@ namespace Unity.FPS.Party
             }
 
             Head("Ball smoothing (this PC only)");
-            GUILayout.Label("Buffer before the ball is shown. Lower = more responsive, higher = smoother. Default " + 3 + " ticks.");
+            GUILayout.Label("Buffer before the ball is shown. Lower = more responsive, higher = smoother. Default 3 ticks.");
             GUILayout.BeginHorizontal();
             GUILayout.Label("Ticks: " + NetworkedFootball.ClientInterpolationTicks + " (" + NetworkedFootball.ClientInterpolationTicks * (nm != null && nm.TimeManager != null ? 1000f / nm.TimeManager.TickRate : 20f) + " ms)", GUILayout.Width(220f));
             for (int ticks = 1; ticks <= 4; ticks++)
