@@ -16,13 +16,13 @@ namespace Unity.FPS.Party
             Color32[] pixels = new Color32[image.Width * image.Height];
 
             // Read texture from Steam
-            for (int x = 0; x < image.Height; x++)
+            for (int y = 0; y < image.Height; y++)
             {
-                int fx = ((int)image.Height - x - 1) * (int)image.Width;
-                for (int y = 0; y < image.Width; y++)
+                int rowStart = ((int)image.Height - y - 1) * (int)image.Width;
+                for (int x = 0; x < image.Width; x++)
                 {
-                    Steamworks.Data.Color p = image.GetPixel(y, x);
-                    pixels[fx + y] = new Color32(p.r, p.g, p.b, p.a);
+                    Steamworks.Data.Color p = image.GetPixel(x, y);
+                    pixels[rowStart + x] = new Color32(p.r, p.g, p.b, p.a);
                 }
             }
 
