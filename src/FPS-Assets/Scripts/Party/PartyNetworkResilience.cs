@@ -449,7 +449,7 @@ namespace Unity.FPS.Party
                 while (Time.unscaledTime < m_RecoveryDeadline)
                 {
                     var lobbyOwner = SteamLobby.CurrentLobby.Id.IsValid
-                        ? (ulong)SteamLobby.CurrentLobby.Owner.Id.Value : 0UL;
+                        ? SteamLobby.CurrentLobby.Owner.Id.Value : 0UL;
                     if (SteamClient.IsLoggedOn && lobbyOwner != 0 && lobbyOwner != departedHost)
                         break;
 

@@ -32,7 +32,7 @@ namespace Unity.FPS.Party
             }
 
             MonoBehaviour runner = PartyFriendsSidebar.Instance != null
-                ? (MonoBehaviour)PartyFriendsSidebar.Instance
+                ? PartyFriendsSidebar.Instance
                 : Object.FindFirstObjectByType<PartyMatchmaking>();
             if (runner == null)
             {
