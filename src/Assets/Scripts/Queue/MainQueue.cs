@@ -232,8 +232,8 @@ namespace Unity.FPS.Party
         {
             get
             {
-                GetLevelProgress(out _, out var i, out _);
-                return i;
+                GetLevelProgress(out _, out var xpIntoLevel, out _);
+                return xpIntoLevel;
             }
         }
 
@@ -241,8 +241,8 @@ namespace Unity.FPS.Party
         {
             get
             {
-                GetLevelProgress(out _, out _, out var n);
-                return n;
+                GetLevelProgress(out _, out _, out var xpForNext);
+                return xpForNext;
             }
         }
 
@@ -250,8 +250,8 @@ namespace Unity.FPS.Party
         {
             get
             {
-                GetLevelProgress(out _, out var i, out var n);
-                return n > 0 ? Mathf.Clamp01((float)i / n) : 1f;
+                GetLevelProgress(out _, out var xpIntoLevel, out var xpForNext);
+                return xpForNext > 0 ? Mathf.Clamp01((float)xpIntoLevel / xpForNext) : 1f;
             }
         }
 
