@@ -619,7 +619,7 @@ namespace Unity.FPS.Party
             yield return null;
             yield return null;
 
-            // Scene unload cleared allowDeferredSpawn on PlayerConnectionManager — sync to host flag.
+            // A scene change may have cleared the match-started flag — set it again while the party is active.
             if (PartySession.IsActive)
             {
                 PartySession.MarkMatchStarted();
