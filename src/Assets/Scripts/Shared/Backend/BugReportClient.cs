@@ -138,21 +138,21 @@ namespace Unity.FPS.Party.Backend
                 yield break;
             }
             var json = new StringBuilder("{");
-            bew("category", category);
-            bew("title", title);
-            bew("description", description);
-            bew("version", Application.version);
-            bew("name", SteamClient.IsValid ? SteamClient.Name : string.Empty);
-            bew("steamId", SteamClient.IsValid ? SteamClient.SteamId.Value.ToString() : string.Empty);
+            addField("category", category);
+            addField("title", title);
+            addField("description", description);
+            addField("version", Application.version);
+            addField("name", SteamClient.IsValid ? SteamClient.Name : string.Empty);
+            addField("steamId", SteamClient.IsValid ? SteamClient.SteamId.Value.ToString() : string.Empty);
             if (PartySession.MatchStarted)
-                bew("matchId", MatchIdentity.Format(MatchSocialSession.Instance?.State ?? default));
-            bew("log", RecentLog());
+                addField("matchId", MatchIdentity.Format(MatchSocialSession.Instance?.State ?? default));
+            addField("log", RecentLog());
             json.Append("\"diagnostics\":{");
             var entries = Diagnostics();
             for (var i = 0; i < entries.Count; i++)
                 json.Append(i > 0 ? "," : "").Append(Quote(entries[i].Key)).Append(':').Append(Quote(entries[i].Value));
             json.Append("}}");
-            void bew(string key, string value) => json.Append('"').Append(key).Append("\":").Append(Quote(value)).Append(',');
+            void addField(string key, string value) => json.Append('"').Append(key).Append("\":").Append(Quote(value)).Append(',');
             using var request = new UnityWebRequest(new Uri(administration, "api/admin?action=bug"), UnityWebRequest.kHttpVerbPOST);
             request.uploadHandler = new UploadHandlerRaw(Encoding.UTF8.GetBytes(json.ToString()));
             request.downloadHandler = new DownloadHandlerBuffer();
