@@ -18,8 +18,8 @@ namespace Unity.FPS.Party.Backend
         {
             get
             {
-                var configuration = PitchFireBackendService.Instance;
-                return configuration?.Configuration?.UsePlayFabMatchmaking == true && !string.IsNullOrEmpty(PitchFireBackendService.Instance.EntityId);
+                var backend = PitchFireBackendService.Instance;
+                return backend?.Configuration?.UsePlayFabMatchmaking == true && !string.IsNullOrEmpty(PitchFireBackendService.Instance.EntityId);
             }
         }
         public event Action<string, string> TicketCreated;
