@@ -102,13 +102,13 @@ namespace Unity.FPS.Party.Backend
         private void OnResponse(NetworkConnection connection, AdmissionResponse response, Channel channel)
         {
             if (!pending.Remove(connection.ClientId)) return;
-            int clientId = -1;
+            int team = -1;
             bool allowed = admission != null && admission.Verify(connection.ClientId, response.EntityId,
-                response.Proof, DateTime.UtcNow, out clientId);
+                response.Proof, DateTime.UtcNow, out team);
             if (allowed)
             {
                 // Gameplay state must exist before FishNet reports a successful authentication.
-                try { MemberAdmitted?.Invoke(connection, response.EntityId, clientId); }
+                try { MemberAdmitted?.Invoke(connection, response.EntityId, team); }
                 catch (Exception)
                 {
                     admission.Disconnect(connection.ClientId);
