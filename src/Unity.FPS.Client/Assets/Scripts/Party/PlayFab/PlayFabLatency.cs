@@ -40,10 +40,10 @@ namespace Unity.FPS.Party.Backend
                 .Select(group => group.First())
                 .ToArray();
 
-            var measurements = await Task.WhenAll(probes.Select(async region =>
+            var measurements = await Task.WhenAll(probes.Select(async server =>
             {
-                var latency = await Probe(region.ServerUrl, cancellation);
-                return (region.Region, latency);
+                var latency = await Probe(server.ServerUrl, cancellation);
+                return (server.Region, latency);
             }));
             cancellation.ThrowIfCancellationRequested();
             var values = measurements.Where(measurement => measurement.latency.HasValue)
