@@ -102,13 +102,13 @@ namespace Unity.FPS.Party.Backend
         private void OnResponse(NetworkConnection connection, AdmissionResponse response, Channel channel)
         {
             if (!pending.Remove(connection.ClientId)) return;
-            int team = -1;
+            int clientId = -1;
             bool allowed = admission != null && admission.Verify(connection.ClientId, response.EntityId,
-                response.Proof, DateTime.UtcNow, out team);
+                response.Proof, DateTime.UtcNow, out clientId);
             if (allowed)
             {
                 // Gameplay state must exist before FishNet reports a successful authentication.
-                try { MemberAdmitted?.Invoke(connection, response.EntityId, team); }
+                try { MemberAdmitted?.Invoke(connection, response.EntityId, clientId); }
                 catch (Exception)
                 {
                     admission.Disconnect(connection.ClientId);
